@@ -1,0 +1,162 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Rewired;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+/// <summary>
+/// The devices' part: one typed command a line drives the input stand-ins and the player loop, and `show`
+/// prints what the screen shows.
+/// </summary>
+public class Commands {
+    readonly TextWriter output;
+    public Commands(TextWriter output) { this.output = output; }
+
+    const string Usage = "commands: frames N | press ACTION [PLAYER] | release ACTION [PLAYER] | axis ACTION VALUE [PLAYER] | "
+        + "key KEYCODE | hold KEYCODE | unhold KEYCODE | connect PLAYER NAME | click PATH | submit PATH | select PATH | set PATH VALUE | "
+        + "call PATH METHOD [ARGS] | scene NAME | show [PATH] | inspect PATH | quit";
+
+    public bool Run(string line) {
+        var w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (w.Length == 0 || w[0].StartsWith("#")) return true;
+        try {
+            switch (w[0]) {
+                case "quit": return false;
+                case "frames": Host.Step(int.Parse(w[1])); break;
+                case "press": Player(w, 2).SetButton(w[1], true); Host.Step(); break;
+                case "release": Player(w, 2).SetButton(w[1], false); Host.Step(); break;
+                case "axis": Player(w, 3).SetAxis(w[1], F(w[2])); Host.Step(); break;
+                case "key": Input.TapKey(Key(w[1])); Host.Step(); break;
+                case "hold": Input.SetKey(Key(w[1]), true); Host.Step(); break;
+                case "unhold": Input.SetKey(Key(w[1]), false); Host.Step(); break;
+                case "connect": ReInput.ConnectJoystick(int.Parse(w[1]), string.Join(" ", w.Skip(2))); Host.Step(); break;
+                case "click": Need<Button>(w[1]).onClick.Invoke(); Host.Step(); break;
+                case "submit": EventSystem.current.Submit(Find(w[1])); Host.Step(); break;
+                case "select": EventSystem.current.SetSelectedGameObject(Find(w[1])); Host.Step(); break;
+                case "set": Set(Find(w[1]), string.Join(" ", w.Skip(2))); Host.Step(); break;
+                case "call": Call(Find(w[1]), w[2], w.Skip(3).ToArray()); Host.Step(); break;
+                case "scene": Host.LoadSceneNow(w[1]); Host.Step(); output.WriteLine("scene " + w[1]); break;
+                case "show": Show(w.Length > 1 ? Find(w[1]).transform : null); break;
+                case "inspect": Inspect(Find(w[1])); break;
+                default: output.WriteLine(Usage); break;
+            }
+        } catch (Exception e) when (!(e is OutOfMemoryException)) {
+            output.WriteLine("! " + (e.InnerException ?? e).Message);
+        }
+        return true;
+    }
+
+    static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+    static KeyCode Key(string s) => (KeyCode)Enum.Parse(typeof(KeyCode), s, true);
+    static Player Player(string[] w, int index) => ReInput.players.GetPlayer(w.Length > index ? int.Parse(w[index]) : 0);
+
+    /// <summary>Finds an object by path from a root, active or not.</summary>
+    public static GameObject Find(string path) {
+        var parts = path.Split('/', 2);
+        foreach (var root in Host.SceneRoots()) {
+            if (root.name != parts[0]) continue;
+            if (parts.Length == 1) return root;
+            var t = root.transform.Find(parts[1]);
+            if (t != null) return t.gameObject;
+        }
+        throw new ArgumentException("no object at " + path);
+    }
+    static T Need<T>(string path) {
+        var c = Find(path).GetComponent<T>();
+        if (c == null) throw new ArgumentException("no " + typeof(T).Name + " at " + path);
+        return c;
+    }
+
+    static void Set(GameObject go, string value) {
+        var slider = go.GetComponent<Slider>();
+        if (slider != null) { slider.value = F(value); return; }
+        var input = go.GetComponent<TMP_InputField>();
+        if (input != null) { input.text = value; input.onEndEdit?.Invoke(value); return; }
+        throw new ArgumentException("nothing to set on " + go.name);
+    }
+
+    void Call(GameObject go, string method, string[] args) {
+        foreach (var c in go.GetComponents<MonoBehaviour>()) {
+            var m = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length);
+            if (m == null) continue;
+            var ps = m.GetParameters();
+            var values = new object[args.Length];
+            for (int i = 0; i < args.Length; i++) values[i] = Convert(args[i], ps[i].ParameterType);
+            var result = m.Invoke(c, values);
+            if (result is System.Collections.IEnumerator routine) c.StartCoroutine(routine);
+            else if (m.ReturnType != typeof(void)) output.WriteLine(method + " -> " + Describe(result));
+            return;
+        }
+        throw new ArgumentException("no method " + method + " with " + args.Length + " arguments on " + go.name);
+    }
+    static object Convert(string s, Type t) {
+        if (t.IsEnum) return Enum.Parse(t, s, true);
+        if (t == typeof(Vector3)) { var p = s.Split(','); return new Vector3(F(p[0]), F(p[1]), F(p[2])); }
+        if (t == typeof(string)) return s;
+        if (typeof(UnityEngine.Object).IsAssignableFrom(t)) { var go = Find(s); return t == typeof(GameObject) ? go : (object)go.GetComponent(t); }
+        return System.Convert.ChangeType(s, t, CultureInfo.InvariantCulture);
+    }
+    static string Describe(object o) {
+        switch (o) {
+            case null: return "null";
+            case UnityEngine.Object u when !u: return "null";
+            case Component c: return c.GetType().Name + " on " + c.gameObject.name;
+            case float f: return f.ToString("0.###", CultureInfo.InvariantCulture);
+            case System.Collections.IList l when !(o is string): return "[" + string.Join(", ", l.Cast<object>().Take(12).Select(Describe)) + (l.Count > 12 ? ", …" : "") + "]";
+            default: return o.ToString();
+        }
+    }
+
+    void Show(Transform start) {
+        output.WriteLine("-- frame " + Time.frameCount + ", time " + Time.time.ToString("0.00", CultureInfo.InvariantCulture) + " --");
+        if (start != null) ShowTree(start, 0, int.MaxValue);
+        else foreach (var r in Host.SceneRoots()) ShowTree(r.transform, 0, 1);
+    }
+    void ShowTree(Transform t, int depth, int maxDepth) {
+        if (!t.gameObject.activeSelf) { output.WriteLine(new string(' ', depth * 2) + t.name + " (inactive)"); return; }
+        output.WriteLine(new string(' ', depth * 2) + t.name + " " + Details(t));
+        if (depth < maxDepth) foreach (Transform c in t) ShowTree(c, depth + 1, maxDepth);
+        else if (t.childCount > 0) output.WriteLine(new string(' ', depth * 2 + 2) + "… " + t.childCount + " children");
+    }
+    static string Details(Transform t) {
+        var sb = new StringBuilder();
+        Vector3 p = t.position;
+        sb.Append(string.Format(CultureInfo.InvariantCulture, "@({0:0.##}, {1:0.##}, {2:0.##})", p.x, p.y, p.z));
+        foreach (var c in t.GetComponents<Component>()) {
+            switch (c) {
+                case TMP_InputField i: sb.Append(" input=\"" + i.text + "\""); break;
+                case TMP_Text x: sb.Append(" text=\"" + x.text + "\""); if (x.spriteAsset != null) sb.Append(" sprites=" + x.spriteAsset.name); break;
+                case Slider s: sb.Append(" slider=" + Describe(s.value) + " [" + Describe(s.minValue) + ".." + Describe(s.maxValue) + "]"); break;
+                case Button b when !b.interactable: sb.Append(" (disabled)"); break;
+                case Image i: if (i.fillAmount < 1f) sb.Append(" fill=" + Describe(i.fillAmount)); if (i.sprite != null) sb.Append(" sprite=" + i.sprite.name); break;
+                case AudioSource a when a.isPlaying: sb.Append(" playing " + (a.clip != null ? a.clip.name : "") + " vol=" + Describe(a.volume) + " pitch=" + Describe(a.pitch)); break;
+                case ParticleSystem ps when ps.isPlaying: sb.Append(" particles playing"); break;
+                case MeshFilter mf when mf.sharedMesh != null: sb.Append(" mesh=" + mf.sharedMesh.name); break;
+                case Renderer r: {
+                    var block = new MaterialPropertyBlock();
+                    r.GetPropertyBlock(block);
+                    if (!block.isEmpty) sb.Append(" hue=" + Describe(block.GetFloat("_HueOffset")));
+                    if (r.sharedMaterial != null && r.sharedMaterial.HasProperty("_Color")) sb.Append(" color=" + r.sharedMaterial.GetColor("_Color"));
+                    break;
+                }
+            }
+        }
+        if (EventSystem.current != null && EventSystem.current.currentSelectedGameObject == t.gameObject) sb.Append(" [selected]");
+        return sb.ToString();
+    }
+
+    void Inspect(GameObject go) {
+        foreach (var c in go.GetComponents<MonoBehaviour>()) {
+            output.WriteLine(c.GetType().Name + (c.enabled ? "" : " (disabled)"));
+            foreach (var f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+                output.WriteLine("  " + f.Name + " = " + Describe(f.GetValue(c)));
+        }
+    }
+}

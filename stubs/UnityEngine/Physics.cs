@@ -1,0 +1,311 @@
+// Stand-in for the Unity engine (UnityEngine): plain physics. No gravity, no collision response, joints hold
+// no constraint. Bodies move by their velocity each fixed step; overlapping collider bounds send trigger and
+// collision messages; ray and overlap queries answer from the same bounds.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine {
+
+    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    [Flags]
+    public enum RigidbodyConstraints {
+        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
+        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
+    }
+
+    public class Rigidbody : Component {
+        public Vector3 velocity, angularVelocity;
+        public float mass = 1f, drag, angularDrag = 0.05f, maxAngularVelocity = 7f;
+        public bool isKinematic, useGravity = true, detectCollisions = true;
+        public RigidbodyConstraints constraints;
+        public CollisionDetectionMode collisionDetectionMode;
+        public RigidbodyInterpolation interpolation;
+        public Vector3 centerOfMass;
+        [NonSerialized] bool sleeping;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
+        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
+        public void MovePosition(Vector3 p) => transform.position = p;
+        public void MoveRotation(Quaternion r) => transform.rotation = r;
+        public void Sleep() { sleeping = true; velocity = angularVelocity = Vector3.zero; }
+        public void WakeUp() => sleeping = false;
+        public bool IsSleeping() => sleeping;
+
+        static Vector3 Change(Vector3 f, ForceMode mode, float m) {
+            switch (mode) {
+                case ForceMode.Force: return f / m * Time.fixedDeltaTime;
+                case ForceMode.Acceleration: return f * Time.fixedDeltaTime;
+                case ForceMode.Impulse: return f / m;
+                default: return f;
+            }
+        }
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) {
+            if (isKinematic) return;
+            sleeping = false;
+            velocity += Change(force, mode, mass);
+        }
+        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
+        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) {
+            if (isKinematic) return;
+            angularVelocity += Change(torque, mode, mass);
+            if (angularVelocity.magnitude > maxAngularVelocity) angularVelocity = angularVelocity.normalized * maxAngularVelocity;
+        }
+        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
+        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
+        public void AddForceAtPosition(Vector3 force, Vector3 pos, ForceMode mode = ForceMode.Force) {
+            AddForce(force, mode);
+            AddTorque(Vector3.Cross(pos - worldCenterOfMass, force), mode);
+        }
+        public void AddExplosionForce(float force, Vector3 explosionPosition, float radius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force) {
+            Vector3 d = worldCenterOfMass - explosionPosition;
+            float dist = d.magnitude;
+            if (radius > 0f && dist > radius) return;
+            float falloff = radius > 0f ? 1f - dist / radius : 1f;
+            Vector3 dir = (dist > 1e-5f ? d / dist : Vector3.up) + Vector3.up * upwardsModifier;
+            AddForce(dir.normalized * force * falloff, mode);
+        }
+
+        internal void Integrate(float dt) {
+            if (isKinematic || sleeping) return;
+            velocity *= Mathf.Clamp01(1f - drag * dt);
+            angularVelocity *= Mathf.Clamp01(1f - angularDrag * dt);
+            Vector3 v = velocity;
+            if ((constraints & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0;
+            if ((constraints & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0;
+            if ((constraints & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0;
+            if (v != Vector3.zero) transform.position += v * dt;
+            Vector3 w = angularVelocity;
+            if ((constraints & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0;
+            if ((constraints & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0;
+            if ((constraints & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0;
+            float angle = w.magnitude * dt * Mathf.Rad2Deg;
+            if (angle > 1e-4f) transform.rotation = Quaternion.AngleAxis(angle, w.normalized) * transform.rotation;
+        }
+    }
+
+    public class Collider : Component {
+        public bool isTrigger;
+        public bool enabled = true;
+        public PhysicMaterial material, sharedMaterial;
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        /// <summary>Local-space box of the collider before the transform.</summary>
+        internal virtual Bounds LocalBox() => new Bounds(Vector3.zero, Vector3.one);
+        public Bounds bounds {
+            get {
+                Bounds lb = LocalBox();
+                Vector3 e = lb.extents;
+                Bounds b = new Bounds(transform.TransformPoint(lb.center), Vector3.zero);
+                for (int i = 0; i < 8; i++)
+                    b.Encapsulate(transform.TransformPoint(lb.center + new Vector3((i & 1) == 0 ? -e.x : e.x, (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z)));
+                return b;
+            }
+        }
+        public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
+        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
+        internal bool Active => enabled && !destroyed && go != null && go.activeInHierarchy && !go.IsPrefabMember;
+    }
+
+    public class PhysicMaterial : Object { public float bounciness, dynamicFriction, staticFriction; }
+
+    public class BoxCollider : Collider {
+        public Vector3 center, size = Vector3.one;
+        internal override Bounds LocalBox() => new Bounds(center, size);
+    }
+    public class SphereCollider : Collider {
+        public Vector3 center;
+        public float radius = 0.5f;
+        internal override Bounds LocalBox() => new Bounds(center, Vector3.one * radius * 2f);
+    }
+    public class CapsuleCollider : Collider {
+        public Vector3 center;
+        public float radius = 0.5f, height = 2f;
+        public int direction = 1;
+        internal override Bounds LocalBox() {
+            Vector3 s = Vector3.one * radius * 2f;
+            s[direction] = Mathf.Max(height, radius * 2f);
+            return new Bounds(center, s);
+        }
+    }
+    public class MeshCollider : Collider {
+        public Mesh sharedMesh;
+        public bool convex;
+        internal override Bounds LocalBox() => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
+    }
+
+    public struct ContactPoint {
+        public Vector3 point, normal;
+        public Collider thisCollider, otherCollider;
+        public float separation;
+    }
+
+    public class Collision {
+        public Collider collider { get; internal set; }
+        public Rigidbody rigidbody { get; internal set; }
+        public Vector3 relativeVelocity { get; internal set; }
+        public Vector3 impulse { get; internal set; }
+        public ContactPoint[] contacts { get; internal set; }
+        public GameObject gameObject => collider.gameObject;
+        public Transform transform => collider.transform;
+        public int contactCount => contacts.Length;
+        public ContactPoint GetContact(int i) => contacts[i];
+    }
+
+    public struct RaycastHit {
+        public Vector3 point, normal;
+        public float distance;
+        public Collider collider { get; internal set; }
+        public Rigidbody rigidbody => collider?.attachedRigidbody;
+        public Transform transform => collider?.transform;
+    }
+
+    public struct Ray {
+        public Vector3 origin, direction;
+        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
+        public Vector3 GetPoint(float d) => origin + direction * d;
+    }
+
+    public struct SoftJointLimit { public float limit, bounciness, contactDistance; }
+    public struct JointLimits { public float min, max, bounciness; }
+
+    public class Joint : Component {
+        public Rigidbody connectedBody;
+        public Vector3 anchor, axis = Vector3.right, connectedAnchor;
+        public bool autoConfigureConnectedAnchor = true, enableCollision, enablePreprocessing = true;
+        public float breakForce = float.PositiveInfinity, breakTorque = float.PositiveInfinity;
+    }
+    public class CharacterJoint : Joint {
+        public Vector3 swingAxis = Vector3.up;
+        public SoftJointLimit lowTwistLimit, highTwistLimit, swing1Limit, swing2Limit;
+        public bool enableProjection;
+    }
+    public class FixedJoint : Joint { }
+    public class HingeJoint : Joint { public JointLimits limits; public bool useLimits; }
+    public class SpringJoint : Joint { public float spring, damper, minDistance, maxDistance; }
+
+    public static class Physics {
+        public const int DefaultRaycastLayers = ~4;
+        public const int AllLayers = ~0;
+        public static Vector3 gravity = new Vector3(0, -9.81f, 0);
+        public static bool queriesHitTriggers = true;
+        static HashSet<(Collider, Collider)> contacts = new HashSet<(Collider, Collider)>();
+        static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
+
+        internal static IEnumerable<Collider> AllColliders() =>
+            Object.FindObjectsOfType<Collider>().Where(c => c.Active);
+
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) {
+            if (ignore) { ignored.Add((a, b)); ignored.Add((b, a)); } else { ignored.Remove((a, b)); ignored.Remove((b, a)); }
+        }
+
+        internal static void Step(float dt) {
+            foreach (var rb in Object.FindObjectsOfType<Rigidbody>()) if (rb.go.activeInHierarchy) rb.Integrate(dt);
+            var cols = AllColliders().ToArray();
+            var boxes = cols.Select(c => c.bounds).ToArray();
+            var now = new HashSet<(Collider, Collider)>();
+            for (int i = 0; i < cols.Length; i++)
+                for (int j = i + 1; j < cols.Length; j++) {
+                    if (!boxes[i].Intersects(boxes[j])) continue;
+                    var a = cols[i]; var b = cols[j];
+                    if (ignored.Contains((a, b))) continue;
+                    var ra = a.attachedRigidbody; var rb = b.attachedRigidbody;
+                    if (ra != null && ra == rb) continue;
+                    if (!a.isTrigger && !b.isTrigger && ra == null && rb == null) continue;
+                    now.Add(a.id < b.id ? (a, b) : (b, a));
+                }
+            foreach (var p in now) Send(p, contacts.Contains(p) ? "Stay" : "Enter");
+            foreach (var p in contacts) if (!now.Contains(p) && p.Item1 && p.Item2) Send(p, "Exit");
+            contacts = now;
+        }
+
+        static void Send((Collider a, Collider b) p, string phase) {
+            if (!p.a || !p.b) return;
+            if (p.a.isTrigger || p.b.isTrigger) {
+                Deliver(p.a, "OnTrigger" + phase, p.b);
+                Deliver(p.b, "OnTrigger" + phase, p.a);
+            } else {
+                Deliver(p.a, "OnCollision" + phase, MakeCollision(p.a, p.b));
+                Deliver(p.b, "OnCollision" + phase, MakeCollision(p.b, p.a));
+            }
+        }
+
+        static Collision MakeCollision(Collider self, Collider other) {
+            Rigidbody rs = self.attachedRigidbody, ro = other.attachedRigidbody;
+            Vector3 rel = (ro ? ro.velocity : Vector3.zero) - (rs ? rs.velocity : Vector3.zero);
+            Bounds a = self.bounds, b = other.bounds;
+            Vector3 point = (Vector3.Max(a.min, b.min) + Vector3.Min(a.max, b.max)) / 2f;
+            Vector3 normal = (a.center - b.center).normalized;
+            return new Collision {
+                collider = other, rigidbody = ro, relativeVelocity = rel,
+                impulse = ro ? rel * ro.mass : Vector3.zero,
+                contacts = new[] { new ContactPoint { point = point, normal = normal, thisCollider = self, otherCollider = other } }
+            };
+        }
+
+        static void Deliver(Collider target, string message, object arg) {
+            if (!target) return;
+            var receivers = new List<GameObject> { target.gameObject };
+            var rb = target.attachedRigidbody;
+            if (rb && rb.gameObject != target.gameObject) receivers.Add(rb.gameObject);
+            foreach (var go in receivers)
+                foreach (var c in go.components.ToArray())
+                    if (c is MonoBehaviour mb && !mb.destroyed && Life.Has(mb, message)) Life.Call(mb, message, arg);
+        }
+
+        static bool Passes(Collider c, int layerMask, QueryTriggerInteraction q) =>
+            (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && (q == QueryTriggerInteraction.Ignore || q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers));
+
+        static bool RayBox(Vector3 o, Vector3 d, Bounds b, out float tmin, out Vector3 normal) {
+            tmin = 0f; float tmax = float.MaxValue; normal = Vector3.zero;
+            for (int i = 0; i < 3; i++) {
+                if (Mathf.Abs(d[i]) < 1e-8f) { if (o[i] < b.min[i] || o[i] > b.max[i]) return false; continue; }
+                float t1 = (b.min[i] - o[i]) / d[i], t2 = (b.max[i] - o[i]) / d[i];
+                float sign = -1f;
+                if (t1 > t2) { float s = t1; t1 = t2; t2 = s; sign = 1f; }
+                if (t1 > tmin) { tmin = t1; normal = Vector3.zero; normal[i] = sign; }
+                tmax = Mathf.Min(tmax, t2);
+                if (tmin > tmax) return false;
+            }
+            if (normal == Vector3.zero) normal = -d;
+            return true;
+        }
+
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) {
+            Vector3 d = direction.normalized;
+            var hits = new List<RaycastHit>();
+            foreach (var c in AllColliders()) {
+                if (!Passes(c, layerMask, q)) continue;
+                if (RayBox(origin, d, c.bounds, out float t, out Vector3 n) && t <= maxDistance)
+                    hits.Add(new RaycastHit { collider = c, distance = t, point = origin + d * t, normal = n });
+            }
+            return hits.OrderBy(h => h.distance).ToArray();
+        }
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask);
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) {
+            var hits = RaycastAll(origin, direction, maxDistance, layerMask, q);
+            hitInfo = hits.FirstOrDefault();
+            return hits.Length > 0;
+        }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(origin, direction, out _, maxDistance, layerMask);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
+
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
+            AllColliders().Where(c => Passes(c, layerMask, q) && (c.bounds.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
+
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) {
+            Bounds box = new Bounds(center, Vector3.zero);
+            for (int i = 0; i < 8; i++)
+                box.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
+            return AllColliders().Where(c => Passes(c, layerMask, q) && c.bounds.Intersects(box)).ToArray();
+        }
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
+        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers) => OverlapSphere(position, radius, layerMask).Length > 0;
+
+        internal static void Reset() { contacts.Clear(); ignored.Clear(); }
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>A fresh engine per test: scenes from the example's builders, a fresh data folder.</summary>
+public abstract class Engine : IDisposable {
+    protected readonly string data = Path.Combine(Path.GetTempPath(), "game-test-" + Guid.NewGuid().ToString("N"));
+
+    protected Engine() {
+        Host.Reset();
+        Directory.CreateDirectory(data);
+        Application.persistentDataPath = data;
+        Application.streamingAssetsPath = Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+        Scenes.RegisterAll();
+    }
+
+    protected static void Load(string scene) { Host.LoadSceneNow(scene); Host.Step(); }
+    protected static void Frames(int n) => Host.Step(n);
+    protected static GameObject Find(string path) => Commands.Find(path);
+
+    public void Dispose() {
+        Host.Reset();
+        try { Directory.Delete(data, true); } catch (IOException) { }
+    }
+}
