@@ -832,7 +832,7 @@ public class LabSpawner : MonoBehaviour
 		{
 			if (i < creationCount)
 			{
-				previewButtons[i].Standby();
+				previewButtons[i].Standby(true);
 			}
 			else
 			{

@@ -368,4 +368,7 @@ namespace UnityEngine {
         public bool allowSceneActivation { get; set; } = true;
         public override bool keepWaiting => !isDone;
     }
+    public static class Resources {
+        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
+    }
 }
