@@ -25,6 +25,7 @@ public class Commands {
     public bool Run(string line) {
         var w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (w.Length == 0 || w[0].StartsWith("#")) return true;
+        string rest = string.Join(" ", w.Skip(1));
         try {
             switch (w[0]) {
                 case "quit": return false;
@@ -36,14 +37,14 @@ public class Commands {
                 case "hold": Input.SetKey(Key(w[1]), true); Host.Step(); break;
                 case "unhold": Input.SetKey(Key(w[1]), false); Host.Step(); break;
                 case "connect": ReInput.ConnectJoystick(int.Parse(w[1]), string.Join(" ", w.Skip(2))); Host.Step(); break;
-                case "click": Need<Button>(w[1]).onClick.Invoke(); Host.Step(); break;
-                case "submit": EventSystem.current.Submit(Find(w[1])); Host.Step(); break;
-                case "select": EventSystem.current.SetSelectedGameObject(Find(w[1])); Host.Step(); break;
+                case "click": Need<Button>(rest).onClick.Invoke(); Host.Step(); break;
+                case "submit": EventSystem.current.Submit(Find(rest)); Host.Step(); break;
+                case "select": EventSystem.current.SetSelectedGameObject(Find(rest)); Host.Step(); break;
                 case "set": Set(Find(w[1]), string.Join(" ", w.Skip(2))); Host.Step(); break;
                 case "call": Call(Find(w[1]), w[2], w.Skip(3).ToArray()); Host.Step(); break;
                 case "scene": Host.LoadSceneNow(w[1]); Host.Step(); output.WriteLine("scene " + w[1]); break;
-                case "show": Show(w.Length > 1 ? Find(w[1]).transform : null); break;
-                case "inspect": Inspect(Find(w[1])); break;
+                case "show": Show(w.Length > 1 ? Find(rest).transform : null); break;
+                case "inspect": Inspect(Find(rest)); break;
                 default: output.WriteLine(Usage); break;
             }
         } catch (Exception e) when (!(e is OutOfMemoryException)) {

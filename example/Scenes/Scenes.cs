@@ -11,5 +11,6 @@ public static partial class Scenes {
         Host.RegisterScene("GrainAudio", GrainAudio);
         Host.RegisterScene("Randomizers", Randomizers);
         Host.RegisterScene("Faces", Faces);
+        Host.RegisterScene("Organisms", Organisms);
     }
 }
