@@ -23,7 +23,8 @@ public class Commands {
         + "call PATH METHOD [ARGS] | scene NAME | show [PATH] | inspect PATH | quit";
 
     public bool Run(string line) {
-        var w = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var w = System.Text.RegularExpressions.Regex.Matches(line.Trim(), "\"([^\"]*)\"|(\\S+)")
+            .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).ToArray();
         if (w.Length == 0 || w[0].StartsWith("#")) return true;
         string rest = string.Join(" ", w.Skip(1));
         try {
@@ -135,6 +136,7 @@ public class Commands {
                 case TMP_InputField i: sb.Append(" input=\"" + i.text + "\""); break;
                 case TMP_Text x: sb.Append(" text=\"" + x.text + "\""); if (x.spriteAsset != null) sb.Append(" sprites=" + x.spriteAsset.name); break;
                 case Slider s: sb.Append(" slider=" + Describe(s.value) + " [" + Describe(s.minValue) + ".." + Describe(s.maxValue) + "]"); break;
+                case Scrollbar bar: sb.Append(" scroll=" + Describe(bar.value)); break;
                 case Button b when !b.interactable: sb.Append(" (disabled)"); break;
                 case Image i: if (i.fillAmount < 1f) sb.Append(" fill=" + Describe(i.fillAmount)); if (i.sprite != null) sb.Append(" sprite=" + i.sprite.name); break;
                 case AudioSource a when a.isPlaying: sb.Append(" playing " + (a.clip != null ? a.clip.name : "") + " vol=" + Describe(a.volume) + " pitch=" + Describe(a.pitch)); break;

@@ -172,8 +172,8 @@ public class ArenaManager : MonoBehaviour
 				// When time runs out in city defense, the defender wins the round.
 				if (currentArenaModeBase.arenaMode == ArenaModeBase.ArenaMode.TowerDefense)
 				{
-					AwardPoint(defendingIndex);
 					SetResultText(playerColourNames[defendingIndex] + " DEFENDS");
+					AwardPoint(defendingIndex);
 				}
 				else
 				{
@@ -312,15 +312,15 @@ public class ArenaManager : MonoBehaviour
 				// With two sides, the attacker is the other index: 0 becomes 1 and 1 becomes 0.
 				int playerIndex = (defendingIndex + 1) % 2;
 				gameTimer = -1f;
-				AwardPoint(playerIndex);
 				SetResultText(playerColourNames[playerIndex] + " CONQUERS");
+				AwardPoint(playerIndex);
 			}
 		}
 	}
 
 	/// <summary>
-	/// The branch taken depends on the mode. EndZone and Checkpoint go through ScoreRoundPoint and
-	/// also increment playerScores directly, so one award adds two to that index.
+	/// The branch taken depends on the mode. EndZone and Checkpoint count the point through
+	/// ScoreRoundPoint, which also ends the game in sudden death.
 	/// </summary>
 	public void AwardPoint(int playerIndex)
 	{
@@ -340,13 +340,7 @@ public class ArenaManager : MonoBehaviour
 			}
 			else
 			{
-				playerScores[playerIndex]++;
 				players[playerIndex].UpdateArenaScore(playerScores[playerIndex]);
-			}
-
-			if (nextPointWins)
-			{
-				GameOver(playerIndex);
 			}
 		}
 		else if (currentArenaModeBase.arenaMode == ArenaModeBase.ArenaMode.TowerDefense)

@@ -15,7 +15,9 @@ public class ArenaScoreZone : MonoBehaviour
 		{
 			scored = true;
 			ArenaManager.Instance.AwardPoint(scoringIndex);
-			StartCoroutine(ArenaManager.Instance.ResetArena());
+			// No reset after the point that ended the match (or started sudden death's own reset).
+			if (ArenaManager.gameplayActive)
+				StartCoroutine(ArenaManager.Instance.ResetArena());
 		}
 	}
 

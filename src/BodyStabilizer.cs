@@ -35,7 +35,8 @@ public class BodyStabilizer : MonoBehaviour
     }
     List<SeveredPart> severedParts = new List<SeveredPart>();
 
-    void Start()
+    // In Awake, so a titan placed as soon as it is activated (MonsterSpawnPoint) already has its parts.
+    void Awake()
     {
         UpdateForMutation();
     }

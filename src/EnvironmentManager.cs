@@ -29,6 +29,7 @@ public class EnvironmentManager : MonoBehaviour
 	public int[] desiredHours;
 
 	bool daytime;
+	Coroutine storm;
 
 	public float chanceOfPrecipitation = 0.1f;
 
@@ -104,10 +105,10 @@ public class EnvironmentManager : MonoBehaviour
 				rem.rateOverTime = new ParticleSystem.MinMaxCurve(200f * (chanceOfPrecipitation));
 				rain.Play();
 
-				// Each environment update above 0.9 starts another storm coroutine; they are never
-				// stopped.
-				if(chanceOfPrecipitation > 0.9f)
-					StartCoroutine(Storm());
+				// The first environment update above 0.9 starts the storm, which runs for the rest
+				// of the scene.
+				if(chanceOfPrecipitation > 0.9f && storm == null)
+					storm = StartCoroutine(Storm());
 			}
 		}
 
@@ -118,8 +119,8 @@ public class EnvironmentManager : MonoBehaviour
 		skydomeMat.SetColor("_BottomColor", skydomeLower);
 		
 		Color waterSurfaceColor = Color.Lerp(skydomeLower, skydomeUpper, 0.75f);
-		waterMat.SetColor("_Color", waterSurfaceColor);
 		waterSurfaceColor.a = 0.75f;
+		waterMat.SetColor("_Color", waterSurfaceColor);
 	}
 
 	public bool IsDay(){

@@ -23,9 +23,11 @@ public class Explodable : Destructible
 		base.BeginDestruction();
 
 		ParticleSystem ps = ParticleManager.Instance.GetParticles(ParticleManager.ParticleType.BlockExplosion);
-		// Particles are placed one object height above its pivot.
-		ps.transform.position = transform.position + Vector3.up*transform.localScale.y;
-		ps.Play();
+		// Particles are placed one object height above its pivot; a full pool gives none.
+		if(ps != null){
+			ps.transform.position = transform.position + Vector3.up*transform.localScale.y;
+			ps.Play();
+		}
 
 		CashOutOnHit();
 

@@ -133,9 +133,12 @@ public class Foot : MonoBehaviour
         AudioManager.Instance.PlaySound(AudioManager.SoundType.Shockwave, transform.position, 0.65f);
 
         ParticleSystem shockwave = ParticleManager.Instance.GetParticles(ParticleManager.ParticleType.Shockwave);
-        shockwave.transform.position = transform.position;
-        shockwave.transform.localScale = Vector3.one * scale;
-        shockwave.Play();
+        if (shockwave != null)
+        {
+            shockwave.transform.position = transform.position;
+            shockwave.transform.localScale = Vector3.one * scale;
+            shockwave.Play();
+        }
 
         Collider[] hitColliders = Physics.OverlapSphere(transform.position, scale, shockwaveLayers);
 

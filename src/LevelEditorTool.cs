@@ -509,6 +509,7 @@ public class LevelEditorTool : MonoBehaviour
                                     AudioManager.Instance.PlayUISound(AudioManager.UISoundType.Cancel);
                                     Destroy(currentHighlight);
                                     currentHighlight = null;
+                                    unsavedChanges = true;
                                     ClearCityEditContext();
                                 }
                                 else if(player.GetButtonDown("UIExtra2"))
@@ -546,6 +547,7 @@ public class LevelEditorTool : MonoBehaviour
                             AudioManager.Instance.PlayUISound(AudioManager.UISoundType.Cancel);
                             Destroy(currentSelection);
                             currentSelection = null;
+                            unsavedChanges = true;
                         }
                         else if(player.GetButtonDown("UICancel"))
                         {
@@ -1161,7 +1163,9 @@ public class LevelEditorTool : MonoBehaviour
             SaveCity(currentlyLoadedFile);
             if(ignoreSaveCallback != null)
             {
-                ignoreSaveCallback();
+                System.Action callback = ignoreSaveCallback;
+                ignoreSaveCallback = null;
+                callback();
             }
         }
         else
@@ -1175,7 +1179,9 @@ public class LevelEditorTool : MonoBehaviour
         unsavedChanges = false;
         if(ignoreSaveCallback != null)
         {
-            ignoreSaveCallback();
+            System.Action callback = ignoreSaveCallback;
+            ignoreSaveCallback = null;
+            callback();
         }
     }
 

@@ -370,7 +370,7 @@ public class LevelObject : MonoBehaviour
         {
             LevelObject parentObject = hit.collider.gameObject.GetComponentInParent<LevelObject>();
 
-            if(parentObject != null)
+            if(parentObject != null && parentObject != this)
             {
                 parentObject.structuralDependents.Add(this);
             }

@@ -8,9 +8,10 @@ public class MonsterSpawnPoint : MonoBehaviour
 {
     public int playerIndex;
 
+    /// <summary>In the arena every point spawns; a player who has not joined yet joins on the titan's prompt.</summary>
     void Start()
     {
-        if (ArenaManager.Instance != null && PlayerManager.Instance.IsPlayerActive(playerIndex))
+        if (ArenaManager.Instance != null)
         {
             SpawnMonster();
         }

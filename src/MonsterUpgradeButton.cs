@@ -70,7 +70,7 @@ public class MonsterUpgradeButton : MonoBehaviour
 			text += owned ? "UNLOCKED" : upgrade.cost[0] + " / " + upgrade.cost[1] + " / " + upgrade.cost[2] + " ISOTOPES";
 		}
 
-		GetComponentInChildren<TMP_Text>().text = text;
+		GetComponentInChildren<TMP_Text>(true).text = text;
 		GetComponent<Button>().interactable = !locked && upgrade != null && creature != null && !owned && status == UpgradeStatus.Locked;
 	}
 

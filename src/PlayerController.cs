@@ -880,9 +880,9 @@ public class PlayerController : MonoBehaviour
     private void UseSpecial()
     {
         if (stabilizer.unstable) { return; }
-        // Only one special move may run at a time. Each coroutine clears currentAction when it
-        // finishes, including its trailing lockout wait.
-        if(currentAction == null)
+        // Only one special move may run at a time, and only with a special ability. Each coroutine
+        // clears currentAction when it finishes, including its trailing lockout wait.
+        if(currentAction == null && abilities.Count > 0)
         {
             MonsterUpgrade.UpgradeType activeUpgrade = abilities[activeAbilityIndex].UType;
             switch (activeUpgrade)
@@ -1672,7 +1672,7 @@ public class PlayerController : MonoBehaviour
         if(SettingsManager.vibration && player != null && alive)
         { 
             player.SetVibration(0, rumbleLeft, duration);
-            player.SetVibration(0, rumbleRight, duration);
+            player.SetVibration(1, rumbleRight, duration);
         }
     }
     public void Rumble(float rumbleStrength, float duration)

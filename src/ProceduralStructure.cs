@@ -846,11 +846,11 @@ public class ProceduralStructure : Destructible
     public override void BeginDestruction()
     {
         base.BeginDestruction();
-        CashOutOnHit();
-        // The base destruction and CashOutOnHit run on every call. The collapse itself is guarded
-        // so it happens only once.
+        // The base destruction runs on every call. The collapse and its reward are guarded so they
+        // happen only once, also when ReleaseStructuralDependents calls back in.
         if (!wrecked)
         {
+            CashOutOnHit();
             // Cause dependents to destruct, then do our own destruction
             foreach (var structure in dependentStructures)
             {

@@ -29,7 +29,7 @@ public class UpgradeButton : MonoBehaviour
 		string text = upgrade.upgradeType.ToString().ToUpper() + "\nLEVEL " + (level + 1) + "/" + upgrade.upgradeTiers.Length;
 		text += maxed ? "\nMAXED" : "\n" + upgrade.upgradeTiers[level + 1].tokenCost + " TOKENS";
 
-		GetComponentInChildren<TMP_Text>().text = text;
+		GetComponentInChildren<TMP_Text>(true).text = text;
 		GetComponent<Button>().interactable = !maxed;
 	}
 

@@ -3,6 +3,89 @@ using UnityEngine;
 using Xunit;
 
 public class TitleTests : Engine {
+    static void Restart() {
+        Host.Reset();
+        Scenes.RegisterAll();
+        Load("TitleScreen");
+        Frames(2);
+    }
+
+    [Fact]
+    public void TitleButtonsLoadTheirScenes() {
+        Load("TitleScreen");
+        Assert.Equal("TitleScreen", Host.ActiveScene);
+        Find("TitleMenu/Credits").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Frames(1);
+        Assert.Equal("Credits", Host.ActiveScene);
+    }
+
+    [Fact]
+    public void FirstRunHasPaddedDefaultSettingsAndAChangedSettingHoldsAfterARestart() {
+        Load("TitleScreen");
+        Frames(2);
+        int count = System.Enum.GetValues(typeof(SettingsManager.Setting)).Length;
+        Assert.Equal(count, SaveManager.Instance.playerSettings.savedSettings.Length);
+        Assert.True(SettingsManager.vibration);
+        SaveManager.Instance.AdjustGameSetting(SettingsManager.Setting.Vibration, 0f);
+        SaveManager.Instance.SavePlayerSettings();
+        Restart();
+        Assert.False(SettingsManager.vibration);
+        Assert.Equal(count, SaveManager.Instance.playerSettings.savedSettings.Length);
+    }
+
+    [Fact]
+    public void ProgressComesBackFromTheCloudCopy() {
+        Load("TitleScreen");
+        SaveManager.Instance.AdjustLabTokens(7);
+        SaveManager.Instance.SaveGameProgress();
+        System.IO.File.Delete(Utilities.GetSavePath(SaveManager.saveVersion) + "/GameProgress");
+        Restart();
+        Assert.Equal(7, SaveManager.Instance.TotalLabTokens());
+    }
+
+    [Fact]
+    public void CreativeModeChangesNoProgressAndClearDataWipesIt() {
+        Load("TitleScreen");
+        SaveManager.Instance.AdjustLabTokens(3);
+        SaveManager.Instance.SetCreativeMode(true);
+        try {
+            SaveManager.Instance.AdjustLabTokens(50);
+            SaveManager.Instance.AdjustFuelLevel(-1f);
+            Assert.Equal(3, SaveManager.Instance.TotalLabTokens());
+            Assert.Equal(1f, SaveManager.Instance.FuelLevel());
+        } finally { SaveManager.Instance.SetCreativeMode(false); }
+        Find("TitleMenu/Credits").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Frames(1);
+        SaveManager.Instance.ClearData();
+        Frames(1);
+        Assert.Equal("TitleScreen", Host.ActiveScene);
+        Assert.Equal(0, SaveManager.Instance.TotalLabTokens());
+    }
+
+    [Fact]
+    public void CreditsScrollThenReturnAndEnterSkips() {
+        Load("Credits");
+        var bar = Object.FindObjectOfType<UnityEngine.UI.Scrollbar>();
+        Frames(200);
+        Assert.InRange(bar.value, 0.2f, 0.9f);
+        Frames(300);
+        Assert.Equal("TitleScreen", Host.ActiveScene);
+        Load("Credits");
+        Rewired.ReInput.players.GetPlayer(0).SetButton("UIEnter", true);
+        Frames(2);
+        Assert.Equal("TitleScreen", Host.ActiveScene);
+    }
+
+    [Fact]
+    public void ANotificationReplacesTheOneOnScreen() {
+        Load("TitleScreen");
+        NotificationManager.Instance.NewBasicNotification("not enough fuel", NotificationManager.NotificationType.Error);
+        NotificationManager.Instance.NewBasicNotification("titan saved", NotificationManager.NotificationType.Success);
+        var note = NotificationManager.Instance.basicNotification;
+        Assert.Equal("TITAN SAVED", note.GetComponentInChildren<TMPro.TMP_Text>().text);
+        Assert.Equal("IconSuccess", note.transform.Find("Icon").GetComponent<UnityEngine.UI.Image>().sprite.name);
+        Assert.Equal("Enable", note.GetComponent<Animator>().currentStateName);
+    }
     [Fact]
     public void OrganismSandboxBuildsKeepsMutatesAndBends() {
         Load("Organisms");

@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>The scene list: a builder per scene, as a scene file would make its objects.</summary>
 public static partial class Scenes {
-    public const string First = "Particles";
+    public const string First = "TitleScreen";
 
     public static void RegisterAll() {
         ConfigureInput();
@@ -11,6 +11,12 @@ public static partial class Scenes {
         Host.RegisterScene("GrainAudio", GrainAudio);
         Host.RegisterScene("Randomizers", Randomizers);
         Host.RegisterScene("Faces", Faces);
+        Host.RegisterScene("Lab", LabScene);
         Host.RegisterScene("Organisms", Organisms);
+        Host.RegisterScene("TitleScreen", TitleScreen);
+        Host.RegisterScene("Credits", Credits);
+        Host.RegisterScene("Mission", MissionScene);
+        Host.RegisterScene("LevelEditor", LevelEditorScene);
+        Host.RegisterScene("Arena", Arena);
     }
 }

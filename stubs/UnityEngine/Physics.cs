@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): plain physics. No gravity, no collision response, joints hold
 // no constraint. Bodies move by their velocity each fixed step; overlapping collider bounds send trigger and
-// collision messages; ray and overlap queries answer from the same bounds.
+// collision messages; ray and overlap queries answer from the same bounds (rays hit a non-convex mesh collider's triangles).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -135,6 +135,21 @@ namespace UnityEngine {
         public Mesh sharedMesh;
         public bool convex;
         internal override Bounds LocalBox() => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
+        /// <summary>A non-convex mesh is hit on its triangles, front faces only (the ray is taken into local space).</summary>
+        internal bool RayMesh(Vector3 origin, Vector3 dir, out float dist, out Vector3 normal) {
+            dist = float.MaxValue; normal = Vector3.zero;
+            Vector3 o = transform.InverseTransformPoint(origin), d = transform.InverseTransformVector(dir);
+            Vector3[] v = sharedMesh.vertices; int[] tri = sharedMesh.triangles;
+            for (int i = 0; i + 2 < tri.Length; i += 3) {
+                Vector3 a = v[tri[i]], e1 = v[tri[i + 1]] - a, e2 = v[tri[i + 2]] - a, n = Vector3.Cross(e1, e2);
+                if (Vector3.Dot(n, d) >= 0f) continue;
+                Vector3 p = Vector3.Cross(d, e2), s = o - a, q = Vector3.Cross(s, e1);
+                float det = Vector3.Dot(e1, p), u = Vector3.Dot(s, p) / det, w = Vector3.Dot(d, q) / det, t = Vector3.Dot(e2, q) / det;
+                if (u < 0f || w < 0f || u + w > 1f || t < 0f || t >= dist) continue;
+                dist = t; normal = transform.TransformDirection(n).normalized;
+            }
+            return dist < float.MaxValue;
+        }
     }
 
     public struct ContactPoint {
@@ -279,6 +294,13 @@ namespace UnityEngine {
             var hits = new List<RaycastHit>();
             foreach (var c in AllColliders()) {
                 if (!Passes(c, layerMask, q)) continue;
+                if (c is MeshCollider mc && !mc.convex && mc.sharedMesh != null && mc.sharedMesh.triangles.Length > 0) {
+                    if (mc.RayMesh(origin, d, out float mt, out Vector3 mn) && mt <= maxDistance)
+                        hits.Add(new RaycastHit { collider = c, distance = mt, point = origin + d * mt, normal = mn });
+                    continue;
+                }
+                // As in Unity, a collider that holds the ray's origin is not detected.
+                if (c.bounds.Contains(origin)) continue;
                 if (RayBox(origin, d, c.bounds, out float t, out Vector3 n) && t <= maxDistance)
                     hits.Add(new RaycastHit { collider = c, distance = t, point = origin + d * t, normal = n });
             }
