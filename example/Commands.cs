@@ -58,16 +58,21 @@ public class Commands {
     static KeyCode Key(string s) => (KeyCode)Enum.Parse(typeof(KeyCode), s, true);
     static Player Player(string[] w, int index) => ReInput.players.GetPlayer(w.Length > index ? int.Parse(w[index]) : 0);
 
-    /// <summary>Finds an object by path from a root, active or not.</summary>
+    /// <summary>Finds an object by path from a root, active or not; "Name#2" is the second of that name there.</summary>
     public static GameObject Find(string path) {
-        var parts = path.Split('/', 2);
-        foreach (var root in Host.SceneRoots()) {
-            if (root.name != parts[0]) continue;
-            if (parts.Length == 1) return root;
-            var t = root.transform.Find(parts[1]);
-            if (t != null) return t.gameObject;
+        var t = Find(Host.SceneRoots().Select(r => r.transform), path.Split('/'), 0);
+        if (t == null) throw new ArgumentException("no object at " + path);
+        return t.gameObject;
+    }
+    static Transform Find(System.Collections.Generic.IEnumerable<Transform> level, string[] parts, int i) {
+        var p = parts[i].Split('#');
+        var named = level.Where(c => c.name == p[0]);
+        if (p.Length > 1) named = named.Skip(int.Parse(p[1]) - 1).Take(1);
+        foreach (var c in named.ToArray()) {
+            var t = i + 1 == parts.Length ? c : Find(c.Cast<Transform>(), parts, i + 1);
+            if (t != null) return t;
         }
-        throw new ArgumentException("no object at " + path);
+        return null;
     }
     static T Need<T>(string path) {
         var c = Find(path).GetComponent<T>();
@@ -84,7 +89,7 @@ public class Commands {
     }
 
     void Call(GameObject go, string method, string[] args) {
-        foreach (var c in go.GetComponents<MonoBehaviour>()) {
+        foreach (var c in go.GetComponents<Component>()) {
             var m = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length);
             if (m == null) continue;
@@ -92,7 +97,7 @@ public class Commands {
             var values = new object[args.Length];
             for (int i = 0; i < args.Length; i++) values[i] = Convert(args[i], ps[i].ParameterType);
             var result = m.Invoke(c, values);
-            if (result is System.Collections.IEnumerator routine) c.StartCoroutine(routine);
+            if (result is System.Collections.IEnumerator routine && c is MonoBehaviour mb) mb.StartCoroutine(routine);
             else if (m.ReturnType != typeof(void)) output.WriteLine(method + " -> " + Describe(result));
             return;
         }
@@ -110,6 +115,7 @@ public class Commands {
             case null: return "null";
             case UnityEngine.Object u when !u: return "null";
             case Component c: return c.GetType().Name + " on " + c.gameObject.name;
+            case Material m: return m.name + " (shader " + (m.shader != null ? m.shader.name : "none") + ")";
             case float f: return f.ToString("0.###", CultureInfo.InvariantCulture);
             case System.Collections.IList l when !(o is string): return "[" + string.Join(", ", l.Cast<object>().Take(12).Select(Describe)) + (l.Count > 12 ? ", …" : "") + "]";
             default: return o.ToString();
@@ -138,10 +144,11 @@ public class Commands {
                 case Slider s: sb.Append(" slider=" + Describe(s.value) + " [" + Describe(s.minValue) + ".." + Describe(s.maxValue) + "]"); break;
                 case Scrollbar bar: sb.Append(" scroll=" + Describe(bar.value)); break;
                 case Button b when !b.interactable: sb.Append(" (disabled)"); break;
-                case Image i: if (i.fillAmount < 1f) sb.Append(" fill=" + Describe(i.fillAmount)); if (i.sprite != null) sb.Append(" sprite=" + i.sprite.name); break;
+                case Image i: if (i.fillAmount < 1f) sb.Append(" fill=" + Describe(i.fillAmount)); if (i.sprite != null) sb.Append(" sprite=" + i.sprite.name); if (i.color != Color.white) sb.Append(" color=" + i.color); break;
                 case AudioSource a when a.isPlaying: sb.Append(" playing " + (a.clip != null ? a.clip.name : "") + " vol=" + Describe(a.volume) + " pitch=" + Describe(a.pitch)); break;
                 case ParticleSystem ps when ps.isPlaying: sb.Append(" particles playing"); break;
                 case MeshFilter mf when mf.sharedMesh != null: sb.Append(" mesh=" + mf.sharedMesh.name); break;
+                case Camera cam: sb.Append(" camera" + (cam.enabled ? "" : " (off)") + " fov=" + Describe(cam.fieldOfView) + (cam.cullingMask != -1 ? " mask=" + cam.cullingMask : "")); break;
                 case Renderer r: {
                     var block = new MaterialPropertyBlock();
                     r.GetPropertyBlock(block);

@@ -26,7 +26,7 @@ public class CitySaveSlot : MonoBehaviour
     {
         fileName = newFileName;
         action = newAction;
-        GetComponentInChildren<TMP_Text>().text = fileName.Split('.')[0];
+        GetComponentInChildren<TMP_Text>(true).text = fileName.Split('.')[0];
     }
 
     void UseFile()

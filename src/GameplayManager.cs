@@ -103,6 +103,11 @@ public class GameplayManager : MonoBehaviour
         {
             yield return growth;
         }
+        // The grown titan's left foot gives the footprints their shape and size.
+        if (FootPrinter.Instance != null)
+        {
+            FootPrinter.Instance.MakeFootprintTexture();
+        }
         missionStarted = true;
     }
 
@@ -241,14 +246,15 @@ public class GameplayManager : MonoBehaviour
     }
 
     /// <summary>
-    /// The titans in play that a controller has claimed.
+    /// The titans in play, also one still waiting for its controller to join (enemies find it from
+    /// the start of the mission).
     /// </summary>
     public PlayerController[] GetActivePlayers()
     {
         List<PlayerController> active = new List<PlayerController>();
         foreach (PlayerController pc in players)
         {
-            if (pc != null && pc.GetPlayer() != null)
+            if (pc != null)
             {
                 active.Add(pc);
             }

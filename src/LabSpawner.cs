@@ -198,6 +198,7 @@ public class LabSpawner : MonoBehaviour
                     LabCamera.Instance.lookOffset -= mouseVertical * delta * 2;
                     Vector3 pos = LabCamera.Instance.transform.position;
                     pos.y = Mathf.Clamp(pos.y, 0.5f, GetActiveTube().tubeBounds.max.y);
+                    LabCamera.Instance.transform.position = pos;
 
                     Camera zoomer = LabCamera.Instance.GetComponent<Camera>();
                     float fov = zoomer.fieldOfView;
@@ -490,7 +491,7 @@ public class LabSpawner : MonoBehaviour
 		MonsterData activeData = GetActiveMonster();
 		// Cost scales with body mass, so a mass of 100 costs 100/20*0.2 = 1.0, which is a whole
 		// tank.
-		propagationCost = GetActiveMonster().GetComponent<Mutator>().totalMass / 20 * 0.2f;
+		propagationCost = activeData != null ? activeData.GetComponent<Mutator>().totalMass / 20 * 0.2f : 0f;
 		// The fuel bar is 440 px wide for a full tank of fuel level 1. Anchoring at 440*(fuel-1)
 		// puts the marker's left edge at the current fill, so a fuel level of 0.75 gives x = -110.
 		fuelCostMarker.anchoredPosition = new Vector2(440 * (SaveManager.Instance.FuelLevel() - 1), 0);
@@ -584,7 +585,7 @@ public class LabSpawner : MonoBehaviour
 		MonsterData activeData = GetActiveMonster();
         // Part mutation costs half of a full mutation. A mass of 100 gives 0.5 here against 1.0 in
         // MutationCycle.
-        propagationCost = GetActiveMonster().GetComponent<Mutator>().totalMass / 20 * 0.1f;
+        propagationCost = activeData != null ? activeData.GetComponent<Mutator>().totalMass / 20 * 0.1f : 0f;
         fuelCostMarker.anchoredPosition = new Vector2(440 * (SaveManager.Instance.FuelLevel() - 1), 0);
         fuelCostMarker.sizeDelta = new Vector2(Mathf.Clamp(440 * propagationCost, 0, 440 + fuelCostMarker.anchoredPosition.x), 24);
         if (activeData != null)

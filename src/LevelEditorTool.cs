@@ -515,10 +515,10 @@ public class LevelEditorTool : MonoBehaviour
                                 else if(player.GetButtonDown("UIExtra2"))
                                 {
                                     //extend
-                                    useUndo = false;
                                     currentSelection = lo.ExtendObject(lo);
                                     currentSelection.transform.eulerAngles = cachedRot;
                                     DisplayEditOptions(currentSelection.GetComponent<LevelObject>());
+                                    useUndo = false;
                                 }
                             }
                             else
@@ -868,9 +868,9 @@ public class LevelEditorTool : MonoBehaviour
         {
             currentSelection.transform.parent = cityParents[(int)levelObject.sType];
         }
+        UpdateObjectBounds();
         currentSelection = null;
 
-        UpdateObjectBounds();
         Collider[] temp = Physics.OverlapBox(b.center, b.extents * 1.05f);
         foreach (var item in temp)
         {

@@ -608,6 +608,12 @@ public class MonsterData : MonoBehaviour {
 			newData.vocalizations[i].duration = Mathf.Lerp(parentOne.vocalizations[i].duration, parentTwo.vocalizations[i].duration, weighting);
 			newData.vocalizations[i].ampEnvelopes = Random.value < 0.5f ? parentOne.vocalizations[i].ampEnvelopes : parentTwo.vocalizations[i].ampEnvelopes;
 			newData.vocalizations[i].pitchEnvelopes = Random.value < 0.5f ? parentOne.vocalizations[i].pitchEnvelopes : parentTwo.vocalizations[i].pitchEnvelopes;
+			// The grain layers come whole from one parent.
+			SavedVocalization grains = Random.value < 0.5f ? parentOne.vocalizations[i] : parentTwo.vocalizations[i];
+			newData.vocalizations[i].scrubPosition = grains.scrubPosition;
+			newData.vocalizations[i].rate = grains.rate;
+			newData.vocalizations[i].grainSize = grains.grainSize;
+			newData.vocalizations[i].driftRange = grains.driftRange;
 		}
 		newData.vocalizationSourceIndexes = new int[3];
 		for (int i = 0; i < newData.vocalizationSourceIndexes.Length; i++) {
@@ -800,9 +806,7 @@ public class MonsterData : MonoBehaviour {
 		if (!unlockedUpgrades.Contains(uType)) {
 			if(LabSpawner.Instance != null) { LabSpawner.Instance.CreateBackup(); }
 			unlockedUpgrades.Add(uType);
-			// Uses the cached field directly, so the mutator property must have been read once
-			// before or this is null.
-			bool pass = m.UpdateForMonsterUpgrades();
+			bool pass = mutator.UpdateForMonsterUpgrades();
 			if (!pass) {
 				errorMessage = "UPGRADED MONSTER IS TOO BIG";
 				return false;

@@ -27,6 +27,17 @@ public class MonsterSpawnPoint : MonoBehaviour
         GameObject monster = Instantiate(source);
         monster.transform.parent = null;
         monster.SetActive(true);
+        // The arena adds upgrades to the copy, which rebuilds its limbs, so the copy's mutator must be
+        // configured: a titan packed as it left the lab is loaded from that data (as the lab loads a
+        // saved titan), one without data is configured as it is.
+        if (ArenaManager.Instance != null)
+        {
+            MonsterData.SavedMonsterData data = source.GetComponent<MonsterData>().data;
+            if (data != null && data.meshDatas != null)
+                monster.GetComponent<MonsterData>().LoadMonster(data);
+            else
+                monster.GetComponent<Mutator>().Configure();
+        }
         return PlaceMonster(monster);
     }
 

@@ -654,7 +654,7 @@ public class Mutator : MonoBehaviour
         eyeMat.SetFloat("_IrisScaleX", data.irisScale[0]);
         eyeMat.SetFloat("_IrisScaleY", data.irisScale[1]);
         eyeMat.SetFloat("_PupilScaleX", data.pupilScale[0]);
-        eyeMat.SetFloat("_PupilScaleY", data.irisScale[1]);
+        eyeMat.SetFloat("_PupilScaleY", data.pupilScale[1]);
         eyeMat.SetFloat("_RadiusPupil", data.pupilRadius);
         eyeMat.SetFloat("_Edgewidth", data.irisEdgeWidth);
 
@@ -1244,14 +1244,14 @@ public class Mutator : MonoBehaviour
             {
                 pc = GetComponent<PlayerController>();
             }
-            // Extra feet are appended to the controller's foot lists and the stabiliser's feet are
+            // Extra feet are added once to the controller's foot lists and the stabiliser's feet are
             // refreshed, so the new legs take part in balance.
             List<Foot> newFeet = pc.rightFeet.ToList();
             newFeet.Add(legs.Find("FootRight").GetComponent<Foot>());
-            pc.rightFeet = newFeet.ToArray();
+            pc.rightFeet = newFeet.Distinct().ToArray();
             newFeet = pc.leftFeet.ToList();
             newFeet.Add(legs.Find("FootLeft").GetComponent<Foot>());
-            pc.leftFeet = newFeet.ToArray();
+            pc.leftFeet = newFeet.Distinct().ToArray();
 
             transform.Find("UpperArmRight").gameObject.SetActive(false);
             transform.Find("UpperArmLeft").gameObject.SetActive(false);

@@ -512,13 +512,14 @@ public class PlayerController : MonoBehaviour
                     hud.rightHandIndicator.sprite = hud.closedHand;
                 }
             }
+            // Hands are ordered right then left, as the grab toggle above uses them.
             if (player.GetButtonDown("Game_LeftArm") && StaminaAvailable(punchCost))
             {
-                Punch(0);
+                Punch(1);
             }
             if (player.GetButtonDown("Game_RightArm") && StaminaAvailable(punchCost))
             {
-                Punch(1);
+                Punch(0);
             }
             if(player.GetButtonDown("Game_Special"))
             {

@@ -7,6 +7,14 @@ using UT = MonsterUpgrade.UpgradeType;
 /// two players' spawn points per mode, the HUDs, the pause and end menus and ArenaCamera.</summary>
 public static partial class Scenes {
 
+    /// <summary>The lab, marked as the arena's (titans are born at the arena scale), with a button to the arena.</summary>
+    static void ArenaLab() {
+        LabScene();
+        var alm = new GameObject("ArenaLabManager").AddComponent<ArenaLabManager>();
+        var main = Object.FindObjectOfType<LabSpawner>().mainLabUI.transform;
+        LabButton("Arena", main, "GO TO ARENA", alm.GoToArena);
+    }
+
     static GameObject ArenaBox(string name, Transform parent, Vector3 pos, Vector3 scale, bool trigger = false) {
         var go = Art.Block(name, parent, pos);
         go.transform.localScale = scale;
@@ -36,10 +44,11 @@ public static partial class Scenes {
         return m;
     }
 
-    static GameObject ArenaCityBlock(string name) => Host.NewPrefab(name, go => {
-        ArenaBox("Base", go.transform, new Vector3(0, 1.5f, 0), new Vector3(3, 3, 3));
+    /// <summary>A city block of either layout (three pieces stacked, or side by side on a wide base), each piece an ArenaPoint.</summary>
+    static GameObject ArenaCityBlock(bool wide) => Host.NewPrefab("Building", go => {
+        ArenaBox("Base", go.transform, new Vector3(0, 1.5f, 0), new Vector3(wide ? 4.5f : 1.5f, 3, 1.5f));
         for (int i = 0; i < 3; i++) {
-            var piece = ArenaBox("Piece" + (i + 1), go.transform, new Vector3(0, 3.6f + i * 1.1f, 0), Vector3.one);
+            var piece = ArenaBox("Piece" + (i + 1), go.transform, wide ? new Vector3(i * 1.5f - 1.5f, 3.6f, 0) : new Vector3(0, 3.6f + i * 1.1f, 0), Vector3.one);
             piece.AddComponent<Rigidbody>().drag = 1f;
             piece.AddComponent<ArenaPoint>();
         }
@@ -47,7 +56,8 @@ public static partial class Scenes {
 
     static void Arena() {
         Persistent();
-        ChooseMissionAsTheLabWould();
+        // Opened by name: the default titan waits under MonsterManager, as for a mission opened by name.
+        if (Live(MonsterManager.Instance).activeMonster == null) Host.FrameStarted += DefaultTitanFromLab;
         AddEventSystem();
         AddParticleManager();
         var rig = new GameObject("ArenaCamera");
@@ -95,8 +105,9 @@ public static partial class Scenes {
             hud.gameObject.SetActive(false);
         }
         string[] colours = { "Red", "Blue", "Green", "Yellow" };
+        Color[] tints = { Color.red, Color.blue, Color.green, Color.yellow };
         am.playerMaterials = new Material[4];
-        for (int i = 0; i < 4; i++) am.playerMaterials[i] = Art.Material(colours[i]);
+        for (int i = 0; i < 4; i++) (am.playerMaterials[i] = Art.Material(colours[i])).color = tints[i];
         am.scorePointSound = Art.Clip("ScorePoint", 1f);
         am.gameoverSound = Art.Clip("GameOver", 2f);
 
@@ -136,7 +147,7 @@ public static partial class Scenes {
         ArenaModeChild(modes, "Carrier", ArenaModeBase.ArenaMode.Carrier, "IS IT", UT.l1_stats_cheapKicks, 6f);
 
         var city = ArenaModeChild(modes, "CityDefense", ArenaModeBase.ArenaMode.TowerDefense, "CITY DEFENSE", UT.l1_stats_energyPlus1, 12f);
-        GameObject[] blocks = { ArenaCityBlock("Tower"), ArenaCityBlock("Offices") };
+        GameObject[] blocks = { ArenaCityBlock(false), ArenaCityBlock(true) };
         for (int i = 0; i < 2; i++) {
             var spawner = Art.Child("Block" + (i + 1), city.transform).AddComponent<RandomSpawner>();
             spawner.transform.localPosition = new Vector3(i == 0 ? -4 : 4, 0, -5);

@@ -27,7 +27,7 @@ public static partial class Scenes {
             music.failureLayers = new[] { Art.Clip("FailureSting", 4f) };
         }
         if (!PlayerManager.Instance)
-            new GameObject("PlayerManager").AddComponent<PlayerManager>().playerColours = new[] { new Color(0.2f, 0.6f, 1f), new Color(1f, 0.4f, 0.2f) };
+            new GameObject("PlayerManager").AddComponent<PlayerManager>().playerColours = new[] { Color.red, Color.blue, Color.green, Color.yellow };
         if (!PlatformManager.Instance) AddPlatformManager();
         if (!SceneLoadManager.Instance) new GameObject("SceneLoadManager").AddComponent<SceneLoadManager>();
         if (!SceneLoader.Instance) {
@@ -138,7 +138,7 @@ public static partial class Scenes {
 
     /// <summary>
     /// SaveManager with its snapshot camera and scale figure. A new save holds the first tier of each default
-    /// lab upgrade, as the inspector's progress does.
+    /// lab upgrade and a blank record per mission, as the inspector's progress does.
     /// </summary>
     static void AddSaveManager(Mission[] missions) {
         var sm = new GameObject("SaveManager").AddComponent<SaveManager>();
@@ -146,6 +146,8 @@ public static partial class Scenes {
         sm.gameProgress = new SaveManager.GameProgress();
         foreach (var u in LabUpgrades(missions))
             if (u.tierOneDefault) sm.gameProgress.upgradeProgress.Add(new SaveManager.UpgradeProgress { upgradeName = u.upgradeType.ToString(), currentTier = 0 });
+        sm.gameProgress.missionProgress = new SaveManager.MissionProgress[missions.Length];
+        for (int i = 0; i < missions.Length; i++) sm.gameProgress.missionProgress[i] = new SaveManager.MissionProgress();
         var cam = Art.Child("SnapshotCamera", sm.transform).AddComponent<Camera>();
         cam.targetTexture = new RenderTexture(256, 256, 16);
         sm.scaleHuman = Art.Block("ScaleHuman", sm.transform, Vector3.zero, false).transform;

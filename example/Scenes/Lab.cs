@@ -70,10 +70,11 @@ public static partial class Scenes {
         var lab = new GameObject("Lab").AddComponent<LabSpawner>();
         Transform lt = lab.transform;
         lab.ghostMat = Art.Material("Ghost");
+        MissionMapBoard();
 
         // One tube per TestTube upgrade level, all on the same spot; LabSpawner turns on the owned one.
         Transform tubes = Art.Child("Tubes", lt).transform;
-        float[] heights = { 5f, 7f, 10f };
+        float[] heights = { 6f, 8f, 11f };
         lab.testTubes = new TestTube[heights.Length];
         for (int i = 0; i < heights.Length; i++) {
             var tube = lab.testTubes[i] = Art.Child("Tube" + i, tubes).AddComponent<TestTube>();
@@ -147,9 +148,9 @@ public static partial class Scenes {
         LabButton("Load", m, "LOAD", () => { lab.LoadOrganism(); Go(main, slots); });
         LabButton("Clone", m, "CLONE TANK", () => lab.CloneTank(Array.IndexOf(lab.testTubes, lab.GetActiveTube())));
         LabButton("Default", m, "DEFAULT TITAN", () => SaveManager.Instance.LoadDefaultLabMonster());
-        lab.labUpgradesText = LabButton("LabUpgrades", m, "LAB UPGRADES", () => { lab.UpdateUpgradeButtons(); Go(main, labUpgrades); }).GetComponentInChildren<TMP_Text>();
-        lab.titanUpgradesText = LabButton("TitanUpgrades", m, "TITAN UPGRADES", () => { lab.UpdateMonsterUpgradeButtons(); Go(main, titanUpgrades); }).GetComponentInChildren<TMP_Text>();
-        lab.perksText = LabButton("Perks", m, "RANK PERKS", () => Go(main, perks)).GetComponentInChildren<TMP_Text>();
+        lab.labUpgradesText = LabButton("LabUpgrades", m, "LAB UPGRADES", () => { lab.UpdateUpgradeButtons(); Go(main, labUpgrades); }).GetComponentInChildren<TMP_Text>(true);
+        lab.titanUpgradesText = LabButton("TitanUpgrades", m, "TITAN UPGRADES", () => { lab.UpdateMonsterUpgradeButtons(); Go(main, titanUpgrades); }).GetComponentInChildren<TMP_Text>(true);
+        lab.perksText = LabButton("Perks", m, "RANK PERKS", () => Go(main, perks)).GetComponentInChildren<TMP_Text>(true);
         lab.milestonesText = Text("Milestones", m, "MILESTONES");
         LabButton("CreativeUpgrades", m, "CREATIVE UPGRADES", () => Go(main, creativeScreen));
         LabButton("Fuel", m, "CONVERT TO FUEL", () => Go(main, fuel));
@@ -218,10 +219,10 @@ public static partial class Scenes {
         LabButton("Back", cross.transform, "BACK", cross.GoBack);
 
         for (int i = 0; i < lab.storageParent.childCount; i++)
-            LabButton("Slot" + i, slots.transform, "SLOT " + (i + 1), null).gameObject.AddComponent<SaveSlotButton>().slotIndex = i;
+            LabButton("Slot" + i, slots.transform, "SLOT " + (i + 1), slots.GoBack).gameObject.AddComponent<SaveSlotButton>().slotIndex = i;
         LabButton("Back", slots.transform, "BACK", slots.GoBack);
 
-        LabButton("Save", prompt.transform, "SAVE TITAN", () => { lab.SaveActiveOrganism(); Go(prompt, slots); });
+        LabButton("Save", prompt.transform, "SAVE TITAN", () => { lab.SaveActiveOrganism(); Go(prompt, slots); slots.previousScreen = main; });
         LabButton("Discard", prompt.transform, "DISCARD", () => { lab.ClearActiveFieldMonster(); Go(prompt, main); });
 
         lab.debriefText = Text("Report", debrief.transform, "");

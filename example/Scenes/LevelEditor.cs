@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 /// <summary>The level editor: the cursor with its mode panels and menus, the terrain, the bank of placeable
@@ -12,7 +11,10 @@ public static partial class Scenes {
 
     static void LevelEditorScene() {
         Persistent();
+        if (Live(MonsterManager.Instance).activeMonster == null) Host.FrameStarted += DefaultTitanFromLab;
         GameplayRig();
+        // The editor looks down at the cursor from the follow camera's rig.
+        UnityEngine.Object.FindObjectOfType<GameplayCamera>().transform.localRotation = Quaternion.Euler(33.69f, 0f, 0f);
         AddEventSystem();
         new GameObject("LevelObjectBank").AddComponent<LevelObjectBank>().prefabs = EditorPrefabs();
 
@@ -105,6 +107,26 @@ public static partial class Scenes {
         });
     }
 
+    /// <summary>The lab's mission map: a button per mission and, in creative mode, one per saved city.</summary>
+    public static MissionMap MissionMapBoard() {
+        var map = new GameObject("MissionMap").AddComponent<MissionMap>();
+        var missions = Live(MissionManager.Instance).missions;
+        for (int i = 0; i < missions.Length; i++) {
+            var b = MapButton(Art.Child(missions[i].missionID.ToString(), map.transform), missions[i].missionID.ToString());
+            b.mission = missions[i];
+            b.transform.localPosition = Vector3.right * 2f * i;
+        }
+        var custom = Art.Child("CustomLevels", map.transform).AddComponent<CustomLevelDisplay>();
+        custom.transform.localPosition = Vector3.left * 4f;
+        custom.customLevelButtonPrefab = Host.NewPrefab("CustomLevel", go => MapButton(go, ""));
+        return map;
+    }
+
+    static MissionButton MapButton(GameObject go, string label) {
+        Art.Child("Label", go.transform).AddComponent<TextMeshPro>().text = label;
+        return go.AddComponent<MissionButton>();
+    }
+
     static Transform EditorPanel(string name, Transform parent) {
         var go = Art.Child(name, parent);
         go.SetActive(false);
@@ -130,12 +152,14 @@ public static partial class Scenes {
         return go;
     }
 
-    /// <summary>A flat grid 256 units wide, 4 units a cell, its triangles facing up.</summary>
+    /// <summary>A flat grid 256 units wide, 4 units a cell, its triangles facing up, on a slab 2 units deep
+    /// (four corners underneath, facing down).</summary>
     static Mesh EditorTerrainSource() {
         const int n = 65;
-        var v = new Vector3[n * n];
+        var v = new Vector3[n * n + 4];
         for (int z = 0; z < n; z++) for (int x = 0; x < n; x++) v[z * n + x] = new Vector3(-128 + x * 4, 0, -128 + z * 4);
-        var t = new List<int>();
+        for (int i = 0; i < 4; i++) v[n * n + i] = new Vector3(i % 2 == 0 ? -128 : 128, -2, i < 2 ? -128 : 128);
+        var t = new List<int> { n * n, n * n + 1, n * n + 2, n * n + 1, n * n + 3, n * n + 2 };
         for (int z = 0; z < n - 1; z++) for (int x = 0; x < n - 1; x++) {
             int a = z * n + x;
             t.AddRange(new[] { a, a + n, a + 1, a + 1, a + n, a + n + 1 });
@@ -157,12 +181,22 @@ public static partial class Scenes {
         return mesh;
     }
 
-    static GameObject EditorBlock(string name, Transform parent, Vector3 size, Vector3 localPos, bool collider = true) {
-        var go = Art.Block(name, parent, localPos, false);
-        go.GetComponent<MeshFilter>().sharedMesh = EditorSlab(name, size.x, size.y, size.z);
-        if (collider) go.AddComponent<BoxCollider>().center = Vector3.up * size.y / 2f;
-        if (collider) go.GetComponent<BoxCollider>().size = size;
+    /// <summary>A slab's mesh, renderer and (optionally) box collider on an object.</summary>
+    static GameObject EditorSlabOn(GameObject go, Vector3 size, bool collider = true) {
+        go.AddComponent<MeshFilter>().sharedMesh = EditorSlab(go.name, size.x, size.y, size.z);
+        go.AddComponent<MeshRenderer>().sharedMaterial = Art.Material(go.name);
+        if (collider) {
+            var box = go.AddComponent<BoxCollider>();
+            box.center = Vector3.up * size.y / 2f;
+            box.size = size;
+        }
         return go;
+    }
+
+    static GameObject EditorBlock(string name, Transform parent, Vector3 size, Vector3 localPos, bool collider = true) {
+        var go = Art.Child(name, parent);
+        go.transform.localPosition = localPos;
+        return EditorSlabOn(go, size, collider);
     }
 
     static LevelObject.ObjProp EditorProp(string name, int min, int max, int value) =>
@@ -185,18 +219,13 @@ public static partial class Scenes {
     static GameObject[] EditorPrefabs() {
         var bank = new List<GameObject>();
         EditorObject(bank, "Base", LevelObject.SerializableType.Block, LevelObject.SetupType.NoSetup, (go, lo) => {
-            go.AddComponent<MeshFilter>().sharedMesh = EditorSlab("Base", 4f, 0.3f, 4f);
-            go.AddComponent<MeshRenderer>();
-            go.AddComponent<BoxCollider>().center = Vector3.up * 0.15f;
-            go.GetComponent<BoxCollider>().size = new Vector3(4f, 0.3f, 4f);
+            EditorSlabOn(go, new Vector3(4f, 0.3f, 4f));
             go.layer = editorGroundLayer; go.tag = "Ground";
             lo.snapModeTile = LevelObject.TileSnapMode.CityBlock;
             lo.stackingMode = LevelObject.StackingMode.StackBase;
         });
         EditorObject(bank, "Hill", LevelObject.SerializableType.Block, LevelObject.SetupType.TerrainAugmentation, (go, lo) => {
-            go.AddComponent<MeshFilter>().sharedMesh = EditorSlab("Hill", 1f, 1f, 1f);
-            go.AddComponent<MeshRenderer>();
-            go.AddComponent<BoxCollider>().center = Vector3.up * 0.5f;
+            EditorSlabOn(go, Vector3.one);
             go.layer = editorGroundLayer; go.tag = "Ground";
             go.AddComponent<TerrainAugmentation>();
             lo.width = EditorProp("Width", 2, 16, 6); lo.depth = EditorProp("Depth", 2, 16, 6); lo.height = EditorProp("Height", 1, 8, 2);
@@ -206,10 +235,7 @@ public static partial class Scenes {
         });
         var lamp = Host.NewPrefab("Lamp", go => EditorBlock("Post", go.transform, new Vector3(0.2f, 2f, 0.2f), Vector3.zero, false));
         var car = EditorObject(bank, "Car", LevelObject.SerializableType.Vehicle, LevelObject.SetupType.Vehicle, (go, lo) => {
-            go.AddComponent<MeshFilter>().sharedMesh = EditorSlab("Car", 1f, 0.5f, 2f);
-            go.AddComponent<MeshRenderer>();
-            go.AddComponent<BoxCollider>().center = Vector3.up * 0.25f;
-            go.GetComponent<BoxCollider>().size = new Vector3(1f, 0.5f, 2f);
+            EditorSlabOn(go, new Vector3(1f, 0.5f, 2f));
             go.layer = LayerMask.NameToLayer("Vehicle");
             go.AddComponent<Rigidbody>();
             go.AddComponent<Car>();
@@ -246,12 +272,13 @@ public static partial class Scenes {
         });
         EditorObject(bank, "Tower", LevelObject.SerializableType.Structures, LevelObject.SetupType.ProceduralTower, (go, lo) => {
             var t = go.AddComponent<ProceduralTower>();
-            t.basePrefab = Host.NewPrefab("TowerBase", p => EditorBlock("Block", p.transform, new Vector3(2f, 0.5f, 2f), Vector3.zero));
-            t.segmentPrefab = Host.NewPrefab("TowerSegment", p => EditorBlock("Block", p.transform, new Vector3(1f, 1f, 1f), Vector3.zero));
-            t.topPrefab = Host.NewPrefab("TowerTop", p => EditorBlock("Block", p.transform, new Vector3(1.5f, 0.5f, 1.5f), Vector3.zero));
+            Vector3 foot = new Vector3(2f, 0.5f, 2f), cap = new Vector3(1.5f, 0.5f, 1.5f);
+            t.basePrefab = Host.NewPrefab("TowerBase", p => EditorSlabOn(p, foot));
+            t.segmentPrefab = Host.NewPrefab("TowerSegment", p => EditorSlabOn(p, Vector3.one));
+            t.topPrefab = Host.NewPrefab("TowerTop", p => EditorSlabOn(p, cap));
             lo.height = EditorProp("Height", 1, 10, 3);
             float y = 0f;
-            foreach (var (name, size) in new[] { ("Base", new Vector3(2f, 0.5f, 2f)), ("Segment", Vector3.one), ("Segment", Vector3.one), ("Segment", Vector3.one), ("Top", new Vector3(1.5f, 0.5f, 1.5f)) }) {
+            foreach (var (name, size) in new[] { ("TowerBase", foot), ("TowerSegment", Vector3.one), ("TowerSegment", Vector3.one), ("TowerSegment", Vector3.one), ("TowerTop", cap) }) {
                 var piece = EditorBlock(name, go.transform, size, Vector3.up * y);
                 piece.AddComponent<Rigidbody>().isKinematic = true;
                 y += size.y;
@@ -261,7 +288,7 @@ public static partial class Scenes {
         });
         EditorObject(bank, "Fence", LevelObject.SerializableType.Barrier, LevelObject.SetupType.Barrier, (go, lo) => {
             var b = go.AddComponent<Barrier>();
-            b.segmentPrefab = Host.NewPrefab("FenceSegment", p => EditorBlock("Panel", p.transform, new Vector3(1f, 1f, 0.2f), Vector3.zero));
+            b.segmentPrefab = Host.NewPrefab("FenceSegment", p => EditorSlabOn(p, new Vector3(1f, 1f, 0.2f)));
             lo.width = EditorProp("Length", 1, 12, 3);
             for (int i = 0; i < 3; i++) EditorBlock("FenceSegment", go.transform, new Vector3(1f, 1f, 0.2f), Vector3.right * (i - 1));
             lo.stackingMode = LevelObject.StackingMode.StackTop;
@@ -274,10 +301,7 @@ public static partial class Scenes {
         });
         GameObject pole = null;
         var station = EditorObject(bank, "PowerStation", LevelObject.SerializableType.Power, LevelObject.SetupType.PowerSupply, (go, lo) => {
-            go.AddComponent<MeshFilter>().sharedMesh = EditorSlab("PowerStation", 3f, 2f, 3f);
-            go.AddComponent<MeshRenderer>();
-            go.AddComponent<BoxCollider>().center = Vector3.up;
-            go.GetComponent<BoxCollider>().size = new Vector3(3f, 2f, 3f);
+            EditorSlabOn(go, new Vector3(3f, 2f, 3f));
             go.layer = LayerMask.NameToLayer("Power");
             var ps = go.AddComponent<PowerStation>();
             ps.connectedLines = new List<GameObject>();

@@ -15,33 +15,43 @@ public static partial class Scenes {
     static void MissionScene() {
         Persistent();
         ChooseMissionAsTheLabWould();
+        var gm = new GameObject("GameplayManager").AddComponent<GameplayManager>(); // starts before the enemies look for the titan
         GameplayRig();
-        City();
-        MissionUI();
+        gm.missionTargets = new Destructible[] { City() };
+        MissionUI(gm);
         new GameObject("SpawnPoint").AddComponent<MonsterSpawnPoint>().transform.position = SpawnPosition;
     }
 
-    /// <summary>Opened by name: the lab's part of SelectAndGoToMission (the default titan, waiting under
-    /// MonsterManager, and the first target mission).</summary>
     static T Live<T>(T instance) where T : UnityEngine.Object => instance != null ? instance : UnityEngine.Object.FindObjectOfType<T>();
 
+    /// <summary>Opened by name, not from the lab: the first target mission is chosen, and before the first frame
+    /// (the managers awake) the lab's part of SelectAndGoToMission is done: a default titan configured with a newborn's
+    /// base stats (in place of one that already played a mission, which the lab would repack) waits inactive under
+    /// MonsterManager.</summary>
     static void ChooseMissionAsTheLabWould() {
-        var mm = Live(MonsterManager.Instance);
-        if (mm.activeMonster == null) {
-            var titan = UnityEngine.Object.Instantiate(TitanPrefab(), mm.transform);
-            titan.SetActive(false);
-            var md = titan.GetComponent<MonsterData>();
-            md.monsterName = "TITAN";
-            md.stats = new float[Enum.GetValues(typeof(MonsterData.StatType)).Length];
-            for (int i = 0; i < md.stats.Length; i++) md.stats[i] = 1f;
-            md.hazardResistances = new float[Enum.GetValues(typeof(MonsterData.HazardType)).Length];
-            md.monsterGameplayStats = new float[Enum.GetValues(typeof(MonsterData.GameplayStat)).Length];
-            md.rankPerkAssignments = new int[Enum.GetValues(typeof(MonsterData.RankPerk)).Length];
-            mm.activeMonster = titan;
-        }
         var missions = Live(MissionManager.Instance);
         if (missions.currentMission == null)
             missions.currentMission = Array.Find(missions.missions, m => m.missionType == Mission.MissionType.Target) ?? missions.missions[0];
+        var mm = Live(MonsterManager.Instance);
+        var hud = mm.activeMonster != null ? mm.activeMonster.GetComponent<PlayerController>().hud : null;
+        if (mm.activeMonster == null || !ReferenceEquals(hud, null) && hud == null) Host.FrameStarted += DefaultTitanFromLab;
+    }
+
+    static void DefaultTitanFromLab() {
+        Host.FrameStarted -= DefaultTitanFromLab;
+        var mm = MonsterManager.Instance;
+        if (mm.activeMonster != null) UnityEngine.Object.Destroy(mm.activeMonster);
+        var titan = UnityEngine.Object.Instantiate(mm.defaultMonster, mm.transform);
+        var md = titan.GetComponent<MonsterData>();
+        mm.activeMonster = titan;
+        md.monsterName = mm.GetNewMonsterName();
+        md.stats = new float[Enum.GetValues(typeof(MonsterData.StatType)).Length];
+        for (int i = 0; i < md.stats.Length; i++) md.stats[i] = 1f;
+        md.hazardResistances = new float[Enum.GetValues(typeof(MonsterData.HazardType)).Length];
+        md.monsterGameplayStats = new float[Enum.GetValues(typeof(MonsterData.GameplayStat)).Length];
+        md.rankPerkAssignments = new int[Enum.GetValues(typeof(MonsterData.RankPerk)).Length];
+        titan.GetComponent<Mutator>().Configure();
+        titan.SetActive(false);
     }
 
     // ---- the gameplay rig ----
@@ -257,7 +267,7 @@ public static partial class Scenes {
     }
 
     static CityBlock Block(Transform city, int x, int y, CityManager.CityObjectType type) {
-        var b = Art.Child("Block " + x + "," + y, city).AddComponent<CityBlock>();
+        var b = Art.Child("Block" + x + "," + y, city).AddComponent<CityBlock>();
         b.transform.position = new Vector3(x * 4f, 0f, y * 4f);
         b.objectType = type;
         return b;
@@ -265,18 +275,18 @@ public static partial class Scenes {
 
     /// <summary>Terrain, buildings, a power grid, a gas tank, a hydrant, a hazard zone, a road with its
     /// traffic nodes and an enemy vehicle on it.</summary>
-    public static void City() {
+    public static PowerStation City() {
         var terrain = Art.Block("Terrain", null, Vector3.down * 0.5f);
         terrain.transform.localScale = new Vector3(80f, 1f, 80f);
         terrain.layer = LayerMask.NameToLayer("Terrain");
         terrain.tag = "Ground";
 
         var city = new GameObject("City").AddComponent<CityManager>();
-        var office = Building(Block(city.transform, 2, 1, CityManager.CityObjectType.Structure).transform, new Vector3(8f, 0f, 4f), 3, 3, 3);
+        var office = Building(Block(city.transform, 2, 1, CityManager.CityObjectType.Structure).transform, new Vector3(8f, 0f, 4f), 2, 2, 3);
         Block(city.transform, 3, 1, CityManager.CityObjectType.Empty);
         var shop = Building(Block(city.transform, 4, 1, CityManager.CityObjectType.Structure).transform, new Vector3(16f, 0f, 4f), 2, 2, 1);
         var stationBlock = Block(city.transform, 5, 1, CityManager.CityObjectType.PowerStation);
-        var station = Art.Block("PowerStation", stationBlock.transform, new Vector3(20f, 1f, 4f)).AddComponent<PowerStation>();
+        var station = Art.Block("PowerStation", stationBlock.transform, Vector3.up).AddComponent<PowerStation>();
         station.transform.localScale = new Vector3(3f, 2f, 3f);
         station.gameObject.layer = LayerMask.NameToLayer("Power");
         station.rewardPoints = 500;
@@ -285,7 +295,7 @@ public static partial class Scenes {
         station.reliantStructures = new System.Collections.Generic.List<ProceduralStructure> { office, shop };
         Building(Block(city.transform, -2, 2, CityManager.CityObjectType.Structure).transform, new Vector3(-8f, 0f, 8f), 2, 2, 2);
 
-        var tank = Art.Block("GasTank", city.transform, new Vector3(-6f, 0.5f, -3f)).AddComponent<Explodable>();
+        var tank = Art.Block("GasTank", city.transform, new Vector3(2.5f, 0.5f, -1f)).AddComponent<Explodable>();
         tank.rewardPoints = 100;
         tank.durability = Destructible.Durability.Weak;
         tank.destructionSound = AudioManager.SoundType.Explosion;
@@ -294,23 +304,29 @@ public static partial class Scenes {
 
         var hydrant = new GameObject("Hydrant").AddComponent<FireHydrant>();
         hydrant.transform.SetParent(city.transform);
-        hydrant.transform.position = new Vector3(3f, 0.3f, -3f);
+        hydrant.transform.position = new Vector3(0.3f, 0.3f, 0f); // under the titan's right foot
         hydrant.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.4f, 0.6f, 0.4f);
         hydrant.rewardPoints = 50;
         Art.Block("Body", hydrant.transform, Vector3.zero, false).transform.localScale = new Vector3(0.4f, 0.6f, 0.4f);
         Art.Child("Water", hydrant.transform).AddComponent<ParticleSystem>();
 
-        var hazard = Art.Block("HazardZone", city.transform, new Vector3(-3f, 0.5f, 3f), false);
-        hazard.transform.localScale = new Vector3(2f, 1f, 2f);
+        var dish = Art.Block("Dish", city.transform, new Vector3(-0.6f, 4f, 2.5f));
+        dish.transform.localScale = new Vector3(1f, 1f, 0.2f);
+        dish.layer = LayerMask.NameToLayer("Debris");
+        dish.AddComponent<Rigidbody>().drag = 1f;
+
+        var hazard = Art.Block("HazardZone", city.transform, new Vector3(-6f, 6f, 0f), false);
+        hazard.transform.localScale = new Vector3(3f, 12f, 3f);
         hazard.AddComponent<BoxCollider>().isTrigger = true;
         var trigger = hazard.AddComponent<DamageTrigger>();
         trigger.hazardType = MonsterData.HazardType.Electricity;
         trigger.damageAmount = 10f;
 
         Road(city.transform);
+        return station;
     }
 
-    /// <summary>A straight two-lane road along x at z = -8 whose end nodes turn round into the other lane,
+    /// <summary>A straight two-lane road along x at z = -4 whose end nodes turn round into the other lane,
     /// and an armed enemy vehicle on its far end.</summary>
     static void Road(Transform city) {
         const int tiles = 8;
@@ -329,7 +345,7 @@ public static partial class Scenes {
         for (int i = 0; i < tiles; i++) {
             var tile = new GameObject("Road" + i);
             tile.transform.SetParent(city);
-            tile.transform.position = new Vector3(24f - 4f * i, 0f, -8f);
+            tile.transform.position = new Vector3(24f - 4f * i, 0f, -4f);
             tile.layer = LayerMask.NameToLayer("Ground");
             tile.tag = "Road";
             tile.AddComponent<MeshFilter>().sharedMesh = Art.Cube("straightRoad");
@@ -349,7 +365,7 @@ public static partial class Scenes {
 
         var car = new GameObject("EnemyVehicle");
         car.transform.SetParent(city);
-        car.transform.position = new Vector3(26f, 0.35f, -7.25f);
+        car.transform.position = new Vector3(26f, 0.35f, -3.25f);
         car.transform.forward = Vector3.left;
         car.layer = LayerMask.NameToLayer("Vehicle");
         car.AddComponent<MeshFilter>().sharedMesh = Art.Cube("Truck");
@@ -358,6 +374,7 @@ public static partial class Scenes {
         var body = car.AddComponent<Rigidbody>();
         body.mass = 10f;
         body.drag = 1f;
+        body.constraints = RigidbodyConstraints.FreezePositionY | RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ;
         var horn = car.AddComponent<AudioSource>();
         horn.clip = Art.Clip("Siren", 2f);
         horn.loop = true;
@@ -426,11 +443,10 @@ public static partial class Scenes {
 
     /// <summary>GameplayManager with the HUD (score, timer, big text, damage flash, compass, player bars),
     /// the game-over screen and an event system.</summary>
-    static void MissionUI() {
+    static void MissionUI(GameplayManager gm) {
         if (Live(EventSystem.current) == null)
             new GameObject("EventSystem").AddComponent<EventSystem>();
         var canvas = new GameObject("Canvas").transform;
-        var gm = new GameObject("GameplayManager").AddComponent<GameplayManager>();
         gm.gameObject.AddComponent<ResourceManager>();
         var hud = Art.Child("HUD", canvas).transform;
         gm.hudParent = hud.gameObject;
@@ -442,7 +458,6 @@ public static partial class Scenes {
         gm.compassParent = Art.Child("Compass", hud).transform;
         gm.compassMarkerPrefab = Host.NewPrefab("TargetMarker", go => go.AddComponent<Image>().sprite = Art.Sprite("Arrow"));
         gm.playerHUDs = new[] { PlayerHud(hud, "Player1") };
-        gm.missionTargets = new Destructible[] { UnityEngine.Object.FindObjectOfType<PowerStation>() };
 
         var over = Art.Child("GameOver", canvas);
         var gos = over.AddComponent<GameOverScreen>();

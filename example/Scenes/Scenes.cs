@@ -18,5 +18,6 @@ public static partial class Scenes {
         Host.RegisterScene("Mission", MissionScene);
         Host.RegisterScene("LevelEditor", LevelEditorScene);
         Host.RegisterScene("Arena", Arena);
+        Host.RegisterScene("ArenaLab", ArenaLab);
     }
 }

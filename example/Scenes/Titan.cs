@@ -132,7 +132,7 @@ public static partial class Scenes {
     static void BuildTitan(GameObject go) {
         go.layer = monsterLayer;
         Transform root = go.transform;
-        var md = go.AddComponent<MonsterData>();
+        go.AddComponent<MonsterData>().data = new MonsterData.SavedMonsterData(); // as Unity's serializer leaves it
         var mutator = go.AddComponent<Mutator>();
         mutator.skinNormals = new[] { Art.Texture("SkinScales"), Art.Texture("SkinWarts"), Art.Texture("SkinSmooth") };
         go.AddComponent<MonsterVoice>();
@@ -172,6 +172,7 @@ public static partial class Scenes {
         Part(root, "Jaw", J, GH, head, new Vector3(0, 0.1f, 0.1f), new Vector3(0, -0.1f, 0.2f), 0.5f);
 
         var hips = Part(root, "Hips", HI, GB, torso, new Vector3(0, -0.5f, 0), new Vector3(0, -0.3f, 0), 2f);
+        pc.torso = torso; pc.hips = hips; // enemies aim at the torso before the controller's Start
         Node("Head", hips.transform, new Vector3(0, 0.9f, 0.2f)); // where the giant head hangs
 
         var hands = new Rigidbody[2];
@@ -237,5 +238,6 @@ public static partial class Scenes {
         pc.shockwaveLayers = LayerMask.GetMask("Structure", "Vehicle", "Human", "Debris");
         pc.fireBreathLayer = LayerMask.GetMask("Structure", "Vehicle", "Human");
         pc.fireDamageMat = Art.Material("FireDamage");
+        pc.hud = PlayerHud(root, "HUD"); // its own bars for the level editor's test play (missions and the arena hand out theirs)
     }
 }

@@ -423,7 +423,7 @@ namespace UnityEngine {
             if (value == null || stub) return true;
             Type t = value.GetType();
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || value is Object || t.IsValueType) return true;
-            if (t.IsArray) return true;
+            if (t.IsArray) return t.GetArrayRank() == 1; // Unity does not serialize multidimensional arrays
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return true;
             return t.IsSerializable || t.IsDefined(typeof(SerializableAttribute), false);
         }

@@ -151,6 +151,10 @@ namespace UnityEngine {
         internal static void DestroyNow(Object obj) {
             if (obj.destroyed) return;
             if (obj is GameObject go) {
+                // As Unity does, every behaviour of the hierarchy is disabled before any is destroyed.
+                foreach (Transform t in go.transform.SelfAndDescendants(true).ToArray())
+                    foreach (var c in t.go.components.ToArray())
+                        if (c is MonoBehaviour mb && !mb.destroyed && mb.enabledCalled) { mb.enabledCalled = false; Life.Call(mb, "OnDisable", null); }
                 foreach (Transform t in go.transform.SelfAndDescendants(true).Reverse().ToArray()) {
                     foreach (var c in t.go.components.ToArray()) Kill(c);
                     t.go.destroyed = true;

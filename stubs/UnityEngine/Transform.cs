@@ -10,9 +10,10 @@ namespace UnityEngine {
     public class Transform : Component, IEnumerable {
         [System.NonSerialized] Transform parentT;
         [System.NonSerialized] internal List<Transform> children = new List<Transform>();
-        Vector3 localPos = Vector3.zero;
-        Quaternion localRot = Quaternion.identity;
-        Vector3 localScl = Vector3.one;
+        // Set by Instantiate's clone before the fields are copied, so they are not copied again.
+        [System.NonSerialized] Vector3 localPos = Vector3.zero;
+        [System.NonSerialized] Quaternion localRot = Quaternion.identity;
+        [System.NonSerialized] Vector3 localScl = Vector3.one;
         public bool hasChanged { get; set; }
 
         public Vector3 localPosition { get => localPos; set { localPos = value; hasChanged = true; } }
