@@ -302,13 +302,4 @@ public class GameplayManager : MonoBehaviour
         compassTargets.Remove(marker);
         NotificationManager.Instance.NewBasicNotification("TARGET ELIMINATED", NotificationManager.NotificationType.Success);
     }
-
-    void OnDestroy()
-    {
-        // Leaving the mission: the lab's titan goes back to waiting, hidden, under MonsterManager.
-        if (MonsterManager.Instance != null && MonsterManager.Instance.activeMonster != null)
-        {
-            MonsterManager.Instance.activeMonster.SetActive(false);
-        }
-    }
 }

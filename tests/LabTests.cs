@@ -307,4 +307,31 @@ public class LabTests : Engine, System.IDisposable {
         var eye = titan.transform.Find("Head/Head/Eyes").GetChild(0).GetComponent<Renderer>().sharedMaterial;
         Assert.Equal(titan.pupilScale[1], eye.GetFloat("_PupilScaleY"));
     }
+
+    [Fact]
+    public void ATitanBackFromAMissionGetsItsDebriefAndIsWrittenBack() {
+        Enter();
+        var titan = NewTitan();
+        string name = titan.monsterName;
+        SaveTo(2);
+        Click("MainLab/SkipTutorial");
+        Click("MainLab/Mission");
+        Frames(1);
+        Assert.Equal("Mission", Host.ActiveScene);
+        Until(() => GameplayManager.Instance && GameplayManager.Instance.IsMissionStarted());
+        var pc = MonsterManager.Instance.activeMonster.GetComponent<PlayerController>();
+        ReInput.players.GetPlayer(0).SetButton("UIEnter", true);
+        Frames(2);
+        pc.ReceiveDamage(MonsterData.HazardType.Piercing, 5000f);
+        Until(() => Find("Canvas/GameOver/Options/Return").activeInHierarchy);
+        Find("Canvas/GameOver/Options/Return").GetComponent<Button>().onClick.Invoke();
+        Frames(1);
+        Until(() => Host.ActiveScene == "Lab" && Lab.initialized);
+        Assert.True(Find("Canvas/Debrief").activeSelf);
+        Assert.Contains(name + " PROGRESS REPORT", Find("Canvas/Debrief/Report").GetComponent<TMP_Text>().text);
+        Assert.Equal("CREATURE SAVED SUCCESSFULLY", Note);
+        var saved = Save.LoadData(2);
+        Assert.Equal(name, saved.monsterName);
+        Assert.True(Save.gameProgress.slotDowntime[2] > 0);
+    }
 }
