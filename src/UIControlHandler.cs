@@ -1,4 +1,5 @@
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 /// <summary>
@@ -9,6 +10,8 @@ public class UIControlHandler : MonoBehaviour
 {
     public UIControlHandler nextScreen;
     public UIControlHandler previousScreen;
+    /// <summary>What the scene wires to run when this screen is left backwards.</summary>
+    public UnityEvent onGoBack = new UnityEvent();
 
     void OnEnable()
     {
@@ -41,6 +44,7 @@ public class UIControlHandler : MonoBehaviour
     /// <summary>Hides this screen and shows the one before it, if any.</summary>
     public void GoBack()
     {
+        onGoBack.Invoke();
         Disable();
         if (previousScreen != null)
         {

@@ -111,8 +111,6 @@ public class LabTests : Engine, System.IDisposable {
         tube.tubeBounds = new Bounds(tube.tubeBounds.center, titan.GetComponent<Mutator>().UpdateBounds().size * 1.02f);
         Click("MainLab/AutoMutate");
         Until(() => !Find("Canvas/AutoMutation").activeSelf);
-        Assert.False(tube.RepositionOccupant());
-        Click("MainLab/Undo");
         Assert.True(tube.RepositionOccupant());
     }
 

@@ -126,6 +126,7 @@ public static partial class Scenes {
         lab.mainLabUI = main.gameObject;
         lab.mutationChoicesScreen = choices.gameObject;
         lab.autoMutationScreen = auto;
+        auto.onGoBack.AddListener(lab.RestoreBackup);
         lab.slotsUI = slots.gameObject;
         lab.savePromptUI = prompt.gameObject;
         lab.debriefWindow = debrief;
