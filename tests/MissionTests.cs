@@ -194,6 +194,44 @@ public class MissionTests : Engine {
     }
 
     [Fact]
+    public void ALabTitansEyesRoarAndSelfDestructFireWhenCharged() {
+        Load("Lab");
+        while (!LabSpawner.Instance.initialized) Frames(1);
+        SaveManager.Instance.LoadDefaultLabMonster(false);
+        LabSpawner.Instance.GetActiveMonster().unlockedUpgrades.AddRange(new[] { UT.l5_power_lasereyes, UT.l5_power_roar, UT.l5_power_selfDestruct });
+        LabSpawner.Instance.SelectAndGoToMission(false);
+        while (!GameplayManager.Instance) Frames(1);
+        UnityEngine.Object.FindObjectOfType<Turret>().automatic = false;
+        while (!GameplayManager.Instance.IsMissionStarted()) Frames(1);
+        Tap("UIEnter");
+
+        Frames(100);
+        var eyes = Titan.transform.Find("Head/Head/Eyes");
+        var tank = Get<Explodable>("City/GasTank");
+        tank.transform.position = eyes.position + eyes.forward * 1.5f;
+        Tap("Game_Power");
+        Frames(5);
+        Assert.False(tank.gameObject.activeSelf, "both eyes' lasers leave the head and burn through the tank");
+
+        Tap("Game_ChangePower");
+        Assert.Equal("l5_power_roar", Hud.powerIcon.sprite.name);
+        Frames(1500);
+        var dish = Get<Rigidbody>("City/Dish");
+        Tap("Game_Power");
+        Assert.True(Vector3.Dot(dish.velocity, (dish.position - Titan.hips.position).normalized) > 0.3f, "the roar blows debris away");
+        Assert.True(Get<ParticleSystem>("Shockwave(Clone)").isPlaying);
+
+        Tap("Game_ChangePower");
+        Frames(3000);
+        Titan.OverrideSetEnergy(1f);
+        Tap("Game_Power");
+        Assert.Empty(Titan.GetComponentsInChildren<CharacterJoint>());
+        Assert.NotNull(UnityEngine.Object.FindObjectOfType<Explosion>());
+        Assert.True(Titan.IsAlive && Energy > 0.9f, "the blast refills the energy it then bleeds");
+        Assert.True(Hud.bleedIndicator.gameObject.activeSelf);
+    }
+
+    [Fact]
     public void HazardsDrainEnergyByResistanceAndPassivesUntilTheTitanExpires() {
         Play(false, UT.l4_passive_conductive);
         var md = Titan.GetComponent<MonsterData>();

@@ -60,7 +60,11 @@ public static partial class Scenes {
     /// cameras with their filters, footprints and the city's shared prefabs.</summary>
     public static void GameplayRig() {
         var pm = AddParticleManager();
+        int eyeLaserLayer = LayerMask.NameToLayer("Ignore Raycast");
+        Physics.IgnoreLayerCollision(eyeLaserLayer, LayerMask.NameToLayer("Monster")); // the project's collision matrix: the eyes'
+        Physics.IgnoreLayerCollision(eyeLaserLayer, eyeLaserLayer);                    // lasers leave the head side by side
         pm.particleContainers[(int)ParticleManager.ParticleType.EyeLaser].particleObject = Host.NewPrefab("EyeLaser", go => {
+            go.layer = eyeLaserLayer;
             go.AddComponent<ParticleSystem>();
             go.AddComponent<TrailRenderer>();
             go.AddComponent<SphereCollider>().enabled = false;

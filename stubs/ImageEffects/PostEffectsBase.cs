@@ -6,8 +6,6 @@ namespace UnityStandardAssets.ImageEffects
 {
     public class PostEffectsBase : MonoBehaviour
     {
-        protected bool supportHDRTextures = true;
-        protected bool supportDX11 = false;
         protected bool isSupported = true;
 
         protected Material CheckShaderAndCreateMaterial(Shader s, Material m2Create)
@@ -32,8 +30,6 @@ namespace UnityStandardAssets.ImageEffects
             return isSupported;
         }
 
-        protected bool CheckSupport() { return CheckSupport(false); }
-
         protected bool CheckSupport(bool needDepth)
         {
             isSupported = true;
@@ -41,17 +37,9 @@ namespace UnityStandardAssets.ImageEffects
             return true;
         }
 
-        protected bool CheckSupport(bool needDepth, bool needHdr) { return CheckSupport(needDepth); }
-
         protected void ReportAutoDisable()
         {
             Debug.LogWarning("The image effect " + ToString() + " has been disabled as it's not supported on the current platform.");
-        }
-
-        protected void NotSupported()
-        {
-            enabled = false;
-            isSupported = false;
         }
     }
 }

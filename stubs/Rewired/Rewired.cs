@@ -60,8 +60,6 @@ namespace Rewired
             return false;
         }
 
-        public void SetVibration(int motorIndex, float motorLevel) { SetVibration(motorIndex, motorLevel, 0f); }
-
         /// <summary>A duration of 0 or less keeps the motor running until set again.</summary>
         public void SetVibration(int motorIndex, float motorLevel, float duration)
         {
@@ -82,7 +80,6 @@ namespace Rewired
         {
             internal readonly List<Joystick> joysticks = new List<Joystick>();
             public IList<Joystick> Joysticks { get { return joysticks; } }
-            public int joystickCount { get { return joysticks.Count; } }
             public MapHelper maps { get; } = new MapHelper();
 
             public sealed class MapHelper
@@ -150,13 +147,11 @@ namespace Rewired
             }
 
             public int playerCount { get { return players.Count; } }
-            public IList<Player> Players { get { return players; } }
             /// <summary>The system player first, then Players.</summary>
             public IList<Player> AllPlayers { get { return all; } }
             public Player SystemPlayer { get; }
             public Player GetSystemPlayer() { return SystemPlayer; }
             public Player GetPlayer(int playerId) { return all.Find(p => p.id == playerId); }
-            public Player GetPlayer(string name) { return all.Find(p => p.name == name); }
         }
     }
 }

@@ -35,7 +35,6 @@ namespace TMPro
 
         public TMP_Text textComponent { get { return m_TextComponent; } set { m_TextComponent = value; } }
         public SubmitEvent onEndEdit { get { return m_OnEndEdit; } set { m_OnEndEdit = value; } }
-        public OnChangeEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
         public SelectionEvent onSelect { get { return m_OnSelect; } set { m_OnSelect = value; } }
         public bool isFocused { get; private set; }
 

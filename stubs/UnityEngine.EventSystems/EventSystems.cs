@@ -1,5 +1,5 @@
 // Stand-in for Unity's event system (UnityEngine.EventSystems): the selected object, select/deselect and submit
-// handlers. No input module: the host calls Submit/Cancel.
+// handlers. No input module: the host calls Submit.
 using System;
 using System.Collections.Generic;
 
@@ -12,7 +12,6 @@ namespace UnityEngine.EventSystems
 
     public interface IEventSystemHandler { }
     public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface ICancelHandler : IEventSystemHandler { void OnCancel(BaseEventData eventData); }
     public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
     public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 
@@ -60,9 +59,6 @@ namespace UnityEngine.EventSystems
             SetSelectedGameObject(go);
             Execute<ISubmitHandler>(go, h => h.OnSubmit(new BaseEventData(this)));
         }
-
-        /// <summary>Host side: sends cancel to go.</summary>
-        public void Cancel(GameObject go) { Execute<ICancelHandler>(go, h => h.OnCancel(new BaseEventData(this))); }
 
         // As ExecuteEvents.Execute: every handler on the object itself, disabled behaviours skipped.
         static void Execute<T>(GameObject go, Action<T> call) where T : class

@@ -13,8 +13,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction> m_Calls = new List<UnityAction>();
         public void AddListener(UnityAction call) { m_Calls.Add(call); }
-        public void RemoveListener(UnityAction call) { m_Calls.RemoveAll(c => c == call); }
-        public void RemoveAllListeners() { m_Calls.Clear(); }
         public void Invoke() { foreach (UnityAction c in m_Calls.ToArray()) c(); }
     }
 
@@ -22,8 +20,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> m_Calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) { m_Calls.Add(call); }
-        public void RemoveListener(UnityAction<T0> call) { m_Calls.RemoveAll(c => c == call); }
-        public void RemoveAllListeners() { m_Calls.Clear(); }
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> c in m_Calls.ToArray()) c(arg0); }
     }
 }
@@ -145,8 +141,6 @@ namespace UnityEngine.UI
             set { this.value = Mathf.Lerp(minValue, maxValue, value); }
         }
 
-        public virtual void SetValueWithoutNotify(float input) { Set(input, false); }
-
         protected virtual void Set(float input, bool sendCallback = true)
         {
             float newValue = Mathf.Clamp(input, minValue, maxValue);
@@ -161,11 +155,8 @@ namespace UnityEngine.UI
     {
         public class ScrollEvent : UnityEvent<float> { }
         [SerializeField] float m_Value;
-        [SerializeField] float m_Size = 0.2f;
         [System.NonSerialized] ScrollEvent m_OnValueChanged = new ScrollEvent();
 
-        public ScrollEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
-        public float size { get { return m_Size; } set { m_Size = Mathf.Clamp01(value); } }
         public float value
         {
             get { return m_Value; }

@@ -22,12 +22,11 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
         public float spatialBlend { get; set; }
         float m_Pitch = 1f;
         // m_From: position when the current run began at m_At; m_Cue: where the next Play starts.
-        [NonSerialized] bool m_Playing, m_Paused;
-        [NonSerialized] float m_From, m_At, m_Cue, m_OneShotEnd;
+        [NonSerialized] bool m_Playing;
+        [NonSerialized] float m_From, m_At, m_Cue;
 
         static float Now => Time.unscaledTime;
         float Raw => m_From + (Now - m_At) * m_Pitch;
@@ -37,8 +36,8 @@ namespace UnityEngine
             if (m_Playing && !loop && (clip == null || Raw >= clip.length)) { m_Playing = false; m_Cue = 0f; }
         }
 
-        /// <summary>True from Play until Stop or until the clip's length has played (scaled by pitch) unless looping; also while a one-shot lasts.</summary>
-        public bool isPlaying { get { Refresh(); return m_Playing || Now < m_OneShotEnd; } }
+        /// <summary>True from Play until Stop or until the clip's length has played (scaled by pitch) unless looping.</summary>
+        public bool isPlaying { get { Refresh(); return m_Playing; } }
 
         public float time
         {
@@ -46,9 +45,9 @@ namespace UnityEngine
             {
                 Refresh();
                 if (m_Playing) return loop && clip != null && clip.length > 0f ? Raw % clip.length : Raw;
-                return m_Paused ? m_From : m_Cue;
+                return m_Cue;
             }
-            set { m_Cue = value; if (m_Playing || m_Paused) { m_From = value; m_At = Now; } }
+            set { m_Cue = value; if (m_Playing) { m_From = value; m_At = Now; } }
         }
 
         public float pitch
@@ -60,31 +59,14 @@ namespace UnityEngine
         public void Play()
         {
             if (clip == null) return;
-            m_Playing = true; m_Paused = false; m_From = m_Cue; m_Cue = 0f; m_At = Now;
+            m_Playing = true; m_From = m_Cue; m_Cue = 0f; m_At = Now;
         }
 
-        public void Stop() { m_Playing = m_Paused = false; m_Cue = 0f; m_OneShotEnd = 0f; }
-
-        public void Pause()
-        {
-            Refresh();
-            if (m_Playing) { m_From = Raw; m_Playing = false; m_Paused = true; }
-        }
-
-        public void UnPause()
-        {
-            if (m_Paused) { m_Paused = false; m_Playing = true; m_At = Now; }
-        }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
-        {
-            if (clip != null && m_Pitch != 0f) m_OneShotEnd = Mathf.Max(m_OneShotEnd, Now + clip.length / Mathf.Abs(m_Pitch));
-        }
+        public void Stop() { m_Playing = false; m_Cue = 0f; }
     }
 
     public sealed class Animator : Behaviour
     {
-        public float speed { get; set; } = 1f;
         /// <summary>The state last started by Play (stand-in only; Unity has no such member).</summary>
         [field: NonSerialized] public string currentStateName { get; private set; }
         [field: NonSerialized] public float currentNormalizedTime { get; private set; }

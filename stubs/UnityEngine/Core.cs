@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using UnityEngine.SceneManagement;
 
 namespace UnityEngine {
 
@@ -15,7 +14,6 @@ namespace UnityEngine {
         [NonSerialized] internal bool destroyed;
         string objName = "";
         public string name { get => objName; set => objName = value; }
-        public int GetInstanceID() => id;
         public override string ToString() => name + " (" + GetType().Name + ")";
         public override int GetHashCode() => id;
         public override bool Equals(object other) => ReferenceEquals(this, other);
@@ -53,21 +51,17 @@ namespace UnityEngine {
 
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent, false);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Instantiate((Object)original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Instantiate((Object)original, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Instantiate((Object)original, position, rotation, parent);
 
         public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Cloner.Clone(original, parent, false, null, null);
         public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => Cloner.Clone(original, parent, instantiateInWorldSpace, null, null);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Cloner.Clone(original, null, true, position, rotation);
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => Cloner.Clone(original, parent, true, position, rotation);
 
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
         public static Object FindObjectOfType(Type type) => FindObjectsOfType(type).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType(typeof(T)).Cast<T>().ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => Host.SceneObjects(typeof(T), includeInactive).Cast<T>().ToArray();
         public static Object[] FindObjectsOfType(Type type) => Host.SceneObjects(type, false).ToArray();
     }
 
@@ -81,23 +75,13 @@ namespace UnityEngine {
         public new string name { get => go.name; set => go.name = value; }
         public bool CompareTag(string t) => go.tag == t;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type t) => go.GetComponent(t);
-        public Component GetComponent(string typeName) => go.GetComponent(typeName);
-        public bool TryGetComponent<T>(out T c) => go.TryGetComponent(out c);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>() => go.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => go.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => go.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>() => go.GetComponentsInParent<T>();
-        public void SendMessage(string methodName) => go.SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => go.SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => go.SendMessage(methodName, value, options);
         public void SendMessage(string methodName, SendMessageOptions options) => go.SendMessage(methodName, null, options);
-        public void BroadcastMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver) {
-            foreach (Transform t in go.transform.SelfAndDescendants()) t.go.SendMessage(methodName, null, SendMessageOptions.DontRequireReceiver);
-        }
         /// <summary>Called once when the component is added to a game object or cloned.</summary>
         internal virtual void OnAdded() { }
     }
@@ -118,7 +102,6 @@ namespace UnityEngine {
     public class MonoBehaviour : Behaviour {
         [NonSerialized] internal bool awoken, started, enabledCalled;
         [NonSerialized] internal List<Coroutine> coroutines = new List<Coroutine>();
-        public bool useGUILayout { get; set; }
 
         public Coroutine StartCoroutine(IEnumerator routine) {
             var c = new Coroutine(this, routine);
@@ -126,34 +109,13 @@ namespace UnityEngine {
             Host.StartRoutine(c);
             return c;
         }
-        public Coroutine StartCoroutine(string methodName) {
-            var m = GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            return StartCoroutine((IEnumerator)m.Invoke(this, null));
-        }
         public void StopCoroutine(Coroutine routine) { if (routine != null) routine.Stop(); }
-        public void StopCoroutine(IEnumerator routine) { foreach (var c in coroutines.ToArray()) if (c.root == routine) c.Stop(); }
-        public void StopCoroutine(string methodName) { foreach (var c in coroutines.ToArray()) if (c.methodName == methodName) c.Stop(); }
         public void StopAllCoroutines() { foreach (var c in coroutines.ToArray()) c.Stop(); }
-        public void Invoke(string methodName, float time) => StartCoroutine(InvokeLater(methodName, time, -1f));
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(InvokeLater(methodName, time, repeatRate));
-        public void CancelInvoke() { foreach (var c in coroutines.ToArray()) if (c.methodName != null && c.methodName.StartsWith("invoke:")) c.Stop(); }
-        public void CancelInvoke(string methodName) { foreach (var c in coroutines.ToArray()) if (c.methodName == "invoke:" + methodName) c.Stop(); }
-        public bool IsInvoking(string methodName) => coroutines.Any(c => c.methodName == "invoke:" + methodName);
-        IEnumerator InvokeLater(string methodName, float time, float repeat) {
-            coroutines[coroutines.Count - 1].methodName = "invoke:" + methodName;
-            yield return new WaitForSeconds(time);
-            do {
-                Life.Call(this, methodName, null);
-                if (repeat >= 0f) yield return new WaitForSeconds(repeat);
-            } while (repeat >= 0f);
-        }
-        public static void print(object message) => Debug.Log(message);
     }
 
     public sealed class GameObject : Object {
         [NonSerialized] internal List<Component> components = new List<Component>();
         [NonSerialized] internal bool keepOnLoad, isPrefab;
-        [NonSerialized] internal int sceneHandle;
         bool activeSelfFlag = true;
         public int layer;
         string tagName = "Untagged";
@@ -180,7 +142,6 @@ namespace UnityEngine {
         public bool activeSelf => activeSelfFlag;
         public bool activeInHierarchy => !destroyed && activeSelfFlag && (transform.parent == null || transform.parent.go.activeInHierarchy);
         internal bool IsPrefabMember => transform.root.go.isPrefab;
-        public Scene scene => new Scene(IsPrefabMember ? -1 : 0);
 
         internal void SetActiveSilently(bool value) => activeSelfFlag = value;
         public void SetActive(bool value) {
@@ -218,11 +179,6 @@ namespace UnityEngine {
             foreach (var c in components) if (type.IsInstanceOfType(c) && Live(c)) return c;
             return null;
         }
-        public Component GetComponent(string typeName) {
-            foreach (var c in components) if (c.GetType().Name == typeName && Live(c)) return c;
-            return null;
-        }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(Live).OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -237,16 +193,7 @@ namespace UnityEngine {
             for (Transform t = transform; t != null; t = t.parent) { var c = t.go.GetComponent<T>(); if (c != null) return c; }
             return default;
         }
-        public T[] GetComponentsInParent<T>() {
-            var list = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent) list.AddRange(t.go.GetComponents<T>());
-            return list.ToArray();
-        }
-        public bool CompareTag(string t) => tag == t;
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
         public void SendMessage(string methodName, object value, SendMessageOptions options) {
             bool found = false;
             foreach (var c in components.ToArray())
@@ -267,10 +214,6 @@ namespace UnityEngine {
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) =>
-            Host.RootObjects().SelectMany(g => g.transform.SelfAndDescendants()).Select(t => t.go).Where(g => g.tag == tag).ToArray();
     }
 
     /// <summary>Calls the life-cycle and message methods of MonoBehaviours, found by reflection.</summary>

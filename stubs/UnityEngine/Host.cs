@@ -25,7 +25,6 @@ namespace UnityEngine {
 
         /// <summary>Registers the builder that makes a scene's objects, as a scene file would.</summary>
         public static void RegisterScene(string name, Action builder) => builders[name] = builder;
-        public static bool HasScene(string name) => builders.ContainsKey(name);
 
         /// <summary>Makes a prefab: an object kept out of the scene until instantiated.</summary>
         public static GameObject NewPrefab(string name, Action<GameObject> build = null) {
@@ -190,12 +189,9 @@ namespace UnityEngine {
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = Host.FrameLength;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333f;
         static float frameDelta;
         internal static bool inFixedStep;
         public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDelta;
-        public static float smoothDeltaTime => frameDelta;
         public static float unscaledDeltaTime { get; private set; }
         internal static void BeginFrame() {
             frameCount++;
@@ -235,16 +231,10 @@ namespace UnityEngine {
         public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
         public override bool keepWaiting => !predicate();
     }
-    public sealed class WaitWhile : CustomYieldInstruction {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
 
     public sealed class Coroutine : YieldInstruction {
         internal readonly MonoBehaviour owner;
         internal readonly IEnumerator root;
-        internal string methodName;
         readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object wait;
         float resumeAt;
@@ -289,41 +279,22 @@ namespace UnityEngine {
     public static class Application {
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "data");
         public static string streamingAssetsPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
-        public static string dataPath => AppContext.BaseDirectory;
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isQuitting { get; private set; }
-        public static string version => "1.0";
-        public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-        public static void Quit() { isQuitting = true; Debug.Log("Application.Quit"); }
-        public static void OpenURL(string url) => Debug.Log("OpenURL " + url);
     }
-    public enum RuntimePlatform { LinuxPlayer, WindowsPlayer, OSXPlayer, PS4, XboxOne, Switch }
 
     public static class Debug {
-        public static bool isDebugBuild => false;
         public static void Log(object message) => Console.WriteLine(message);
         public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Console.WriteLine("Error: " + message);
         public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) => Console.WriteLine("Exception: " + e);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void DrawLine(Vector3 a, Vector3 b) { }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c) { }
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float d) { }
-        public static void DrawRay(Vector3 a, Vector3 b) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c) { }
-        public static void DrawRay(Vector3 a, Vector3 b, Color c, float d) { }
     }
 
     public static class Screen {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
-        public static void SetResolution(int w, int h, bool full) { width = w; height = h; fullScreen = full; }
     }
 
     public struct LayerMask {
@@ -334,7 +305,6 @@ namespace UnityEngine {
             for (int i = 0; i < fixedNames.Length; i++) names[i] = fixedNames[i];
         }
         int mask;
-        public int value { get => mask; set => mask = value; }
         public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int i) => new LayerMask { mask = i };
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
@@ -348,19 +318,8 @@ namespace UnityEngine {
 }
 
 namespace UnityEngine.SceneManagement {
-    public enum LoadSceneMode { Single, Additive }
-    public struct Scene {
-        internal int handle;
-        internal Scene(int h) { handle = h; }
-        public string name => Host.ActiveScene;
-        public bool IsValid() => handle >= 0;
-        public int buildIndex => 0;
-    }
     public static class SceneManager {
         public static void LoadScene(string sceneName) => Host.RequestLoad(sceneName);
-        public static void LoadScene(string sceneName, LoadSceneMode mode) => Host.RequestLoad(sceneName);
-        public static AsyncOperation LoadSceneAsync(string sceneName) { Host.RequestLoad(sceneName); return new AsyncOperation(); }
-        public static Scene GetActiveScene() => new Scene(0);
     }
 }
 
@@ -368,8 +327,6 @@ namespace UnityEngine {
     public class AsyncOperation : CustomYieldInstruction {
         readonly int frame = Time.frameCount;
         public bool isDone => Time.frameCount > frame;
-        public float progress => isDone ? 1f : 0.9f;
-        public bool allowSceneActivation { get; set; } = true;
         public override bool keepWaiting => !isDone;
     }
     public static class Resources {

@@ -16,9 +16,6 @@ namespace UnityEngine {
     public static class Input {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), previous = new HashSet<KeyCode>(), tapped = new HashSet<KeyCode>();
         static bool hooked;
-        public static Vector3 mousePosition { get; set; }
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown { get { foreach (var k in held) if (!previous.Contains(k)) return true; return false; } }
 
         static void Hook() {
             if (hooked) return;
@@ -43,13 +40,5 @@ namespace UnityEngine {
 
         public static bool GetKey(KeyCode key) => current.Contains(key);
         public static bool GetKeyDown(KeyCode key) => current.Contains(key) && !previous.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !current.Contains(key) && previous.Contains(key);
-        public static bool GetKey(string name) => GetKey(Parse(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(Parse(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(Parse(name));
-        static KeyCode Parse(string name) => System.Enum.TryParse(name, true, out KeyCode k) ? k : KeyCode.None;
-        public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
-        public static float GetAxis(string axis) => 0f;
     }
 }

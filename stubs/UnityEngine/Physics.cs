@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (UnityEngine): plain physics. No gravity, no collision response, joints hold
 // no constraint. Bodies move by their velocity each fixed step; overlapping collider bounds send trigger and
-// collision messages; ray and overlap queries answer from the same bounds (rays hit a non-convex mesh collider's triangles).
+// collision messages (unless their layers ignore each other); ray and overlap queries answer from the same bounds (rays hit a non-convex mesh collider's triangles).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -9,8 +9,6 @@ namespace UnityEngine {
 
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     [Flags]
     public enum RigidbodyConstraints {
         None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
@@ -20,20 +18,14 @@ namespace UnityEngine {
     public class Rigidbody : Component {
         public Vector3 velocity, angularVelocity;
         public float mass = 1f, drag, angularDrag = 0.05f, maxAngularVelocity = 7f;
-        public bool isKinematic, useGravity = true, detectCollisions = true;
+        public bool isKinematic, useGravity = true;
         public RigidbodyConstraints constraints;
-        public CollisionDetectionMode collisionDetectionMode;
-        public RigidbodyInterpolation interpolation;
         public Vector3 centerOfMass;
         [NonSerialized] bool sleeping;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
         public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
         public void Sleep() { sleeping = true; velocity = angularVelocity = Vector3.zero; }
-        public void WakeUp() => sleeping = false;
-        public bool IsSleeping() => sleeping;
 
         static Vector3 Change(Vector3 f, ForceMode mode, float m) {
             switch (mode) {
@@ -48,15 +40,11 @@ namespace UnityEngine {
             sleeping = false;
             velocity += Change(force, mode, mass);
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) {
             if (isKinematic) return;
             angularVelocity += Change(torque, mode, mass);
             if (angularVelocity.magnitude > maxAngularVelocity) angularVelocity = angularVelocity.normalized * maxAngularVelocity;
         }
-        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddTorque(new Vector3(x, y, z), mode);
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
         public void AddForceAtPosition(Vector3 force, Vector3 pos, ForceMode mode = ForceMode.Force) {
             AddForce(force, mode);
             AddTorque(Vector3.Cross(pos - worldCenterOfMass, force), mode);
@@ -91,7 +79,6 @@ namespace UnityEngine {
     public class Collider : Component {
         public bool isTrigger;
         public bool enabled = true;
-        public PhysicMaterial material, sharedMaterial;
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         /// <summary>Local-space box of the collider before the transform.</summary>
         internal virtual Bounds LocalBox() => new Bounds(Vector3.zero, Vector3.one);
@@ -105,12 +92,8 @@ namespace UnityEngine {
                 return b;
             }
         }
-        public Vector3 ClosestPoint(Vector3 p) => bounds.ClosestPoint(p);
-        public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
         internal bool Active => enabled && !destroyed && go != null && go.activeInHierarchy && !go.IsPrefabMember;
     }
-
-    public class PhysicMaterial : Object { public float bounciness, dynamicFriction, staticFriction; }
 
     public class BoxCollider : Collider {
         public Vector3 center, size = Vector3.one;
@@ -155,7 +138,6 @@ namespace UnityEngine {
     public struct ContactPoint {
         public Vector3 point, normal;
         public Collider thisCollider, otherCollider;
-        public float separation;
     }
 
     public class Collision {
@@ -165,56 +147,38 @@ namespace UnityEngine {
         public Vector3 impulse { get; internal set; }
         public ContactPoint[] contacts { get; internal set; }
         public GameObject gameObject => collider.gameObject;
-        public Transform transform => collider.transform;
-        public int contactCount => contacts.Length;
-        public ContactPoint GetContact(int i) => contacts[i];
     }
 
     public struct RaycastHit {
         public Vector3 point, normal;
         public float distance;
         public Collider collider { get; internal set; }
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
-        public Transform transform => collider?.transform;
     }
 
-    public struct Ray {
-        public Vector3 origin, direction;
-        public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float d) => origin + direction * d;
-    }
-
-    public struct SoftJointLimit { public float limit, bounciness, contactDistance; }
-    public struct JointLimits { public float min, max, bounciness; }
+    public struct SoftJointLimit { public float limit; }
 
     public class Joint : Component {
         public Rigidbody connectedBody;
-        public Vector3 anchor, axis = Vector3.right, connectedAnchor;
-        public bool autoConfigureConnectedAnchor = true, enableCollision, enablePreprocessing = true;
-        public float breakForce = float.PositiveInfinity, breakTorque = float.PositiveInfinity;
+        public Vector3 anchor;
+        public float breakForce = float.PositiveInfinity;
     }
     public class CharacterJoint : Joint {
-        public Vector3 swingAxis = Vector3.up;
         public SoftJointLimit lowTwistLimit, highTwistLimit, swing1Limit, swing2Limit;
-        public bool enableProjection;
     }
     public class FixedJoint : Joint { }
-    public class HingeJoint : Joint { public JointLimits limits; public bool useLimits; }
-    public class SpringJoint : Joint { public float spring, damper, minDistance, maxDistance; }
 
     public static class Physics {
         public const int DefaultRaycastLayers = ~4;
         public const int AllLayers = ~0;
-        public static Vector3 gravity = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers = true;
         static HashSet<(Collider, Collider)> contacts = new HashSet<(Collider, Collider)>();
-        static readonly HashSet<(Collider, Collider)> ignored = new HashSet<(Collider, Collider)>();
+        static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
 
         internal static IEnumerable<Collider> AllColliders() =>
             Object.FindObjectsOfType<Collider>().Where(c => c.Active);
 
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) {
-            if (ignore) { ignored.Add((a, b)); ignored.Add((b, a)); } else { ignored.Remove((a, b)); ignored.Remove((b, a)); }
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) {
+            if (ignore) { ignoredLayers.Add((layer1, layer2)); ignoredLayers.Add((layer2, layer1)); } else { ignoredLayers.Remove((layer1, layer2)); ignoredLayers.Remove((layer2, layer1)); }
         }
 
         internal static void Step(float dt) {
@@ -226,7 +190,7 @@ namespace UnityEngine {
                 for (int j = i + 1; j < cols.Length; j++) {
                     if (!boxes[i].Intersects(boxes[j])) continue;
                     var a = cols[i]; var b = cols[j];
-                    if (ignored.Contains((a, b))) continue;
+                    if (ignoredLayers.Contains((a.gameObject.layer, b.gameObject.layer))) continue;
                     var ra = a.attachedRigidbody; var rb = b.attachedRigidbody;
                     if (ra != null && ra == rb) continue;
                     if (!a.isTrigger && !b.isTrigger && ra == null && rb == null) continue;
@@ -306,15 +270,12 @@ namespace UnityEngine {
             }
             return hits.OrderBy(h => h.distance).ToArray();
         }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) {
             var hits = RaycastAll(origin, direction, maxDistance, layerMask, q);
             hitInfo = hits.FirstOrDefault();
             return hits.Length > 0;
         }
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(origin, direction, out _, maxDistance, layerMask);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             AllColliders().Where(c => Passes(c, layerMask, q) && (c.bounds.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
@@ -326,8 +287,7 @@ namespace UnityEngine {
             return AllColliders().Where(c => Passes(c, layerMask, q) && c.bounds.Intersects(box)).ToArray();
         }
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers) => OverlapSphere(position, radius, layerMask).Length > 0;
 
-        internal static void Reset() { contacts.Clear(); ignored.Clear(); }
+        internal static void Reset() { contacts.Clear(); ignoredLayers.Clear(); }
     }
 }

@@ -14,7 +14,6 @@ namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
     [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, Default = 7 }
@@ -28,7 +27,6 @@ namespace UnityEngine
     public sealed class Shader : Object
     {
         static readonly Dictionary<string, Shader> s_Found = new Dictionary<string, Shader>();
-        static readonly Dictionary<string, int> s_Ids = new Dictionary<string, int>();
         static readonly Dictionary<string, float> s_Globals = new Dictionary<string, float>();
 
         public static Shader Find(string name)
@@ -37,14 +35,7 @@ namespace UnityEngine
             return s;
         }
 
-        public static int PropertyToID(string name)
-        {
-            if (!s_Ids.TryGetValue(name, out int id)) s_Ids[name] = id = s_Ids.Count + 1;
-            return id;
-        }
-
         public static void SetGlobalFloat(string name, float value) => s_Globals[name] = value;
-        public static float GetGlobalFloat(string name) => s_Globals.TryGetValue(name, out float v) ? v : 0f;
     }
 
     public class Material : Object
@@ -74,18 +65,14 @@ namespace UnityEngine
         public void SetTexture(string name, Texture value) => m_Props[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name);
         public void SetTextureScale(string name, Vector2 value) => m_Scales[name] = value;
-        public Vector2 GetTextureScale(string name) => m_Scales.TryGetValue(name, out Vector2 v) ? v : Vector2.one;
     }
 
     public sealed class MaterialPropertyBlock
     {
         internal Dictionary<string, object> values = new Dictionary<string, object>();
         public bool isEmpty => values.Count == 0;
-        public void Clear() => values.Clear();
         public void SetFloat(string name, float value) => values[name] = value;
         public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void SetColor(string name, Color value) => values[name] = value;
-        public Color GetColor(string name) => values.TryGetValue(name, out object v) && v is Color c ? c : default(Color);
     }
 
     public class Texture : Object
@@ -94,12 +81,10 @@ namespace UnityEngine
         public virtual int width { get => m_Width; set => m_Width = value; }
         public virtual int height { get => m_Height; set => m_Height = value; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public sealed class Texture2D : Texture
     {
-        Color[] m_Pixels; // made on the first write; until then every pixel is blank
         public TextureFormat format { get; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
@@ -108,27 +93,10 @@ namespace UnityEngine
             this.width = width; this.height = height; format = textureFormat;
         }
 
-        int Index(int x, int y)
-        {
-            if (wrapMode == TextureWrapMode.Clamp) { x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1); }
-            else { x = ((x % width) + width) % width; y = ((y % height) + height) % height; }
-            return y * width + x;
-        }
-
-        public Color GetPixel(int x, int y) => m_Pixels == null ? new Color(0f, 0f, 0f, 0f) : m_Pixels[Index(x, y)];
-        public void SetPixel(int x, int y, Color color) => (m_Pixels ??= new Color[width * height])[Index(x, y)] = color;
-
-        /// <summary>Copies a block of the active render texture (or screen), which is always blank, into this texture.</summary>
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
-        {
-            if (m_Pixels == null) return;
-            for (int y = destY; y < destY + (int)source.height && y < height; y++)
-                for (int x = destX; x < destX + (int)source.width && x < width; x++)
-                    if (x >= 0 && y >= 0) m_Pixels[y * width + x] = new Color(0f, 0f, 0f, 0f);
-        }
+        // The active render texture (or screen) is always blank and so is this texture: nothing to copy.
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
-        public byte[] EncodeToPNG() => Png.Encode(width, height, m_Pixels);
     }
 
     public class RenderTexture : Texture
@@ -145,7 +113,6 @@ namespace UnityEngine
 
         // Its pixels are always blank, so there is nothing to discard or free.
         public void DiscardContents() { }
-        public void Release() { }
     }
 
     public sealed class Sprite : Object
@@ -166,8 +133,6 @@ namespace UnityEngine
 
     public static class ScreenCapture
     {
-        public static void CaptureScreenshot(string filename) => CaptureScreenshot(filename, 1);
-
         /// <summary>Writes a blank PNG of the screen size times superSize.</summary>
         public static void CaptureScreenshot(string filename, int superSize)
         {
@@ -306,13 +271,6 @@ namespace UnityEngine
             }
         }
 
-        public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true)
-        {
-            m_SubMeshes[submesh] = (int[])triangles.Clone();
-            if (calculateBounds) RecalculateBounds();
-        }
-
         public void GetVertices(List<Vector3> vertices) { vertices.Clear(); vertices.AddRange(m_Vertices); }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void GetNormals(List<Vector3> normals) { normals.Clear(); normals.AddRange(m_Normals); }
@@ -449,12 +407,6 @@ namespace UnityEngine
             set { sharedMaterial = value; Array.Resize(ref m_Own, m_Materials.Length); m_Own[0] = value; }
         }
 
-        public Material[] materials
-        {
-            get { for (int i = 0; i < m_Materials.Length; i++) Own(i); return sharedMaterials; }
-            set { sharedMaterials = value; m_Own = sharedMaterials; }
-        }
-
         /// <summary>The world box around the MeshFilter's mesh bounds; a point at the position when there is no mesh.</summary>
         public Bounds bounds
         {
@@ -505,11 +457,9 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public DepthTextureMode depthTextureMode { get; set; }
-        public Color backgroundColor { get; set; } = new Color(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
 
         public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
@@ -538,19 +488,6 @@ namespace UnityEngine
             Vector3 p = Quaternion.Inverse(transform.rotation) * (position - transform.position);
             float h = HalfHeight(p.z);
             return new Vector3(0.5f + p.x / (2f * h * aspect), 0.5f + p.y / (2f * h), p.z);
-        }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float h = HalfHeight(position.z);
-            Vector3 p = new Vector3((position.x - 0.5f) * 2f * h * aspect, (position.y - 0.5f) * 2f * h, position.z);
-            return transform.position + transform.rotation * p;
         }
     }
 }
