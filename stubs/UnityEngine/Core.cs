@@ -356,13 +356,13 @@ namespace UnityEngine {
                     if (!stub && !f.IsPublic && !f.IsDefined(typeof(SerializeField), true)) continue;
                     if (typeof(Delegate).IsAssignableFrom(f.FieldType)) continue;
                     var value = f.GetValue(src);
-                    if (!Serializable(f.FieldType, value, stub)) continue;
-                    f.SetValue(dst, CopyValue(value, map, stub));
+                    if (!Serializable(value, stub)) continue;
+                    f.SetValue(dst, CopyValue(value, map));
                 }
             }
         }
 
-        static bool Serializable(Type type, object value, bool stub) {
+        static bool Serializable(object value, bool stub) {
             if (value == null || stub) return true;
             Type t = value.GetType();
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || value is Object || t.IsValueType) return true;
@@ -371,7 +371,7 @@ namespace UnityEngine {
             return t.IsSerializable || t.IsDefined(typeof(SerializableAttribute), false);
         }
 
-        static object CopyValue(object value, Dictionary<Object, Object> map, bool stub) {
+        static object CopyValue(object value, Dictionary<Object, Object> map) {
             switch (value) {
                 case null: return null;
                 case Object o: return map.TryGetValue(o, out var m) ? m : o;
@@ -379,19 +379,18 @@ namespace UnityEngine {
                 case Delegate _: return null;
                 case Array a: {
                     var na = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
-                    for (int i = 0; i < a.Length; i++) na.SetValue(CopyValue(a.GetValue(i), map, stub), i);
+                    for (int i = 0; i < a.Length; i++) na.SetValue(CopyValue(a.GetValue(i), map), i);
                     return na;
                 }
                 case IList l when value.GetType().IsGenericType: {
                     var nl = (IList)Activator.CreateInstance(value.GetType());
                     if (typeof(Delegate).IsAssignableFrom(value.GetType().GetGenericArguments()[0])) return nl;
-                    foreach (var e in l) nl.Add(CopyValue(e, map, stub));
+                    foreach (var e in l) nl.Add(CopyValue(e, map));
                     return nl;
                 }
             }
             Type t = value.GetType();
             if (t.IsPrimitive || t.IsEnum || t.IsValueType) return value;
-            if (stub && !t.IsDefined(typeof(SerializableAttribute), false)) return value;
             if (!t.IsDefined(typeof(SerializableAttribute), false)) return value;
             var copy = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t);
             try { copy = Activator.CreateInstance(t, true); } catch (MissingMethodException) { }

@@ -118,7 +118,7 @@ namespace UnityEngine {
                     if (!includeInactive && !t.go.activeInHierarchy) continue;
                     if (type.IsInstanceOfType(t.go)) yield return t.go;
                     foreach (var c in t.go.components.ToArray())
-                        if (type.IsInstanceOfType(c) && !c.destroyed && (includeInactive || !(c is Behaviour b) || b.enabled || true)) yield return c;
+                        if (type.IsInstanceOfType(c) && !c.destroyed) yield return c;
                 }
         }
 
