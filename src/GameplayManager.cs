@@ -32,7 +32,6 @@ public class GameplayManager : MonoBehaviour
 
     private bool missionStarted;
     private int score;
-    private float missionTime;
     private List<PlayerController> players = new List<PlayerController>();
     private Dictionary<GameObject, Transform> compassTargets = new Dictionary<GameObject, Transform>();
 
@@ -129,12 +128,11 @@ public class GameplayManager : MonoBehaviour
         {
             return;
         }
-        missionTime += Time.deltaTime;
-
         Mission m = MissionManager.Instance.GetCurrentMission();
         int target = TargetScore();
         if (m.missionType == Mission.MissionType.Survival && !MissionManager.Instance.IsBonusMission())
         {
+            float missionTime = StatsManager.Instance.GetMissionStat(StatsManager.Stat.GameplayTime);
             timerDisplay.text = Utilities.GetTimeFromFloat(Mathf.Max(0f, survivalTime - missionTime));
             if (missionTime >= survivalTime)
             {
