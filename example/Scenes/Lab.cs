@@ -56,7 +56,7 @@ public static partial class Scenes {
 
     static void LabScene() {
         Persistent();
-        new GameObject("EventSystem").AddComponent<EventSystem>();
+        AddEventSystem();
 
         var camGo = new GameObject("LabCamera");
         camGo.tag = "MainCamera";

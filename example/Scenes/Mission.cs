@@ -449,7 +449,7 @@ public static partial class Scenes {
     /// the game-over screen and an event system.</summary>
     static void MissionUI(GameplayManager gm) {
         if (Live(EventSystem.current) == null)
-            new GameObject("EventSystem").AddComponent<EventSystem>();
+            AddEventSystem();
         var canvas = new GameObject("Canvas").transform;
         gm.gameObject.AddComponent<ResourceManager>();
         var hud = Art.Child("HUD", canvas).transform;
