@@ -38,10 +38,10 @@ public class Commands {
                 case "hold": Input.SetKey(Key(w[1]), true); Host.Step(); break;
                 case "unhold": Input.SetKey(Key(w[1]), false); Host.Step(); break;
                 case "connect": ReInput.ConnectJoystick(int.Parse(w[1]), string.Join(" ", w.Skip(2))); Host.Step(); break;
-                case "click": Need<Button>(rest).onClick.Invoke(); Host.Step(); break;
-                case "submit": EventSystem.current.Submit(Find(rest)); Host.Step(); break;
+                case "click": Need<Button>(Shown(rest)).onClick.Invoke(); Host.Step(); break;
+                case "submit": EventSystem.current.Submit(Shown(rest)); Host.Step(); break;
                 case "select": EventSystem.current.SetSelectedGameObject(Find(rest)); Host.Step(); break;
-                case "set": Set(Find(w[1]), string.Join(" ", w.Skip(2))); Host.Step(); break;
+                case "set": Set(Shown(w[1]), string.Join(" ", w.Skip(2))); Host.Step(); break;
                 case "call": Call(Find(w[1]), w[2], w.Skip(3).ToArray()); Host.Step(); break;
                 case "scene": Host.LoadSceneNow(w[1]); Host.Step(); output.WriteLine("scene " + w[1]); break;
                 case "show": Show(w.Length > 1 ? Find(rest).transform : null); break;
@@ -74,10 +74,18 @@ public class Commands {
         }
         return null;
     }
-    static T Need<T>(string path) {
-        var c = Find(path).GetComponent<T>();
-        if (c == null) throw new ArgumentException("no " + typeof(T).Name + " at " + path);
+    static T Need<T>(GameObject go) {
+        var c = go.GetComponent<T>();
+        if (c == null) throw new ArgumentException("no " + typeof(T).Name + " on " + go.name);
         return c;
+    }
+    /// <summary>What a user can press: an object the screen shows and, for a Selectable, one that is interactable.</summary>
+    static GameObject Shown(string path) {
+        var go = Find(path);
+        if (!go.activeInHierarchy) throw new ArgumentException(path + " is not shown");
+        var s = go.GetComponent<Selectable>();
+        if (s != null && !s.interactable) throw new ArgumentException(path + " is not interactable");
+        return go;
     }
 
     static void Set(GameObject go, string value) {

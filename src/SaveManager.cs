@@ -1009,6 +1009,7 @@ public class SaveManager : MonoBehaviour
         gameProgress.storyUnlocked = 1;
         MakeSaveDataSafe();
         LoadDefaultUpgrades();
+        SaveGameProgress();
         SceneLoadManager.Instance.LoadScene(SceneLoadManager.SceneType.TitleScreen);
     }
 

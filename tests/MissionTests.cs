@@ -277,6 +277,19 @@ public class MissionTests : Engine {
     }
 
     [Fact]
+    public void AHydrantStampedByBothFeetInOneStepPaysOnce() {
+        Play(false);
+        Rigidbody left = Titan.leftFeet[0].GetComponent<Rigidbody>(), right = Titan.rightFeet[0].GetComponent<Rigidbody>();
+        var hydrant = Get<FireHydrant>("City/Hydrant");
+        hydrant.transform.position = (left.position + right.position) / 2f;
+        hydrant.transform.localScale = new Vector3(Vector3.Distance(left.position, right.position) + 1f, 1f, 1f);
+        left.velocity = right.velocity = Vector3.down * 10f;
+        int score = Score;
+        Frames(2);
+        Assert.Equal(score + hydrant.rewardPoints, Score);
+    }
+
+    [Fact]
     public void BuildingsCollapseOnceTheTankBlowsUpItsNeighboursAndTheStationCutsItsLines() {
         Play(false);
         Frames(60);

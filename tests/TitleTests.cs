@@ -44,9 +44,10 @@ public class TitleTests : Engine {
     }
 
     [Fact]
-    public void CreativeModeChangesNoProgressAndClearDataWipesIt() {
+    public void CreativeModeChangesNoProgressAndClearSaveDataWipesItForGood() {
         Load("TitleScreen");
         SaveManager.Instance.AdjustLabTokens(3);
+        SaveManager.Instance.SaveGameProgress();
         SaveManager.Instance.SetCreativeMode(true);
         try {
             SaveManager.Instance.AdjustLabTokens(50);
@@ -54,11 +55,11 @@ public class TitleTests : Engine {
             Assert.Equal(3, SaveManager.Instance.TotalLabTokens());
             Assert.Equal(1f, SaveManager.Instance.FuelLevel());
         } finally { SaveManager.Instance.SetCreativeMode(false); }
-        Find("TitleMenu/Credits").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-        Frames(1);
-        SaveManager.Instance.ClearData();
+        Find("TitleMenu/ClearData").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
         Frames(1);
         Assert.Equal("TitleScreen", Host.ActiveScene);
+        Assert.Equal(0, SaveManager.Instance.TotalLabTokens());
+        Restart();
         Assert.Equal(0, SaveManager.Instance.TotalLabTokens());
     }
 

@@ -24,7 +24,7 @@ public static partial class Scenes {
         AddEventSystem();
         var menu = new GameObject("TitleMenu").transform;
         Text("Version", menu, "v" + SaveManager.releaseVersion);
-        AddButton("Lab", menu, "PLAY", () => Load(SceneLoadManager.SceneType.Lab));
+        AddButton("Lab", menu, "PLAY", () => { SaveManager.Instance.SetCreativeMode(false); Load(SceneLoadManager.SceneType.Lab); });
         AddButton("Creative", menu, "CREATIVE MODE", () => { SaveManager.Instance.SetCreativeMode(true); Load(SceneLoadManager.SceneType.Lab); });
         AddButton("LevelEditor", menu, "CITY EDITOR", () => Load(SceneLoadManager.SceneType.LevelEditor));
         AddButton("Arena", menu, "ARENA", () => Load(SceneLoadManager.SceneType.ArenaLab));

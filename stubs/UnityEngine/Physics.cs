@@ -201,8 +201,9 @@ namespace UnityEngine {
             contacts = now;
         }
 
+        /// <summary>A collider switched off, or an object deactivated or destroyed, earlier in the step gets no more Enter or Stay.</summary>
         static void Send((Collider a, Collider b) p, string phase) {
-            if (!p.a || !p.b) return;
+            if (!p.a || !p.b || phase != "Exit" && !(p.a.Active && p.b.Active)) return;
             if (p.a.isTrigger || p.b.isTrigger) {
                 Deliver(p.a, "OnTrigger" + phase, p.b);
                 Deliver(p.b, "OnTrigger" + phase, p.a);
