@@ -504,6 +504,8 @@ public class ArenaManager : MonoBehaviour
 
 	public void ReturnToLab()
 	{
+		// As from a mission, the lab's titan comes back shown, so the lab packs it whole.
+		MonsterManager.Instance.activeMonster.SetActive(true);
 		SceneLoadManager.Instance.LoadScene(SceneLoadManager.SceneType.ArenaLab);
 	}
 

@@ -34,9 +34,10 @@ public class MissionManager : MonoBehaviour
         }
     }
 
+    /// <summary>The chosen mission, else the one GoToMission would take (the lab reads it when a titan returns).</summary>
     public Mission GetCurrentMission()
     {
-        return currentMission;
+        return currentMission != null ? currentMission : NextStoryMission();
     }
 
     public Mission GetMissionFromID(Mission.MissionID missionID)

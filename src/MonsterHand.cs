@@ -34,6 +34,16 @@ public class MonsterHand : MonoBehaviour
     void OnCollisionEnter(Collision collision)
     {
         Rigidbody other = collision.rigidbody;
+        PlayerController otherPc = other != null ? other.GetComponentInParent<PlayerController>() : null;
+        // IS IT: a touch between the carrier's titan and another player's titan hands the carrier to the other.
+        if (ArenaManager.gameplayActive && ArenaManager.Instance.currentArenaModeBase.arenaMode == ArenaModeBase.ArenaMode.Carrier && otherPc != null && otherPc != pc)
+        {
+            PlayerController carrier = ArenaManager.Instance.activeCarrier;
+            if (carrier == pc || carrier == otherPc)
+            {
+                ArenaManager.Instance.ChangeCarrier(carrier == pc ? otherPc : pc);
+            }
+        }
         if (severed || grip != null || pc == null || other == null || other.GetComponentInParent<PlayerController>() == pc)
         {
             return;

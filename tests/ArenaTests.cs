@@ -25,8 +25,8 @@ public class ArenaTests : Engine {
     }
 
     /// <summary>Submits the mode's button, both players join on their titans' prompts, the match configures.</summary>
-    static void StartMatch(string mode) {
-        Load("Arena");
+    static void StartMatch(string mode, bool load = true) {
+        if (load) Load("Arena");
         var button = Find("Canvas/ModeSelect/Grid").transform.GetChild(ModeObject(mode).GetSiblingIndex());
         EventSystem.current.Submit(button.gameObject);
         Frames(2);
@@ -34,6 +34,8 @@ public class ArenaTests : Engine {
         Tap(1, "UIEnter");
         Frames(30);
     }
+
+    static void Click(string path) => Find("Canvas/" + path).GetComponent<Button>().onClick.Invoke();
 
     /// <summary>The titan's hips reach a point (a walk or a shove in the game).</summary>
     static void Move(PlayerController pc, Vector3 to) {
@@ -149,6 +151,16 @@ public class ArenaTests : Engine {
     }
 
     [Fact]
+    public void TouchingTheCarriersTitanMakesTheOtherTitanTheCarrier() {
+        StartMatch("Carrier");
+        Frames(20);
+        Move(Titan(1), Titan(0).hands[0].position);
+        Assert.Equal("PLAYER 2 IS IT!", Timer);
+        Frames(100);
+        Assert.True(Arena.playerScores[1] > 0);
+    }
+
+    [Fact]
     public void AttackerConquersWithFourPiecesDownThenSidesSwapAndTheDefenderHoldsOnTime() {
         StartMatch("CityDefense");
         var city = ModeObject("CityDefense");
@@ -237,5 +249,33 @@ public class ArenaTests : Engine {
         Frames(2);
         Assert.Equal("ArenaLab", Host.ActiveScene);
         Assert.NotNull(ArenaLabManager.Instance);
+    }
+
+    [Fact]
+    public void ATitanSavedInTheArenaLabComesBackFromTheMatchAndLoadsFromItsSlot() {
+        Load("ArenaLab");
+        Frames(250);
+        Click("MainLab/Default");
+        Click("MainLab/Save");
+        Click("Slots/Slot3");
+        Frames(10);
+        Click("MainLab/Arena");
+        Frames(2);
+        StartMatch("Sumo", false);
+        for (int i = 0; i < 3; i++) {
+            Move(Titan(0), new Vector3(10, 2, 0));
+            Frames(90);
+        }
+        Frames(30);
+        Click("EndMenu/ReturnToLab");
+        Frames(250);
+        Assert.True(Find("Canvas/MainLab").activeSelf);
+        Assert.Equal("CREATURE SAVED SUCCESSFULLY", Find("NotificationManager/Notification/Message").GetComponent<TMP_Text>().text);
+        Click("MainLab/Load");
+        Click("Slots/Slot3");
+        Frames(10);
+        var titan = LabSpawner.Instance.GetActiveTube().currentOccupant;
+        Assert.Equal("DONGRAZIL", titan.name);
+        Assert.Equal(6, titan.GetComponentsInChildren<MutablePart>().Count(p => p.name.StartsWith("DigitToe")));
     }
 }
