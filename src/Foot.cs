@@ -161,6 +161,7 @@ public class Foot : MonoBehaviour
     public void UpdateForMutation()
     {
         footMassInfluence = GetComponentInParent<Mutator>().totalMass/5f;
+        useShockwave = GetComponentInParent<MonsterData>().HasUpgrade(MonsterUpgrade.UpgradeType.l4_passive_shockwave);
 
         // Scale is taken as the current gap between the feet, so this must run with the feet in
         // rest pose.

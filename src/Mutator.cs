@@ -1382,7 +1382,7 @@ public class Mutator : MonoBehaviour
             mesh.GetUVs(0, uvs);
             // UV tiling follows the world bounds of the first part of each kind, so larger parts
             // get proportionally denser skin detail.
-            Bounds bounds = GetBodyParts((BodyPart)i)[0].GetComponentInChildren<MeshRenderer>().bounds;
+            Bounds bounds = GetBodyParts((BodyPart)i)[0].GetComponentInChildren<MeshRenderer>(true).bounds;
             Vector2[] uvDef = MonsterManager.Instance.partMeshDefaults[i].uv;
             for (int j = 0; j < uvs.Count; j++)
             {
@@ -1894,7 +1894,7 @@ public class Mutator : MonoBehaviour
                 if ((!parts[j].name.Contains("Right") && parts[j].name != "Head")
                     || (parts[j].name == "Head" && data.HasUpgrade(MonsterUpgrade.UpgradeType.l3_mutation_giantHead)))
                 {
-                    MeshCollider mc = parts[j].GetComponentInChildren<MeshCollider>();
+                    MeshCollider mc = parts[j].GetComponentInChildren<MeshCollider>(true);
                     Mesh mesh = mc.sharedMesh;
                     // The list holds collider vertices, not normals, and the edits below flatten
                     // vertex positions.

@@ -21,8 +21,12 @@ public class SaveSlotButton : MonoBehaviour
 		GetComponent<Button>().onClick.AddListener(SelectSlot);
 	}
 
+	/// <summary>Hands on the save index of this stand, offset as LabSpawner.Start places the stands.</summary>
 	private void SelectSlot()
 	{
-		SaveManager.Instance.SelectSlot(slotIndex);
+		int saveIndex = slotIndex;
+		if (SaveManager.creativeMode) saveIndex += 15;
+		if (slotIndex > 14) saveIndex += 15;
+		SaveManager.Instance.SelectSlot(saveIndex);
 	}
 }

@@ -12,6 +12,23 @@ public class TestTube : MonoBehaviour
     public float shockDuration = 0.5f;
     public float shockStrength = 2f;
 
+    void OnEnable()
+    {
+        LabSpawner.OnNewCreature += ShowOccupant;
+    }
+
+    void OnDisable()
+    {
+        LabSpawner.OnNewCreature -= ShowOccupant;
+    }
+
+    /// <summary>A titan entering this (the active) tube: its stats on the creature display, its name in the name field.</summary>
+    void ShowOccupant()
+    {
+        UpdateStats();
+        LabSpawner.Instance.nameInput.text = currentOccupant.GetComponent<MonsterData>().monsterName;
+    }
+
     /// <summary>A fresh copy of the default monster in the tube, ready for LoadMonster.</summary>
     public void CreateTemplateOrganism()
     {

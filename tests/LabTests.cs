@@ -43,6 +43,21 @@ public class LabTests : Engine, System.IDisposable {
 
     static void SaveTo(int slot) { Click("MainLab/Save"); Click("Slots/Slot" + slot); Frames(10); }
 
+    /// <summary>The title's CREATIVE MODE.</summary>
+    static void EnterCreative() {
+        Load("TitleScreen");
+        Find("TitleMenu/Creative").GetComponent<Button>().onClick.Invoke();
+        Until(() => Host.ActiveScene == "Lab" && Lab && Lab.initialized);
+    }
+
+    /// <summary>A button of the CREATIVE UPGRADES screen: the i-th upgrade of a tier.</summary>
+    static void BuyCreative(int tier, int i) {
+        Click("MainLab/CreativeUpgrades");
+        Frames(2);
+        Find("Canvas/Creative/Rows/Tier" + tier).transform.GetChild(i).GetComponent<Button>().onClick.Invoke();
+        Click("Creative/Back");
+    }
+
     [Fact]
     public void EnteringSavesProgressBuildsPreviewsAndStandsTheStoredTitans() {
         File.Copy(Path.Combine(Application.streamingAssetsPath, "DefaultMonster"), SavePath("MonsterSave2"));
@@ -166,6 +181,79 @@ public class LabTests : Engine, System.IDisposable {
     }
 
     [Fact]
+    public void CreativeModeSavesAndLoadsItsOwnSlotsAndLeavesTheGamesSlots() {
+        File.Copy(Path.Combine(Application.streamingAssetsPath, "DefaultMonster"), SavePath("MonsterSave2"));
+        byte[] normal = File.ReadAllBytes(SavePath("MonsterSave2"));
+        EnterCreative();
+        string first = NewTitan().monsterName;
+        SaveTo(2);
+        NewTitan();
+        SaveTo(3);
+        Assert.Equal(normal, File.ReadAllBytes(SavePath("MonsterSave2")));
+        Assert.Equal(first, Save.LoadData(17).monsterName);
+        Assert.True(File.Exists(SavePath("MonsterSave18")));
+        Assert.Equal(Find("Lab/Storage/Tank3/Stand").transform.position + Vector3.up / 4, Save.dummyPreviews[18].transform.Find("Hips").position);
+        Click("MainLab/Load");
+        Click("Slots/Slot2");
+        Assert.Equal(first, Lab.GetActiveMonster().monsterName);
+    }
+
+    [Fact]
+    public void AQuadrupedTitanLoadsAfterARestartAndMutates() {
+        EnterCreative();
+        NewTitan(0);
+        BuyCreative(3, 8);
+        Assert.False(Lab.GetActiveMonster().transform.Find("HandLeft").gameObject.activeSelf);
+        SaveTo(0);
+        Host.Reset();
+        Scenes.RegisterAll();
+        EnterCreative();
+        Click("MainLab/Load");
+        Click("Slots/Slot0");
+        var titan = Lab.GetActiveMonster();
+        Assert.True(titan.HasUpgrade(MonsterUpgrade.UpgradeType.l3_mutation_quadruped));
+        Vector3 leg = titan.transform.Find("UpperLegLeft").localScale;
+        Click("MainLab/Mutate");
+        Pick(1);
+        Assert.NotEqual(leg, titan.transform.Find("UpperLegLeft").localScale);
+    }
+
+    [Fact]
+    public void ANewTitansStatsAndNameShowAndAPerkNeedsAFreePoint() {
+        Enter();
+        var input = Find("Canvas/MainLab/Name").GetComponent<TMP_InputField>();
+        input.text = "GODZILLO";
+        var titan = NewTitan();
+        Assert.Equal(titan.monsterName, input.text);
+        float energy = Utilities.Round(titan.GetStat(MonsterData.StatType.MaxEnergy), 1);
+        Assert.Equal(energy.ToString(), Find("Canvas/MainLab/TitanDisplay/MaxEnergy").GetComponent<TMP_Text>().text);
+        Click("MainLab/Perks");
+        Click("Perks/StatMaxEnergyBonus");
+        Assert.Equal(0, titan.rankPerkAssignments[(int)MonsterData.RankPerk.StatMaxEnergyBonus]);
+        titan.IncrementGameplayStat(MonsterData.GameplayStat.MutationRounds, 5);
+        Click("Perks/StatMaxEnergyBonus");
+        Click("Perks/StatMaxEnergyBonus");
+        Assert.Equal(1, titan.rankPerkAssignments[(int)MonsterData.RankPerk.StatMaxEnergyBonus]);
+        Assert.Equal(0, titan.GetAvailableRankPerks());
+    }
+
+    [Fact]
+    public void AShockwaveBoughtInTheLabFiresOnAHardStompInTheMission() {
+        EnterCreative();
+        Click("MainLab/Default");
+        BuyCreative(4, 5);
+        Click("MainLab/Mission");
+        Until(() => GameplayManager.Instance && GameplayManager.Instance.IsMissionStarted());
+        ReInput.players.GetPlayer(0).SetButton("UIEnter", true);
+        Frames(50);
+        var foot = MonsterManager.Instance.activeMonster.GetComponent<PlayerController>().rightFeet[0].GetComponent<Rigidbody>();
+        foot.position = new Vector3(foot.position.x, 2f, foot.position.z);
+        foot.velocity = Vector3.down * 18f;
+        Frames(5);
+        Assert.True(Find("Shockwave(Clone)").GetComponent<ParticleSystem>().isPlaying);
+    }
+
+    [Fact]
     public void TitansAreSavedLoadedBackedUpAndCloned() {
         Enter();
         var titan = NewTitan();
@@ -206,6 +294,7 @@ public class LabTests : Engine, System.IDisposable {
         Assert.NotNull(Lab.testTubes[1].currentOccupant);
         Click("LabUpgrades/Back");
 
+        Lab.GetActiveMonster().IncrementGameplayStat(MonsterData.GameplayStat.MutationRounds, 5);
         Click("MainLab/Perks");
         Click("Perks/HazardWaterBonus");
         Assert.Equal(1, Lab.GetActiveMonster().rankPerkAssignments[(int)MonsterData.RankPerk.HazardWaterBonus]);

@@ -153,7 +153,7 @@ public static partial class Scenes {
         lab.titanUpgradesText = LabButton("TitanUpgrades", m, "TITAN UPGRADES", () => { lab.UpdateMonsterUpgradeButtons(); Go(main, titanUpgrades); }).GetComponentInChildren<TMP_Text>(true);
         lab.perksText = LabButton("Perks", m, "RANK PERKS", () => Go(main, perks)).GetComponentInChildren<TMP_Text>(true);
         lab.milestonesText = Text("Milestones", m, "MILESTONES");
-        LabButton("CreativeUpgrades", m, "CREATIVE UPGRADES", () => Go(main, creativeScreen));
+        LabButton("CreativeUpgrades", m, "CREATIVE UPGRADES", () => Go(main, creativeScreen)).gameObject.SetActive(SaveManager.creativeMode);
         LabButton("Fuel", m, "CONVERT TO FUEL", () => Go(main, fuel));
         LabButton("ViewTitan", m, "VIEW TITAN", () => { lab.ViewTitan(); Go(main, titanView); });
         LabButton("Mission", m, "GO TO MISSION", () => lab.SelectAndGoToMission(false));
@@ -249,7 +249,7 @@ public static partial class Scenes {
         LabButton("Back", titanUpgrades.transform, "BACK", () => { lab.CheckForPostUpgradeSave(); titanUpgrades.GoBack(); });
 
         foreach (MonsterData.RankPerk perk in Enum.GetValues(typeof(MonsterData.RankPerk))) {
-            var b = LabButton(perk.ToString(), perks.transform, perk.ToString().ToUpper(), () => lab.UpgradePerk(perk));
+            var b = LabButton(perk.ToString(), perks.transform, perk.ToString().ToUpper(), () => { if (lab.GetActiveMonster()?.GetAvailableRankPerks() > 0) lab.UpgradePerk(perk); });
             Text("Bonus", b.transform, "").gameObject.AddComponent<RankPerkBonusDisplay>().perk = perk;
         }
         LabButton("Back", perks.transform, "BACK", () => { lab.CheckForPostUpgradeSave(); perks.GoBack(); });
@@ -257,7 +257,7 @@ public static partial class Scenes {
         string[] sources = { "Common", "Uncommon", "Rare", "Tokens5", "Tokens10", "Tokens20" };
         for (int r = 0; r < sources.Length; r++) {
             int rarity = r;
-            LabButton(sources[r], fuel.transform, sources[r].ToUpper(), () => lab.ConvertToFuel(rarity));
+            LabButton(sources[r], fuel.transform, sources[r].ToUpper(), () => lab.ConvertToFuel(rarity)).gameObject.AddComponent<SelectTrigger>().onSelect = () => lab.UpdateFuelGainDisplay(rarity);
         }
         LabButton("Back", fuel.transform, "BACK", fuel.GoBack);
 
@@ -279,4 +279,10 @@ public static partial class Scenes {
         }).GetComponent<MonsterUpgradeButton>();
         LabButton("Back", creativeScreen.transform, "BACK", creativeScreen.GoBack);
     }
+}
+
+/// <summary>Calls onSelect when the EventSystem selects its object, as a scene's EventTrigger Select entry does.</summary>
+public class SelectTrigger : MonoBehaviour, ISelectHandler {
+    public UnityAction onSelect;
+    public void OnSelect(BaseEventData eventData) => onSelect();
 }
