@@ -44,7 +44,7 @@ public class MonsterHand : MonoBehaviour
                 ArenaManager.Instance.ChangeCarrier(carrier == pc ? otherPc : pc);
             }
         }
-        if (severed || grip != null || pc == null || other == null || other.GetComponentInParent<PlayerController>() == pc)
+        if (severed || grip != null || pc == null || other == null || otherPc == pc)
         {
             return;
         }
