@@ -27,6 +27,12 @@ public class MonsterUpgradeButton : MonoBehaviour
 		GetComponent<Button>().onClick.AddListener(BuyUpgrade);
 	}
 
+	/// <summary>Each time its screen is shown the button shows the titan now in the tube.</summary>
+	private void OnEnable()
+	{
+		UpdateStatus();
+	}
+
 	public void AssignUpgradeToButton(MonsterUpgrade.MU mu)
 	{
 		upgrade = mu;

@@ -1074,7 +1074,7 @@ public class Mutator : MonoBehaviour
                 // name.
                 Transform newArm = transform.Find(arms[i].name.Replace("2", string.Empty));
                 arms[i].transform.localScale = newArm.localScale;
-                arms[i].GetComponentInChildren<MeshFilter>().sharedMesh = newArm.GetComponentInChildren<MeshFilter>().sharedMesh;
+                arms[i].GetComponentInChildren<MeshFilter>().sharedMesh = newArm.GetComponentInChildren<MeshFilter>(true).sharedMesh;
                 arms[i].GetComponentInChildren<MeshRenderer>().sharedMaterial = bodyMat;
                 arms[i].transform.position = origPos.transform.position;
                 arms[i].transform.rotation = origPos.transform.rotation;
@@ -1095,7 +1095,7 @@ public class Mutator : MonoBehaviour
                 Rigidbody origBody = wingJoints[i].connectedBody;
                 wingJoints[i].connectedBody = null;
                 Transform origPos = origBody.transform.Find(wingJoints[i].name);
-                wingJoints[i].GetComponentInChildren<MeshFilter>().sharedMesh = rightHand.GetComponentInChildren<MeshFilter>().sharedMesh;
+                wingJoints[i].GetComponentInChildren<MeshFilter>().sharedMesh = rightHand.GetComponentInChildren<MeshFilter>(true).sharedMesh;
                 wingJoints[i].GetComponentInChildren<MeshRenderer>().sharedMaterial = bodyMat;
                 wingJoints[i].transform.localScale = torso.localScale;
                 wingJoints[i].transform.position = origPos.transform.position;
@@ -1181,7 +1181,7 @@ public class Mutator : MonoBehaviour
                 Transform origPos = origBody.transform.Find(allTentacles[i].name);
                 Transform hand = transform.Find("HandLeft");
                 allTentacles[i].transform.localScale = hand.localScale;
-                allTentacles[i].GetComponentInChildren<MeshFilter>().sharedMesh = hand.GetComponentInChildren<MeshFilter>().sharedMesh;
+                allTentacles[i].GetComponentInChildren<MeshFilter>().sharedMesh = hand.GetComponentInChildren<MeshFilter>(true).sharedMesh;
                 allTentacles[i].GetComponentInChildren<MeshRenderer>().sharedMaterial = bodyMat;
                 allTentacles[i].transform.position = origPos.transform.position;
                 allTentacles[i].transform.rotation = origPos.transform.rotation;

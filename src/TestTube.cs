@@ -22,11 +22,14 @@ public class TestTube : MonoBehaviour
         LabSpawner.OnNewCreature -= ShowOccupant;
     }
 
-    /// <summary>A titan entering this (the active) tube: its stats on the creature display, its name in the name field.</summary>
+    /// <summary>A titan entering this (the active) tube: its stats on the creature display, its name in the name
+    /// field (shown from now on, as the display is) and the AVAILABLE markers of the menus for it.</summary>
     void ShowOccupant()
     {
         UpdateStats();
+        LabSpawner.Instance.nameInput.gameObject.SetActive(true);
         LabSpawner.Instance.nameInput.text = currentOccupant.GetComponent<MonsterData>().monsterName;
+        LabSpawner.Instance.CheckForUpdatedMenus();
     }
 
     /// <summary>A fresh copy of the default monster in the tube, ready for LoadMonster.</summary>

@@ -219,7 +219,7 @@ public class LabTests : Engine, System.IDisposable {
     }
 
     [Fact]
-    public void ANewTitansStatsAndNameShowAndAPerkNeedsAFreePoint() {
+    public void ANewTitansStatsAndNameShowAndAPerkNeedsAFreePointThatTheMenuShows() {
         Enter();
         var input = Find("Canvas/MainLab/Name").GetComponent<TMP_InputField>();
         input.text = "GODZILLO";
@@ -231,10 +231,37 @@ public class LabTests : Engine, System.IDisposable {
         Click("Perks/StatMaxEnergyBonus");
         Assert.Equal(0, titan.rankPerkAssignments[(int)MonsterData.RankPerk.StatMaxEnergyBonus]);
         titan.IncrementGameplayStat(MonsterData.GameplayStat.MutationRounds, 5);
+        Click("Perks/Back");
+        SaveTo(3);
+        Host.Reset();
+        Scenes.RegisterAll();
+        Enter();
+        Click("MainLab/Load");
+        Click("Slots/Slot3");
+        var perks = Find("Canvas/MainLab/Perks/Label").GetComponent<TMP_Text>();
+        Assert.Equal("RANK PERKS <size=75%><color=#BB3910FF>AVAILABLE", perks.text);
+        titan = Lab.GetActiveMonster();
+        Click("MainLab/Perks");
         Click("Perks/StatMaxEnergyBonus");
         Click("Perks/StatMaxEnergyBonus");
         Assert.Equal(1, titan.rankPerkAssignments[(int)MonsterData.RankPerk.StatMaxEnergyBonus]);
         Assert.Equal(0, titan.GetAvailableRankPerks());
+        Assert.Equal("RANK PERKS", perks.text);
+    }
+
+    [Fact]
+    public void ACreativeQuadrupedTakesWingsArmsAndTentaclesAndTheNextTitanCanStillBeOne() {
+        EnterCreative();
+        var titan = NewTitan();
+        foreach (int upgrade in new[] { 8, 2, 1, 5 }) BuyCreative(3, upgrade); // QUADRUPED, WINGS, MOREARMS, TENTACLES
+        Assert.True(titan.HasUpgrade(MonsterUpgrade.UpgradeType.l3_mutation_tentacles));
+        Click("MainLab/Mutate");
+        Pick(1);
+        Assert.True(Find("Canvas/MainLab").activeSelf);
+        Assert.True(titan.transform.Find("Wings").gameObject.activeSelf);
+        NewTitan();
+        Click("MainLab/CreativeUpgrades");
+        Assert.True(Find("Canvas/Creative/Rows/Tier3").transform.GetChild(8).GetComponent<Button>().interactable);
     }
 
     [Fact]

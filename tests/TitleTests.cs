@@ -20,6 +20,20 @@ public class TitleTests : Engine {
     }
 
     [Fact]
+    public void PlayAfterTheCityEditorOpensTheLabAsFromAFreshTitle() {
+        Load("TitleScreen");
+        Find("TitleMenu/LevelEditor").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        Frames(5);
+        Assert.NotNull(MonsterManager.Instance.activeMonster);
+        LevelEditorTool.Instance.QuitGame();
+        Frames(5);
+        Find("TitleMenu/Lab").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        for (int i = 0; i < 3000 && !(LabSpawner.Instance && LabSpawner.Instance.initialized); i++) Frames(1);
+        Assert.True(Find("Canvas/MainLab").activeSelf);
+        Assert.False(Find("Canvas/SavePrompt").activeSelf);
+    }
+
+    [Fact]
     public void FirstRunHasPaddedDefaultSettingsAndAChangedSettingHoldsAfterARestart() {
         Load("TitleScreen");
         Frames(2);

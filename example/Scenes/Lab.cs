@@ -165,6 +165,7 @@ public static partial class Scenes {
         input.textComponent = Text("Text", input.transform, "");
         input.onSelect.AddListener(_ => lab.EditMonsterName(true));
         input.onEndEdit.AddListener(n => { lab.ChangeMonsterName(n); lab.EditMonsterName(false); });
+        input.gameObject.SetActive(false); // shown with the first titan in the tube (TestTube)
         lab.radiationSlider = LabSlider("Radiation", m, 0, 1, lab.AdjustRadiationLevel);
         lab.radiationLimitCap = Rect("LimitCap", lab.radiationSlider.transform);
         lab.growthSlider = LabSlider("Growth", m, 0, 1, lab.AdjustGrowthLevel);
@@ -249,7 +250,7 @@ public static partial class Scenes {
         LabButton("Back", titanUpgrades.transform, "BACK", () => { lab.CheckForPostUpgradeSave(); titanUpgrades.GoBack(); });
 
         foreach (MonsterData.RankPerk perk in Enum.GetValues(typeof(MonsterData.RankPerk))) {
-            var b = LabButton(perk.ToString(), perks.transform, perk.ToString().ToUpper(), () => { if (lab.GetActiveMonster()?.GetAvailableRankPerks() > 0) lab.UpgradePerk(perk); });
+            var b = LabButton(perk.ToString(), perks.transform, perk.ToString().ToUpper(), () => { if (lab.GetActiveMonster()?.GetAvailableRankPerks() > 0) { lab.UpgradePerk(perk); lab.CheckForUpdatedMenus(); } });
             Text("Bonus", b.transform, "").gameObject.AddComponent<RankPerkBonusDisplay>().perk = perk;
         }
         LabButton("Back", perks.transform, "BACK", () => { lab.CheckForPostUpgradeSave(); perks.GoBack(); });

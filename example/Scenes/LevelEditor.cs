@@ -9,9 +9,17 @@ using UnityEngine.UI;
 public static partial class Scenes {
     static readonly int editorGroundLayer = LayerMask.NameToLayer("Ground");
 
+    /// <summary>The default titan for test play belongs to the editor: a root of its scene, it goes with the scene, so the
+    /// lab never takes it for one back from a mission.</summary>
+    static void EditorTitan() {
+        Host.FrameStarted -= EditorTitan;
+        DefaultTitanFromLab();
+        MonsterManager.Instance.activeMonster.transform.parent = null;
+    }
+
     static void LevelEditorScene() {
         Persistent();
-        if (Live(MonsterManager.Instance).activeMonster == null) Host.FrameStarted += DefaultTitanFromLab;
+        if (Live(MonsterManager.Instance).activeMonster == null) Host.FrameStarted += EditorTitan;
         GameplayRig();
         // The editor looks down at the cursor from the follow camera's rig.
         UnityEngine.Object.FindObjectOfType<GameplayCamera>().transform.localRotation = Quaternion.Euler(33.69f, 0f, 0f);
