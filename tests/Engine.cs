@@ -21,6 +21,12 @@ public abstract class Engine : IDisposable {
     protected static void Frames(int n) => Host.Step(n);
     protected static GameObject Find(string path) => Commands.Find(path);
 
+    /// <summary>Runs frames until done holds (at most limit of them), and asserts that it does.</summary>
+    protected static void Until(Func<bool> done, int limit = 3000) {
+        for (int i = 0; i < limit && !done(); i++) Frames(1);
+        Assert.True(done());
+    }
+
     public void Dispose() {
         Host.Reset();
         try { Directory.Delete(data, true); } catch (IOException) { }

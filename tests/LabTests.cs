@@ -17,11 +17,6 @@ public class LabTests : Engine, System.IDisposable {
     static string Note => Find("NotificationManager/Notification/Message").GetComponent<TMP_Text>().text;
     static string SavePath(string file) => Utilities.GetSavePath(SaveManager.saveVersion) + "/" + file;
 
-    static void Until(System.Func<bool> done, int limit = 3000) {
-        for (int i = 0; i < limit && !done(); i++) Frames(1);
-        Assert.True(done());
-    }
-
     static void Enter() {
         Load("Lab");
         Until(() => Lab.initialized);

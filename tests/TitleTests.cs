@@ -28,7 +28,7 @@ public class TitleTests : Engine {
         LevelEditorTool.Instance.QuitGame();
         Frames(5);
         Find("TitleMenu/Lab").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
-        for (int i = 0; i < 3000 && !(LabSpawner.Instance && LabSpawner.Instance.initialized); i++) Frames(1);
+        Until(() => LabSpawner.Instance && LabSpawner.Instance.initialized);
         Assert.True(Find("Canvas/MainLab").activeSelf);
         Assert.False(Find("Canvas/SavePrompt").activeSelf);
     }
