@@ -1,3 +1,4 @@
+using System.Collections;
 using UnityEngine;
 using TMPro;
 using Rewired;
@@ -11,14 +12,19 @@ public class PlatformSpecificUI : MonoBehaviour {
     public PlatformManager.ControllerAction controllerAction;
     public PlatformManager.ControllerAction[] controllerActions;
     
-    void Start () {
+    IEnumerator Start () {
+        // PlatformManager looks for controllers at the end of the frame after its own Start, so
+        // two frames pass before noController and the platform are read.
+        yield return null;
+        yield return null;
         if (PlatformManager.Instance) {
             TMP_Text textComponent = GetComponent<TMP_Text>();
             // Only texts whose sprite asset is named "xbox_buttons" are changed.
             if (textComponent != null && textComponent.spriteAsset.name == "xbox_buttons") {
                 textComponent.spriteAsset = PlatformManager.Instance.ButtonSprites();
                 // The single action is used when it is set; otherwise the array replaces tags in
-                // order, always taking the first remaining sprite tag.
+                // order, each action taking the next sprite tag; an action with no key keeps its
+                // sprite.
                 if (PlatformManager.Instance.noController && controllerAction != 0) {
                     int startOfButton = textComponent.text.IndexOf("<sprite name=\"");
                     int endOfButton = textComponent.text.IndexOf("\">");
@@ -41,9 +47,13 @@ public class PlatformSpecificUI : MonoBehaviour {
                     }
                 }
                 else if(PlatformManager.Instance.noController && controllerActions != null) {
+                    int nextButton = 0;
                     for(int i = 0; i < controllerActions.Length; i++) {
-                        int startOfButton = textComponent.text.IndexOf("<sprite name=\"");
-                        int endOfButton = textComponent.text.IndexOf("\">");
+                        int startOfButton = textComponent.text.IndexOf("<sprite name=\"", nextButton);
+                        if (startOfButton < 0) {
+                            break;
+                        }
+                        int endOfButton = textComponent.text.IndexOf("\">", startOfButton);
                         string buttonTextToReplace = textComponent.text.Substring(startOfButton, endOfButton - startOfButton + 2);
                         string replaceString = GetButtonMapString(controllerActions[i].ToString());  
                         if(!string.IsNullOrEmpty(replaceString)) {
@@ -55,6 +65,9 @@ public class PlatformSpecificUI : MonoBehaviour {
                             replaceString = "<size=65%><b>" + replaceString + "</b><size=100%>";
                             replaceString = "<color=#4A60B8FF>" + replaceString + "</color>";
                             textComponent.text = textComponent.text.Replace(buttonTextToReplace, replaceString);
+                        }
+                        else {
+                            nextButton = endOfButton;
                         }
                     }
                 }

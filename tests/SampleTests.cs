@@ -29,12 +29,14 @@ public class SampleTests : Engine {
         Load("Controllers");
         Frames(3);
         Load("Controllers");
+        Frames(2);
         Assert.True(PlatformManager.Instance.noController);
         Assert.StartsWith("<color=#4A60B8FF><size=65%><b>[ret]</b>", Find("Canvas/Select").GetComponent<TMP_Text>().text);
         Assert.Contains("[escap]", Find("Canvas/Navigate").GetComponent<TMP_Text>().text);
         ReInput.ConnectJoystick(0, "Sony DualShock 4");
         Assert.Equal(PlatformManager.PlatformType.PS4, PlatformManager.Instance.platform);
         Load("Controllers");
+        Frames(2);
         var select = Find("Canvas/Select").GetComponent<TMP_Text>();
         Assert.Equal("ps4_buttons", select.spriteAsset.name);
         Assert.StartsWith("<sprite", select.text);
@@ -83,5 +85,23 @@ public class SampleTests : Engine {
         Assert.Equal(skin, person.skinMat.GetColor("_Color2"));
         var rest = person.boneGroups[1].refBone.localPosition;
         Assert.InRange(person.boneGroups[1].bone.localPosition.x - rest.x, -0.051f, 0.051f);
+    }
+
+    [Fact]
+    public void FirstSceneKeyboardPromptsSkipUnboundActionsAndStopAtTheLastTag() {
+        Load("Controllers");
+        var go = new GameObject("Paging");
+        var paging = go.AddComponent<TextMeshProUGUI>();
+        paging.spriteAsset = Find("Canvas/Select").GetComponent<TMP_Text>().spriteAsset;
+        paging.text = "<sprite name=\"A\"> Accept <sprite name=\"LB\"> Page <sprite name=\"B\"> Back";
+        go.AddComponent<PlatformSpecificUI>().controllerActions = new[] { PlatformManager.ControllerAction.UIEnter,
+            PlatformManager.ControllerAction.UI_LeftShoulder, PlatformManager.ControllerAction.UICancel, PlatformManager.ControllerAction.UIExtra1 };
+        var log = new System.IO.StringWriter();
+        var console = System.Console.Out;
+        System.Console.SetOut(log);
+        try { Frames(3); } finally { System.Console.SetOut(console); }
+        Assert.StartsWith("<color=#4A60B8FF><size=65%><b>[ret]</b>", Find("Canvas/Select").GetComponent<TMP_Text>().text);
+        Assert.Contains("</color> Accept <sprite name=\"LB\"> Page <color=#4A60B8FF><size=65%><b>[escap]</b>", paging.text);
+        Assert.DoesNotContain("Exception", log.ToString());
     }
 }
