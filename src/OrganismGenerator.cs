@@ -30,7 +30,7 @@ public class OrganismGenerator : MonoBehaviour {
 			}
 			NewOrganism();
 		}
-        if (Input.GetKeyDown (KeyCode.Return)) {
+        if (Input.GetKeyDown (KeyCode.Return) && latestOrganism) {
 			if (cachedOrganism) {
 				Destroy (cachedOrganism);
 			}
@@ -40,8 +40,7 @@ public class OrganismGenerator : MonoBehaviour {
 				cachedOrganism = latestOrganism;
 				latestOrganism = null;
 			}
-			// With no cached organism MutateOrganism dereferences null, so Return needs a built
-			// organism first.
+			// Return acts only on a built organism, so the cache always holds the template here.
 			MutateOrganism();
 		}
         if (Input.GetKeyDown(KeyCode.T) && cachedOrganism) {
@@ -142,16 +141,17 @@ public class OrganismGenerator : MonoBehaviour {
                     extension.transform.rotation = attachPoint.transform.rotation;
                     extension.transform.parent = attachPoint.transform;
                     // The extension is parented under the attach point and moves with the limb, so
-                    // its own joint and rigidbody are removed.
-                    Destroy(extension.GetComponent<CharacterJoint>());
-                    Destroy(extension.GetComponent<Rigidbody>());
+                    // its own joint and rigidbody are removed, at once, as ResizeParts looks for
+                    // joints later in the same frame.
+                    DestroyImmediate(extension.GetComponent<CharacterJoint>());
+                    DestroyImmediate(extension.GetComponent<Rigidbody>());
                     // This searches newLimb, which now contains the extension, so the limb's
-                    // joints are set again with an unmirrored bend range of -30 to 30.
+                    // joints are set again, with the same mirrored bend range.
                     Joint[] newJoints = newLimb.GetComponentsInChildren<Joint>();
                     foreach (Joint joint in newJoints) {
                         joint.activator = keys[i];
-                        joint.minBend = -30;
-                        joint.maxBend = 30;
+                        joint.minBend = -30 * limbDir;
+                        joint.maxBend = 30 * limbDir;
                         joint.transform.localScale = Vector3.one * thickness;
                     }
                     lastLimb = extension;

@@ -128,4 +128,19 @@ public class TitleTests : Engine {
         Assert.True(copy == null);
         Assert.NotNull(GameObject.Find("New Organism(Clone)"));
     }
+
+    [Fact]
+    public void MirroredLimbsKeepTheirFlippedBendAndMutatingWithUnconnectedLimbJointsResizes() {
+        Load("Organisms");
+        Find("OrganismGenerator").GetComponent<OrganismGenerator>().basicLimb.GetComponent<CharacterJoint>().connectedBody = null;
+        Input.TapKey(KeyCode.Space);
+        Frames(1);
+        var joints = GameObject.Find("New Organism").GetComponentsInChildren<Joint>();
+        Assert.Equal(joints.Length, 2 * joints.Count(j => j.minBend == 30 && j.maxBend == -30));
+        var log = new System.IO.StringWriter();
+        var console = System.Console.Out;
+        System.Console.SetOut(log);
+        try { Input.TapKey(KeyCode.Return); Frames(1); } finally { System.Console.SetOut(console); }
+        Assert.DoesNotContain("Exception", log.ToString());
+    }
 }
