@@ -2,8 +2,8 @@ using UnityEngine;
 using System.Collections;
 
 /// <summary>
-/// Pooled blast volume: Explode places it, sizes a trigger sphere and turns it off again after half
-/// a second.
+/// Blast volume: Explode places it, sizes a trigger sphere and destroys it again after half a
+/// second.
 /// </summary>
 public class Explosion : MonoBehaviour {
 
@@ -15,8 +15,8 @@ public class Explosion : MonoBehaviour {
     {
         transform.position = position;
 
-        // The collider is added once and reused, so a pooled instance never stacks several
-        // SphereColliders.
+        // The collider is added once and reused, so an instance exploded again never stacks
+        // several SphereColliders.
         if(c == null)
         {
             c = gameObject.AddComponent<SphereCollider>();
@@ -94,6 +94,6 @@ public class Explosion : MonoBehaviour {
     IEnumerator Settle()
     {
         yield return new WaitForSeconds(0.5f);
-        gameObject.SetActive(false);
+        Destroy(gameObject);
     }
 }

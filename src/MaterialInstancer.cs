@@ -12,7 +12,7 @@ public class MaterialInstancer : MonoBehaviour
     void Start()
     {
         MaterialPropertyBlock block = new MaterialPropertyBlock();
-        float hueOffset = Random.value;
+        float hueOffset = Random.value * hueRange;
         block.SetFloat("_HueOffset", hueOffset);
         GetComponent<MeshRenderer>().SetPropertyBlock(block);
         for (int i = 0; i < includedObjects.Length; i++)

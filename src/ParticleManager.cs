@@ -82,9 +82,9 @@ public class ParticleManager : MonoBehaviour {
             newParticleSystem.transform.parent = null;
             return newParticleSystem;
         }
-        // When the pool is full, AlwaysSteal stops and returns the oldest system; otherwise null
-        // is returned and callers must check for it.
-        if(particleContainer.limitOverride == ParticleTypeRef.LimitOverride.AlwaysSteal) {
+        // When the pool is full, AlwaysSteal stops and returns the oldest system, if the pool has
+        // one; otherwise null is returned and callers must check for it.
+        if(particleContainer.limitOverride == ParticleTypeRef.LimitOverride.AlwaysSteal && particleList.Count > 0) {
             ParticleSystem particleSystem = particleList [0];
             particleList.Remove(particleSystem);
             particleList.Add(particleSystem);
@@ -97,6 +97,7 @@ public class ParticleManager : MonoBehaviour {
     public ParticleSystem PlayParticles (ParticleType particleType, Vector3 position) {
 		ParticleSystem particleSystem = GetParticles (particleType);
         if(particleSystem != null) {
+            particleSystem.transform.parent = null;
             particleSystem.transform.position = position;
             particleSystem.Play(true);
         }

@@ -423,4 +423,37 @@ public class MissionTests : Engine {
         Assert.Equal(score + tank.rewardPoints, Score);
         Assert.NotNull(UnityEngine.Object.FindObjectOfType<Explosion>());
     }
+
+    [Fact]
+    public void AnExplosionIsRemovedOnceItSettles() {
+        Load("Mission");
+        EnvironmentManager.Instance.MakeExplosion(2f, 30f, 60f, Vector3.up * 50f);
+        var explosion = UnityEngine.Object.FindObjectOfType<Explosion>();
+        Assert.NotNull(explosion);
+        Frames(30);
+        Assert.True(explosion == null);
+    }
+
+    [Fact]
+    public void ThePhotoEffectKeepsItsMaterialAndMakesOneWhenItHasNone() {
+        Host.LoadSceneNow("Mission");
+        var photo = PhotoCamera.Instance;
+        var fx = photo.postEffects;
+        var material = fx.postMaterial;
+        Frames(2);
+        fx.CheckResources();
+        Assert.Same(material, fx.postMaterial);
+
+        var log = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(log);
+        try {
+            fx.enabled = false;
+            fx.postMaterial = null;
+            fx.enabled = true;
+            photo.ChangeFilter(1);
+        } finally { Console.SetOut(console); }
+        Assert.DoesNotContain("Exception", log.ToString());
+        Assert.Equal("Filters/Noir", fx.postMaterial.shader.name);
+    }
 }

@@ -84,4 +84,28 @@ public class SampleTests : Engine {
         var rest = person.boneGroups[1].refBone.localPosition;
         Assert.InRange(person.boneGroups[1].bone.localPosition.x - rest.x, -0.051f, 0.051f);
     }
+
+    [Fact]
+    public void ASystemPlayedOnAParentIsUnparentedWhenReusedAtAPointAndAnEmptyStealingPoolRefuses() {
+        Load("Particles");
+        var pm = ParticleManager.Instance;
+        var a = pm.PlayParticles(ParticleManager.ParticleType.CarDestruction, new GameObject("Car").transform);
+        Frames(60);
+        Assert.Same(a, pm.PlayParticles(ParticleManager.ParticleType.CarDestruction, Vector3.up));
+        Assert.Null(a.transform.parent);
+        pm.particleContainers[(int)ParticleManager.ParticleType.Shockwave].poolSize = 0;
+        Assert.Null(pm.PlayParticles(ParticleManager.ParticleType.Shockwave, Vector3.zero));
+    }
+
+    [Fact]
+    public void HueRangeBoundsTheHueOffset() {
+        var block = new MaterialPropertyBlock();
+        for (int i = 0; i < 10; i++) {
+            Host.LoadSceneNow("Randomizers");
+            Find("Car").GetComponent<MaterialInstancer>().hueRange = 0.1f;
+            Frames(1);
+            Find("Car").GetComponent<MeshRenderer>().GetPropertyBlock(block);
+            Assert.InRange(block.GetFloat("_HueOffset"), 0f, 0.1f);
+        }
+    }
 }

@@ -22,7 +22,12 @@ namespace UnityStandardAssets.ImageEffects
             GetComponent<Camera>().depthTextureMode = DepthTextureMode.Depth;
             StartCoroutine(UpdateTime());
 
-            postMaterial.SetTexture("_ExtraTex", extraTexture);
+            if (postMaterial != null)
+                postMaterial.SetTexture("_ExtraTex", extraTexture);
+        }
+
+        void OnDisable(){
+            StopAllCoroutines();
         }
 
         IEnumerator UpdateTime(){
@@ -38,9 +43,10 @@ namespace UnityStandardAssets.ImageEffects
         {
             CheckSupport(true);
 
-            // Rebuilds postMaterial from postShader, replacing any material that was assigned
-            // before.
-            postMaterial = CheckShaderAndCreateMaterial(postShader, new Material(postShader));
+            // Builds postMaterial from postShader only when there is none yet, so an assigned
+            // material or one carrying a filter's shader is kept.
+            if (postMaterial == null)
+                postMaterial = CheckShaderAndCreateMaterial(postShader, null);
 
             if (!isSupported)
                 ReportAutoDisable();
@@ -48,6 +54,8 @@ namespace UnityStandardAssets.ImageEffects
         }
 
         public void ChangeShader(PhotoCamera.PostFilter newFilter){
+            if (postMaterial == null)
+                CheckResources();
             postMaterial.shader = newFilter.shader;
             // Each new filter starts with its tweak at zero.
             filterTweak = 0f;
