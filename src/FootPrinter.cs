@@ -76,7 +76,7 @@ public class FootPrinter : MonoBehaviour {
                 {
                     minz = partBounds.min.z;
                 }
-                else if(partBounds.max.z > maxz)
+                if(partBounds.max.z > maxz)
                 {
                     maxz = partBounds.max.z;
                 }

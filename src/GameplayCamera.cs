@@ -138,8 +138,9 @@ public class GameplayCamera : MonoBehaviour {
 
 	public void ResetTargets()
 	{
-		// Only a multi-target list is cleared, so a single surviving target is kept.
-		if (targets.Length > 1)
+		// Only a multi-target list is cleared, so a single surviving target is kept; a list already
+		// cleared (a second death in the same frame) stays cleared.
+		if (targets != null && targets.Length > 1)
         {
 			targets = null;
         }
@@ -373,7 +374,7 @@ public class GameplayCamera : MonoBehaviour {
 
         // A random tilt of -5 to 4 degrees about the view axis gives each cut a slight Dutch
         // angle.
-        cinemaCamera.transform.Rotate(cinemaCamera.transform.forward, Random.Range(-5, 5));
+        cinemaCamera.transform.Rotate(Vector3.forward, Random.Range(-5, 5));
     }
 
     public void ActivateCinemaCamera(bool activate)

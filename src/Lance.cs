@@ -55,9 +55,9 @@ public class Lance : MonoBehaviour
 
             for (int i = 0; i < segmentsNeeded; i++)
             {
-                // Positions step by a fixed 0.5, not by segmentHeight, so the last segment can sit
-                // past the source for lengths that are not a multiple of 0.5.
-                Vector3 segmentPos = transform.position + (chainUp * (((float)i) / 2f));
+                // Positions step by segmentHeight, so the segments meet end to end and the last one
+                // sits on the source.
+                Vector3 segmentPos = transform.position + (chainUp * ((i + 1) * segmentHeight));
                 GameObject newSegment = Instantiate(chainSegment);
                 Vector3 segmentUp = segmentPos - lastPoint;
                 newSegment.transform.localScale = new Vector3(.02f, segmentHeight, .02f);

@@ -7,6 +7,9 @@ public class MainCamera : MonoBehaviour
     public static MainCamera Instance;
 
     private Vector3 shakeOffset;
+    // Last frame's offset and the position it left; it comes off again unless the camera was placed since.
+    private Vector3 appliedOffset;
+    private Vector3 shakenPosition;
     public Vector3 cameraForward = Vector3.zero;
     public Vector3 cameraRight = Vector3.zero;
     float defaultFOV;
@@ -50,12 +53,19 @@ public class MainCamera : MonoBehaviour
         cameraForward = baseTransf.forward;
         cameraForward.y = 0;
 
+        if (transform.localPosition == shakenPosition)
+        {
+            transform.localPosition -= appliedOffset;
+        }
+
         // Each frame the offset turns in a random direction and decays towards zero at a rate of 4
         // per unscaled second. Shakes keep going while the game is paused.
         shakeOffset = Random.rotation * shakeOffset;
         shakeOffset = Vector3.Lerp(shakeOffset, Vector3.zero, Time.unscaledDeltaTime * 4f);
 
         transform.localPosition += shakeOffset;
+        appliedOffset = shakeOffset;
+        shakenPosition = transform.localPosition;
     }
 
     /// <summary>

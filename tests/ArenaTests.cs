@@ -278,4 +278,17 @@ public class ArenaTests : Engine {
         Assert.Equal("DONGRAZIL", titan.name);
         Assert.Equal(6, titan.GetComponentsInChildren<MutablePart>().Count(p => p.name.StartsWith("DigitToe")));
     }
+
+    [Fact]
+    public void AShakeSettlesBackWhereTheCameraStood() {
+        Load("Arena");
+        SettingsManager.screenShake = true;
+        var cam = Find("ArenaCamera/MainCamera");
+        Vector3 rest = cam.transform.localPosition;
+        cam.GetComponent<MainCamera>().ScreenShake(300f);
+        Frames(1);
+        Assert.NotEqual(rest, cam.transform.localPosition);
+        Frames(200);
+        Assert.True(Vector3.Distance(rest, cam.transform.localPosition) < 0.01f);
+    }
 }

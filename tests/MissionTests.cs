@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Rewired;
 using TMPro;
 using UnityEngine;
@@ -422,5 +423,55 @@ public class MissionTests : Engine {
         Assert.False(tank.gameObject.activeSelf);
         Assert.Equal(score + tank.rewardPoints, Score);
         Assert.NotNull(UnityEngine.Object.FindObjectOfType<Explosion>());
+    }
+
+    [Fact]
+    public void CoopTitansExpiringInTheSameFrameBothDie() {
+        LabSpawner.singlePlayer = false;
+        try {
+            Host.LoadSceneNow("Mission");
+            new GameObject("SpawnPoint2").AddComponent<MonsterSpawnPoint>().playerIndex = 1;
+            Find("SpawnPoint2").transform.position = new Vector3(8f, 0f, 0f);
+            var gm = GameplayManager.Instance;
+            gm.playerHUDs = new[] { gm.playerHUDs[0], UnityEngine.Object.Instantiate(gm.playerHUDs[0], gm.playerHUDs[0].transform.parent) };
+            UnityEngine.Object.FindObjectOfType<Turret>().automatic = false;
+            Frames(320);
+            var titans = gm.GetActivePlayers();
+            Assert.Equal(2, titans.Length);
+            foreach (var t in titans) t.ReceiveDamage(MonsterData.HazardType.Piercing, 1000f);
+            Frames(1);
+            Assert.All(titans, t => Assert.False(t.IsAlive));
+        } finally { LabSpawner.singlePlayer = true; }
+    }
+
+    [Fact]
+    public void EachCinemaCutTiltsAboutItsViewAndStillAimsBelowTheHips() {
+        Play(false);
+        var cinema = Find("CinemaCamera").transform;
+        var hips = Titan.transform.Find("Hips");
+        float height = (float)typeof(GameplayCamera).GetField("monsterHeight", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(GameplayCamera.Instance);
+        for (int i = 0; i < 6; i++) {
+            GameplayCamera.Instance.ActivateCinemaCamera(i % 2 == 0);
+            Vector3 aim = hips.position + Vector3.down * height / 4 - cinema.position;
+            Assert.True((cinema.forward - aim.normalized).magnitude < 1e-4f, "cut " + i);
+        }
+    }
+
+    [Fact]
+    public void ALanceChainRunsEndToEndBackToItsLauncher() {
+        Play(false);
+        var torso = Titan.torso;
+        var launcher = new GameObject("Launcher").transform;
+        launcher.position = torso.position + new Vector3(0.3f, 0.4f, -3.1f);
+        var lance = UnityEngine.Object.Instantiate(Scenes.LancePrefab(), torso.position + Vector3.back * 1.2f, Quaternion.identity).GetComponent<Lance>();
+        lance.source = launcher;
+        lance.GetComponent<Rigidbody>().velocity = Vector3.forward * 10f;
+        Frames(3);
+        var links = UnityEngine.Object.FindObjectsOfType<CharacterJoint>().Where(j => j.name == "Chain(Clone)").Select(j => j.transform)
+            .OrderBy(t => Vector3.Distance(t.position, launcher.position)).ToArray();
+        Assert.True(links.Length > 2);
+        Assert.Equal(launcher.position, links[0].position);
+        for (int i = 1; i < links.Length; i++)
+            Assert.Equal(links[i].localScale.y, Vector3.Distance(links[i - 1].position, links[i].position), 3);
     }
 }
