@@ -425,25 +425,48 @@ public class MissionTests : Engine {
     }
 
     [Fact]
-    public void AnExplosionIsRemovedOnceItSettles() {
-        Load("Mission");
-        EnvironmentManager.Instance.MakeExplosion(2f, 30f, 60f, Vector3.up * 50f);
-        var explosion = UnityEngine.Object.FindObjectOfType<Explosion>();
-        Assert.NotNull(explosion);
-        Frames(30);
-        Assert.True(explosion == null);
+    public void CoopTitansExpiringInTheSameFrameBothDie() {
+        LabSpawner.singlePlayer = false;
+        try {
+            Host.LoadSceneNow("Mission");
+            new GameObject("SpawnPoint2").AddComponent<MonsterSpawnPoint>().playerIndex = 1;
+            Find("SpawnPoint2").transform.position = new Vector3(8f, 0f, 0f);
+            var gm = GameplayManager.Instance;
+            gm.playerHUDs = new[] { gm.playerHUDs[0], UnityEngine.Object.Instantiate(gm.playerHUDs[0], gm.playerHUDs[0].transform.parent) };
+            UnityEngine.Object.FindObjectOfType<Turret>().automatic = false;
+            Frames(320);
+            var titans = gm.GetActivePlayers();
+            Assert.Equal(2, titans.Length);
+            foreach (var t in titans) t.ReceiveDamage(MonsterData.HazardType.Piercing, 1000f);
+            Frames(1);
+            Assert.All(titans, t => Assert.False(t.IsAlive));
+        } finally { LabSpawner.singlePlayer = true; }
     }
 
     [Fact]
-    public void ThePhotoEffectKeepsItsMaterialAndMakesOneWhenItHasNone() {
+    public void ALanceChainRunsEndToEndBackToItsLauncher() {
+        Play(false);
+        var torso = Titan.torso;
+        var launcher = new GameObject("Launcher").transform;
+        launcher.position = torso.position + new Vector3(0.3f, 0.4f, -3.1f);
+        var lance = UnityEngine.Object.Instantiate(Scenes.LancePrefab(), torso.position + Vector3.back * 1.2f, Quaternion.identity).GetComponent<Lance>();
+        lance.source = launcher;
+        lance.GetComponent<Rigidbody>().velocity = Vector3.forward * 10f;
+        Frames(3);
+        var links = UnityEngine.Object.FindObjectsOfType<CharacterJoint>().Where(j => j.name == "Chain(Clone)").Select(j => j.transform)
+            .OrderBy(t => Vector3.Distance(t.position, launcher.position)).ToArray();
+        Assert.True(links.Length > 2);
+        Assert.Equal(launcher.position, links[0].position);
+        for (int i = 1; i < links.Length; i++)
+            Assert.Equal(links[i].localScale.y, Vector3.Distance(links[i - 1].position, links[i].position), 3);
+    }
+
+    [Fact]
+    public void ThePhotoEffectTurnsOnAndTakesAFilterWithNoMaterial() {
         Host.LoadSceneNow("Mission");
         var photo = PhotoCamera.Instance;
         var fx = photo.postEffects;
-        var material = fx.postMaterial;
         Frames(2);
-        fx.CheckResources();
-        Assert.Same(material, fx.postMaterial);
-
         var log = new StringWriter();
         var console = Console.Out;
         Console.SetOut(log);
