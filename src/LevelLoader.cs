@@ -47,8 +47,8 @@ public class LevelLoader : MonoBehaviour
             return false;
         }
 
-        // Writes to the shared mesh, so the terrain asset itself is changed. The collider is given
-        // the mesh again so it picks up the new vertices.
+        // Writes to the shared mesh, so the terrain asset itself is changed. The collider is cleared
+        // and given the mesh again so it rebuilds from the new vertices.
         Mesh terrainMesh = terrain.GetComponent<MeshFilter>().sharedMesh;
         Vector3[] readVertices = new Vector3[levelData.terrainVertices.Length];
         for (int i = 0; i < readVertices.Length; i++)
@@ -67,6 +67,7 @@ public class LevelLoader : MonoBehaviour
 
         terrainMesh.colors = readColours;
         terrainMesh.RecalculateNormals();
+        terrain.GetComponent<MeshCollider>().sharedMesh = null;
         terrain.GetComponent<MeshCollider>().sharedMesh = terrainMesh;
 
         LevelObject[] connectPowerLater = new LevelObject[levelData.levelObjects.Count];

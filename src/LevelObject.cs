@@ -29,6 +29,7 @@ public class LevelObject : MonoBehaviour
     private Vector3 prevPos;
     public Vector3 boundsOffset = Vector3.zero;
     public List<LevelObject> structuralDependents = new List<LevelObject>();
+    private LevelObject support;
 
     void CheckSelection()
     {
@@ -138,6 +139,10 @@ public class LevelObject : MonoBehaviour
             if (Physics.Raycast(initialPos + (Vector3.up * 50), Vector3.down, out RaycastHit hit, 200))
             {
                 transform.position = hit.point + boundsOffset;
+            }
+            else
+            {
+                transform.position = initialPos;
             }
         }
         else if (snapModeGround == GroundSnapMode.SeaLevel)
@@ -361,10 +366,16 @@ public class LevelObject : MonoBehaviour
 
     /// <summary>
     /// The ray starts 0.25 up so the surface right under the object is hit. The object registers as
-    /// a dependent of what it rests on, so it gets released when that object collapses.
+    /// a dependent of what it rests on, so it gets released when that object collapses; it leaves
+    /// the list of what it rested on before, so placing it again never lists it twice.
     /// </summary>
     public void PlaceSuccessful()
     {
+        if (support != null)
+        {
+            support.structuralDependents.Remove(this);
+        }
+        support = null;
         transform.position += Vector3.up * 0.25f;
         if(Physics.Raycast(transform.position, Vector3.down, out RaycastHit hit, 5))
         {
@@ -373,6 +384,7 @@ public class LevelObject : MonoBehaviour
             if(parentObject != null && parentObject != this)
             {
                 parentObject.structuralDependents.Add(this);
+                support = parentObject;
             }
         }
         transform.position -= Vector3.up * 0.25f;
@@ -429,7 +441,7 @@ public class LevelObject : MonoBehaviour
     }
 
     /// <summary>
-    /// A failed check returns early and leaves the object raised by 0.25.
+    /// The object is raised by 0.25 for the checks and lowered again whether they pass or fail.
     /// </summary>
     public bool CheckPlacement()
     {
@@ -445,6 +457,7 @@ public class LevelObject : MonoBehaviour
                 if (parentObject.stackingMode == StackingMode.None || parentObject.stackingMode == StackingMode.StackTop)
                 {
                     LevelEditorTool.Instance.ShowEditorWarning("Cannot stack on this object");
+                    transform.position -= Vector3.up * 0.25f;
                     return false;
                 }
             }
@@ -473,6 +486,7 @@ public class LevelObject : MonoBehaviour
                         if (hit.point.y != initialHeight2)
                         {
                             LevelEditorTool.Instance.ShowEditorWarning("Cannot build on uneven terrain");
+                            transform.position -= Vector3.up * 0.25f;
                             return false;
                         }
                     }

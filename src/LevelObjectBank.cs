@@ -56,9 +56,8 @@ public class LevelObjectBank : MonoBehaviour
             // and fails.
             int index = System.Array.IndexOf(levelObjectCategories, levelObjectCategories.FirstOrDefault(x => x.sType == sType));
 
-            // A category's list is created even when every prefab in it is excluded, so the
-            // ordering pass below gets lists for categories that have prefabs. A category with no
-            // prefabs at all stays null there.
+            // A category's list is created even when every prefab in it is excluded. A category
+            // with no prefabs at all gets an empty list in the ordering pass below.
             if(objectBanks[index] == null)
             {
                 objectBanks[index] = new List<GameObject>();
@@ -73,7 +72,7 @@ public class LevelObjectBank : MonoBehaviour
         for (int i = 0; i < objectBanks.Length; i++)
         {
             // Sorted ascending by sortOrder. OrderBy keeps prefab order when values are equal.
-            objectBanks[i] = objectBanks[i].OrderBy(g => g.GetComponent<LevelObject>().sortOrder).ToList();
+            objectBanks[i] = (objectBanks[i] ?? new List<GameObject>()).OrderBy(g => g.GetComponent<LevelObject>().sortOrder).ToList();
         }
     }
 }

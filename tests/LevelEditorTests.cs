@@ -409,6 +409,80 @@ public class LevelEditorTests : Engine {
     }
 
     [Fact]
+    public void AnObjectPlacedAgainOrMovedIsADependentOnlyOfWhatItRestsOn() {
+        Load("LevelEditor");
+        Place(0);
+        var block = Parent("Block").GetChild(0).GetComponent<LevelObject>();
+        Category(6);
+        Tap("UIEnter");
+        var tree = Parent("Prop").GetChild(0).GetComponent<LevelObject>();
+        Mode(LevelEditorTool.EditMode.CityEdit);
+        Move(0, 1);
+        Tap("UIEnter");
+        Tap("UIEnter");
+        Assert.Equal(new[] { tree }, block.structuralDependents);
+        Move(0, 1);
+        Tap("UIEnter");
+        Move(8, 0);
+        Tap("UIEnter");
+        Assert.Equal(new Vector3(8, 0, 0), tree.transform.position);
+        Assert.Empty(block.structuralDependents);
+    }
+
+    [Fact]
+    public void FailedPlacementChecksLeaveObjectsWhereTheyWere() {
+        Load("LevelEditor");
+        Place(6);
+        var selection = Object.FindObjectsOfType<LevelObject>().Single(o => o.transform.parent == null);
+        float y = selection.transform.position.y;
+        P.SetButton("UIEnter", true);
+        Frames(1);
+        Assert.Equal("CANNOT STACK ON THIS OBJECT", Error);
+        Assert.Equal(y, selection.transform.position.y);
+        P.SetButton("UIEnter", false);
+
+        Move(8, 0);
+        Place(2);
+        var building = Parent("Building").GetChild(0).GetComponent<ProceduralStructure>();
+        building.transform.position += Vector3.up * 5f;
+        building.PlacementCheckForParent();
+        Assert.Equal(5f, building.transform.position.y, 3);
+    }
+
+    [Fact]
+    public void StairsStandOutsideTheirOwnDoor() {
+        Load("LevelEditor");
+        Place(2);
+        var building = Parent("Building").GetChild(0).GetComponent<ProceduralStructure>();
+        var lo = building.GetComponent<LevelObject>();
+        lo.width.value = 3; lo.depth.value = 3; lo.height.value = 3;
+        building.entranceFloor = 1;
+        building.doorCount = 3;
+        building.EditorGenerate();
+        var facing = building.GetComponentsInChildren<Transform>().Where(t => t.name == "Stairs")
+            .Select(t => new Vector3(Mathf.Round(t.forward.x), 0f, Mathf.Round(t.forward.z))).OrderBy(v => v.x * 3 + v.z);
+        Assert.Equal(new[] { Vector3.left, Vector3.back, Vector3.forward }, facing);
+    }
+
+    [Fact]
+    public void ARoadRegeneratedByANeighbourKeepsOneNodePerExit() {
+        Load("LevelEditor");
+        Place(1);
+        Move(4, 0); Tap("UIEnter");
+        Move(0, 4); Tap("UIEnter");
+        var first = Parent("Road").GetChild(0);
+        Assert.Equal(new[] { "TrafficNodeRight" }, first.GetComponentsInChildren<TrafficNode>().Select(n => n.name));
+    }
+
+    [Fact]
+    public void ABankWithNoPrefabInACategoryGivesItAnEmptyList() {
+        Load("LevelEditor");
+        var prefabs = LevelObjectBank.Instance.prefabs.Where(p => p.GetComponent<LevelObject>().sType != LevelObject.SerializableType.Development).ToArray();
+        var bank = Object.Instantiate(Host.NewPrefab("Bank", go => go.AddComponent<LevelObjectBank>().prefabs = prefabs)).GetComponent<LevelObjectBank>();
+        Assert.Empty(bank.objectBanks.Last());
+    }
+
+    [Fact]
     public void LoadingRefusesAMissingFileAndForeignTypes() {
         Load("LevelEditor");
         Assert.False(LevelLoader.LoadLevel(LevelFile("nowhere"), Find("Terrain"), out _));
