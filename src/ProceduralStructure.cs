@@ -680,9 +680,9 @@ public class ProceduralStructure : Destructible
                                     }
                                     else if (x == width - 1)
                                     {
-                                        right = Vector3.forward * spacing * ((depth / 2f) + .5f);
-                                        up = Vector3.left * ((spacing * width / 2) - 0.5f);
-                                        up += (Vector3.right * spacing / 2);
+                                        right = Vector3.right * spacing * ((width / 2f) + .5f);
+                                        up = Vector3.back * ((spacing * depth / 2) - 0.5f);
+                                        up += (Vector3.forward * spacing / 2);
                                     }
                                     else if (x == 0)
                                     {
@@ -692,9 +692,9 @@ public class ProceduralStructure : Destructible
                                     }
                                     else if (z == depth - 1)
                                     {
-                                        right = Vector3.right * spacing * ((width / 2f) + .5f);
-                                        up = Vector3.back * ((spacing * depth / 2) - 0.5f);
-                                        up += (Vector3.forward * spacing / 2);
+                                        right = Vector3.forward * spacing * ((depth / 2f) + .5f);
+                                        up = Vector3.left * ((spacing * width / 2) - 0.5f);
+                                        up += (Vector3.right * spacing / 2);
                                     }
 
                                     stairs.transform.forward = right;
@@ -811,6 +811,10 @@ public class ProceduralStructure : Destructible
                 structure.GenerateStructure(false);
                 return;
             }
+        }
+        else
+        {
+            transform.position -= Vector3.up;
         }
 
         if (!groundFloor)

@@ -155,6 +155,10 @@ public class RoadSection : MonoBehaviour {
 
 		}
 
+		// Lamps and traffic nodes from an earlier run are cleared first, as the editor also sends
+		// this to neighbours after a placement.
+		GetComponent<LevelObject> ().CleanupChildren ();
+
 		// A lamp is placed only where the probe hit something that is neither Ground nor Road; an
 		// empty probe places no lamp.
 		if (lampPrefab) {
@@ -357,13 +361,13 @@ public class RoadSection : MonoBehaviour {
 		if (!tunnelConnection) {
 			RoadSection[] sections = GameObject.FindObjectsOfType<RoadSection> ();
 			for (int i = 0; i < sections.Length; i++) {
-				// A tunnel counts as a target when it has a node with no links. The break only
-				// leaves the inner loop, so a later matching tunnel replaces an earlier one. The
-				// result is cached for later vehicles.
+				// A tunnel counts as a target when it has a linked node for the vehicle to come
+				// out on. The break only leaves the inner loop, so a later matching tunnel replaces
+				// an earlier one. The result is cached for later vehicles.
 				if (sections [i].tunnel && sections [i] != this) {
 					TrafficNode[] tn = sections [i].GetComponentsInChildren<TrafficNode> ();
 					for (int n = 0; n < tn.Length; n++) {
-						if (tn [n].connectedNodes.Length == 0) {
+						if (tn [n].connectedNodes.Length > 0) {
 							tunnelConnection = sections [i];
 							break;
 						}
@@ -393,8 +397,8 @@ public class RoadSection : MonoBehaviour {
 				break;
 			}
 		}
-		// It reappears 2 units behind the first linked node of the target tunnel; if that tunnel
-		// has no linked node, targetNode stays null here.
+		// It reappears 2 units behind the first linked node of the target tunnel, which
+		// DeferToTunnel chose for having one.
 		vehicle.transform.position = targetNode.transform.position - targetNode.transform.forward * 2f;
 		Car c = vehicle.GetComponent<Car>(); 
 		vehicle.gameObject.SetActive (true);

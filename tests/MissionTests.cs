@@ -325,6 +325,21 @@ public class MissionTests : Engine {
     }
 
     [Fact]
+    public void AVehicleAtATunnelMouthComesOutOfATunnelWithALinkedNode() {
+        Load("Mission");
+        var truck = Get<EnemyVehicle>("City/EnemyVehicle");
+        foreach (int i in new[] { 2, 5, 6 }) Get<RoadSection>("City/Road" + i).tunnel = true;
+        var mouth = Get<TrafficNode>("City/Road2/TrafficNodeLeft");
+        mouth.connectedNodes = new TrafficNode[0];
+        foreach (var n in Find("City/Road5").GetComponentsInChildren<TrafficNode>()) n.connectedNodes = new TrafficNode[0];
+        Assert.Null(mouth.GetBestTarget(Vector3.left, truck.gameObject));
+        Assert.False(truck.gameObject.activeSelf);
+        Frames(101);
+        Assert.True(truck.gameObject.activeSelf);
+        Assert.Same(Find("City/Road6/TrafficNodeLeft").transform, truck.target);
+    }
+
+    [Fact]
     public void TruckFollowsTheRoadTowardTheTitanAndBurnsThenExplodesWhenHit() {
         Play(false);
         var car = Get<EnemyVehicle>("City/EnemyVehicle");
