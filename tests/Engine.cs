@@ -27,6 +27,15 @@ public abstract class Engine : IDisposable {
         Assert.True(done());
     }
 
+    /// <summary>What the engine prints (logs, caught exceptions) while run runs.</summary>
+    protected static string Logged(Action run) {
+        var log = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(log);
+        try { run(); } finally { Console.SetOut(console); }
+        return log.ToString();
+    }
+
     public void Dispose() {
         Host.Reset();
         try { Directory.Delete(data, true); } catch (IOException) { }

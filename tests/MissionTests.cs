@@ -395,10 +395,7 @@ public class MissionTests : Engine {
 
     [Fact]
     public void TimeAndWeatherAreSetAtTheStartAndAStormStartsOnce() {
-        var log = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(log);
-        try {
+        string log = Logged(() => {
             Load("Mission");
             var env = EnvironmentManager.Instance;
             Assert.Contains((int)env.hour, env.desiredHours);
@@ -409,8 +406,8 @@ public class MissionTests : Engine {
             env.AdjustTime(1);
             Assert.True(env.rain.isPlaying);
             Frames(1);
-        } finally { Console.SetOut(console); }
-        Assert.Single(log.ToString().Split('\n'), l => l.Contains("A storm is brewing"));
+        });
+        Assert.Single(log.Split('\n'), l => l.Contains("A storm is brewing"));
     }
 
     [Fact]
@@ -482,16 +479,12 @@ public class MissionTests : Engine {
         var photo = PhotoCamera.Instance;
         var fx = photo.postEffects;
         Frames(2);
-        var log = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(log);
-        try {
+        Assert.DoesNotContain("Exception", Logged(() => {
             fx.enabled = false;
             fx.postMaterial = null;
             fx.enabled = true;
             photo.ChangeFilter(1);
-        } finally { Console.SetOut(console); }
-        Assert.DoesNotContain("Exception", log.ToString());
+        }));
         Assert.Equal("Filters/Noir", fx.postMaterial.shader.name);
     }
 }

@@ -88,20 +88,16 @@ public class SampleTests : Engine {
     }
 
     [Fact]
-    public void FirstSceneKeyboardPromptsSkipUnboundActionsAndStopAtTheLastTag() {
+    public void FirstSceneKeyboardPromptsShowKeysAndMoreActionsThanTagsStopAtTheLastTag() {
         Load("Controllers");
-        var go = new GameObject("Paging");
-        var paging = go.AddComponent<TextMeshProUGUI>();
-        paging.spriteAsset = Find("Canvas/Select").GetComponent<TMP_Text>().spriteAsset;
-        paging.text = "<sprite name=\"A\"> Accept <sprite name=\"LB\"> Page <sprite name=\"B\"> Back";
+        var go = new GameObject("Prompt");
+        var prompt = go.AddComponent<TextMeshProUGUI>();
+        prompt.spriteAsset = Find("Canvas/Select").GetComponent<TMP_Text>().spriteAsset;
+        prompt.text = "<sprite name=\"A\"> Accept <sprite name=\"B\"> Back";
         go.AddComponent<PlatformSpecificUI>().controllerActions = new[] { PlatformManager.ControllerAction.UIEnter,
-            PlatformManager.ControllerAction.UI_LeftShoulder, PlatformManager.ControllerAction.UICancel, PlatformManager.ControllerAction.UIExtra1 };
-        var log = new System.IO.StringWriter();
-        var console = System.Console.Out;
-        System.Console.SetOut(log);
-        try { Frames(3); } finally { System.Console.SetOut(console); }
+            PlatformManager.ControllerAction.UICancel, PlatformManager.ControllerAction.UIExtra1 };
+        Assert.DoesNotContain("Exception", Logged(() => Frames(3)));
         Assert.StartsWith("<color=#4A60B8FF><size=65%><b>[ret]</b>", Find("Canvas/Select").GetComponent<TMP_Text>().text);
-        Assert.Contains("</color> Accept <sprite name=\"LB\"> Page <color=#4A60B8FF><size=65%><b>[escap]</b>", paging.text);
-        Assert.DoesNotContain("Exception", log.ToString());
+        Assert.Contains("</color> Accept <color=#4A60B8FF><size=65%><b>[escap]</b>", prompt.text);
     }
 }

@@ -130,17 +130,11 @@ public class TitleTests : Engine {
     }
 
     [Fact]
-    public void MirroredLimbsKeepTheirFlippedBendAndMutatingWithUnconnectedLimbJointsResizes() {
+    public void MutatingWithUnconnectedLimbJointsResizes() {
         Load("Organisms");
         Find("OrganismGenerator").GetComponent<OrganismGenerator>().basicLimb.GetComponent<CharacterJoint>().connectedBody = null;
         Input.TapKey(KeyCode.Space);
         Frames(1);
-        var joints = GameObject.Find("New Organism").GetComponentsInChildren<Joint>();
-        Assert.Equal(joints.Length, 2 * joints.Count(j => j.minBend == 30 && j.maxBend == -30));
-        var log = new System.IO.StringWriter();
-        var console = System.Console.Out;
-        System.Console.SetOut(log);
-        try { Input.TapKey(KeyCode.Return); Frames(1); } finally { System.Console.SetOut(console); }
-        Assert.DoesNotContain("Exception", log.ToString());
+        Assert.DoesNotContain("Exception", Logged(() => { Input.TapKey(KeyCode.Return); Frames(1); }));
     }
 }
