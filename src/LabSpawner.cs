@@ -958,8 +958,7 @@ public class LabSpawner : MonoBehaviour
 		}
 		else
 		{
-			StopCoroutine(autoMutation);
-			autoMutation = null;
+			StopAutoMutate();
 		}
 	}
 

@@ -320,7 +320,7 @@ public class SaveManager : MonoBehaviour
 
         pendingSaveData.currentSaveSlot = slot;
 
-        if (LabSpawner.Instance.GetActiveMonster() == null && MissionManager.Instance.GetCurrentMission().missionType == Mission.MissionType.Tutorial)
+        if (LabSpawner.Instance.GetActiveMonster() == null && MissionManager.Instance.GetCurrentMission() != null && MissionManager.Instance.GetCurrentMission().missionType == Mission.MissionType.Tutorial)
         {
             MonsterData monsterData = MonsterManager.Instance.activeMonster.GetComponent<MonsterData>();
             monsterData.currentSaveSlot = slot;
@@ -456,7 +456,15 @@ public class SaveManager : MonoBehaviour
                 {
                     BinaryFormatter formatter = new BinaryFormatter();
                     var cloud = (PlayerSettings)formatter.Deserialize(mStream);
-                    playerSettings = cloud;
+                    //an older build's copy has fewer settings, so it goes over the padded ones
+                    if (cloud.savedSettings.Length < playerSettings.savedSettings.Length)
+                    {
+                        Array.Copy(cloud.savedSettings, playerSettings.savedSettings, cloud.savedSettings.Length);
+                    }
+                    else
+                    {
+                        playerSettings = cloud;
+                    }
                 }
             }
         }
@@ -1110,7 +1118,7 @@ public class SaveManager : MonoBehaviour
         }
         else if (gameProgress.slotDowntime.Length < saveSlots)
         {
-            gameProgress.slotDowntime = new int[saveSlots];
+            Array.Resize(ref gameProgress.slotDowntime, saveSlots);
         }
 
         if (gameProgress.storyUnlocked == 0)
