@@ -642,9 +642,9 @@ public class MonsterData : MonoBehaviour {
             }
             newData.parts[i].scale = Utilities.SavedVector3Lerp(sdOne, sdTwo, weighting);
 			string name = newData.parts[i].name;
-			// Weighting is re-rolled after every part not named "Right", so a left part and the
-			// right part that follows it in the list share one blend and stay symmetric; this
-			// relies on the saved part order.
+			// Weighting is re-rolled after every part not named "Right", so a right part and the
+			// left part that follows it in the list share one blend and stay symmetric; this
+			// relies on the saved part order (GetBodyParts lists the right part first).
 			if (!name.Contains("Right")) {
 				weighting = Random.Range(0.1f, 0.9f);
 			}

@@ -1625,7 +1625,7 @@ public class Mutator : MonoBehaviour
         int[] greenPolarity = new int[mapCount];
         for (int i = 0; i < mapCount; i++)
         {
-            greenPolarity[i] = (UnityEngine.Random.value > 0f) ? 1 : -1;
+            greenPolarity[i] = (UnityEngine.Random.value > 0.5f) ? 1 : -1;
             float total = 0;
             for (int j = 0; j < 6; j++)
             {
