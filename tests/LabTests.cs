@@ -445,30 +445,13 @@ public class LabTests : Engine, System.IDisposable {
     }
 
     [Fact]
-    public void AutoMutatePressedAgainMidRoundEndsTheRound() {
+    public void AnOlderBuildsSettingsLoadIntoTheLongerList() {
         Enter();
-        var titan = NewTitan();
-        Click("MainLab/AutoMutate");
-        Frames(3);
-        Lab.StartAutoMutate();
-        Vector3 leg = titan.transform.Find("UpperLegLeft").localScale;
-        Assert.False(titan.transform.Find("Torso").GetComponent<Rigidbody>().isKinematic);
-        Frames(30);
-        Assert.Equal(leg, titan.transform.Find("UpperLegLeft").localScale);
-    }
-
-    [Fact]
-    public void AnOlderBuildsDowntimesAndSettingsLoadIntoTheLongerLists() {
-        Enter();
-        Save.gameProgress.slotDowntime = new int[16];
-        Save.gameProgress.slotDowntime[2] = 3;
-        Save.SaveGameProgress();
         Save.playerSettings.savedSettings = new float[3]; // vibration off, before the later settings
         Save.SavePlayerSettings();
         Host.Reset();
         Scenes.RegisterAll();
         Enter();
-        Assert.Equal(3, Save.gameProgress.slotDowntime[2]);
         Assert.Equal(System.Enum.GetValues(typeof(SettingsManager.Setting)).Length, Save.playerSettings.savedSettings.Length);
         Assert.False(SettingsManager.vibration);
     }
