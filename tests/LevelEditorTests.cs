@@ -156,6 +156,8 @@ public class LevelEditorTests : Engine {
         Place(1);
         Move(4, 0); Tap("UIEnter");
         Move(0, 4); Tap("UIEnter");
+        // Placing the corner regenerates the first road: it keeps one node for its one exit.
+        Assert.Equal(new[] { "TrafficNodeRight" }, Parent("Road").GetChild(0).GetComponentsInChildren<TrafficNode>().Select(n => n.name));
         Move(-4, 0); Tap("UIEnter");
         var roads = Parent("Road").Cast<Transform>().ToArray();
         Assert.Equal(4, roads.Length);
@@ -462,16 +464,6 @@ public class LevelEditorTests : Engine {
         var facing = building.GetComponentsInChildren<Transform>().Where(t => t.name == "Stairs")
             .Select(t => new Vector3(Mathf.Round(t.forward.x), 0f, Mathf.Round(t.forward.z))).OrderBy(v => v.x * 3 + v.z);
         Assert.Equal(new[] { Vector3.left, Vector3.back, Vector3.forward }, facing);
-    }
-
-    [Fact]
-    public void ARoadRegeneratedByANeighbourKeepsOneNodePerExit() {
-        Load("LevelEditor");
-        Place(1);
-        Move(4, 0); Tap("UIEnter");
-        Move(0, 4); Tap("UIEnter");
-        var first = Parent("Road").GetChild(0);
-        Assert.Equal(new[] { "TrafficNodeRight" }, first.GetComponentsInChildren<TrafficNode>().Select(n => n.name));
     }
 
     [Fact]
