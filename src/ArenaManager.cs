@@ -415,41 +415,41 @@ public class ArenaManager : MonoBehaviour
 	/// </summary>
 	private void EvaluateScores()
 	{
-		int num = 0;
-		int num2 = -1;
+		int topScore = 0;
+		int leader = -1;
 
 		for (int i = 0; i < playerCount; i++)
 		{
-			if (playerScores[i] > num)
+			if (playerScores[i] > topScore)
 			{
-				num = playerScores[i];
-				num2 = i;
+				topScore = playerScores[i];
+				leader = i;
 			}
 		}
 
-		if (num2 == -1)
+		if (leader == -1)
 		{
 			SuddenDeath();
 		}
 		else
 		{
-			int num3 = 0;
+			int playersOnTopScore = 0;
 
 			for (int j = 0; j < playerCount; j++)
 			{
-				if (playerScores[j] == num)
+				if (playerScores[j] == topScore)
 				{
-					num3++;
+					playersOnTopScore++;
 				}
 			}
 
-			if (num3 > 1)
+			if (playersOnTopScore > 1)
 			{
 				SuddenDeath();
 			}
 			else
 			{
-				GameOver(num2);
+				GameOver(leader);
 			}
 		}
 	}
