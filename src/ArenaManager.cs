@@ -607,17 +607,17 @@ public class ArenaManager : MonoBehaviour
 	/// </summary>
 	public bool IsFinalPlayer()
 	{
-		int num = 0;
+		int enabledPlayers = 0;
 
 		for (int i = 0; i < playerCount; i++)
 		{
 			if (players[i].enabled)
 			{
-				num++;
+				enabledPlayers++;
 			}
 		}
 
-		if (num <= 1)
+		if (enabledPlayers <= 1)
 		{
 			return true;
 		}
