@@ -105,8 +105,8 @@ public class ArenaManager : MonoBehaviour
 		// without waiting for a button.
 		if (randomMode)
 		{
-			int num = Random.Range(0, modesParent.childCount);
-			modesParent.GetChild(num).gameObject.SetActive(true);
+			int modeIndex = Random.Range(0, modesParent.childCount);
+			modesParent.GetChild(modeIndex).gameObject.SetActive(true);
 		}
 
 		arenaModeButtonsParent.gameObject.SetActive(true);
@@ -115,15 +115,15 @@ public class ArenaManager : MonoBehaviour
 		// configures the arena from its own Start.
 		for (int i = 0; i < modesParent.childCount; i++)
 		{
-			GameObject gameObject = (GameObject)Object.Instantiate(arenaModeButtonPrefab);
-			gameObject.transform.parent = arenaModeButtonsParent.GetComponentInChildren<GridLayoutGroup>().transform;
-			gameObject.transform.localScale = Vector3.one;
-			gameObject.transform.localPosition = Vector3.zero;
-			gameObject.transform.localRotation = Quaternion.identity;
-			UIButton component = gameObject.GetComponent<UIButton>();
-			component.enableOnSubmit = modesParent.GetChild(i).gameObject;
-			gameObject.GetComponent<TMP_Text>().text = modesParent.GetChild(i).GetComponent<ArenaModeBase>().displayName;
-			gameObject.GetComponentInChildren<Image>().sprite = modesParent.GetChild(i).GetComponent<ArenaModeBase>().modeIcon;
+			GameObject modeButton = (GameObject)Object.Instantiate(arenaModeButtonPrefab);
+			modeButton.transform.parent = arenaModeButtonsParent.GetComponentInChildren<GridLayoutGroup>().transform;
+			modeButton.transform.localScale = Vector3.one;
+			modeButton.transform.localPosition = Vector3.zero;
+			modeButton.transform.localRotation = Quaternion.identity;
+			UIButton uiButton = modeButton.GetComponent<UIButton>();
+			uiButton.enableOnSubmit = modesParent.GetChild(i).gameObject;
+			modeButton.GetComponent<TMP_Text>().text = modesParent.GetChild(i).GetComponent<ArenaModeBase>().displayName;
+			modeButton.GetComponentInChildren<Image>().sprite = modesParent.GetChild(i).GetComponent<ArenaModeBase>().modeIcon;
 		}
 
 		arenaModeButtonsParent.GetComponent<UIAutofocus>().enabled = true;
