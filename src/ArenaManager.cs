@@ -115,7 +115,7 @@ public class ArenaManager : MonoBehaviour
 		// configures the arena from its own Start.
 		for (int i = 0; i < modesParent.childCount; i++)
 		{
-			GameObject modeButton = (GameObject)Object.Instantiate(arenaModeButtonPrefab);
+			GameObject modeButton = Object.Instantiate(arenaModeButtonPrefab);
 			modeButton.transform.parent = arenaModeButtonsParent.GetComponentInChildren<GridLayoutGroup>().transform;
 			modeButton.transform.localScale = Vector3.one;
 			modeButton.transform.localPosition = Vector3.zero;
