@@ -655,32 +655,32 @@ public class ArenaManager : MonoBehaviour
 	{
 		ArenaBounds[] bounds = currentArenaModeBase.transform.GetComponentsInChildren<ArenaBounds>(true);
 
-		int index = -1;
+		int activeIndex = -1;
 
 		for (int i = 0; i < bounds.Length; i++)
 		{
 			if (bounds[i].gameObject.activeSelf)
 			{
-				index = i;
+				activeIndex = i;
 				break;
 			}
 		}
 
-		int index2 = index;
+		int nextIndex = activeIndex;
 
 		// Chooses a checkpoint different from the current one. With only one bounds object and it
 		// active, this loop never ends.
-		while (index2 == index)
+		while (nextIndex == activeIndex)
 		{
-			index2 = UnityEngine.Random.Range(0, bounds.Length);
+			nextIndex = UnityEngine.Random.Range(0, bounds.Length);
 		}
 
-		if (index >= 0)
-			bounds[index].gameObject.SetActive(false);
+		if (activeIndex >= 0)
+			bounds[activeIndex].gameObject.SetActive(false);
 
-		bounds[index2].gameObject.SetActive(true);
+		bounds[nextIndex].gameObject.SetActive(true);
 
-		bounds[index2].ResetTrigger();
+		bounds[nextIndex].ResetTrigger();
 	}
 
 	public void ChangeCarrier(PlayerController pc)
