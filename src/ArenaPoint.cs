@@ -25,9 +25,9 @@ public class ArenaPoint : MonoBehaviour
 		// scored keeps a piece from being cashed out twice before Destroy takes effect.
 		if (!scored)
 		{
-			string name = LayerMask.LayerToName(collision.gameObject.layer);
+			string layerName = LayerMask.LayerToName(collision.gameObject.layer);
 
-			if (name == "Terrain" || name == "Ground")
+			if (layerName == "Terrain" || layerName == "Ground")
 				CashOut();
 		}
 	}
