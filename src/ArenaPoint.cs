@@ -13,11 +13,11 @@ public class ArenaPoint : MonoBehaviour
 	/// The index only marks the piece as scorable; AwardMiniPoint always credits the current
 	/// attacker.
 	/// </summary>
-	public void AssignPlayer(Material m, int newPlayerIndex)
+	public void AssignPlayer(Material material, int newPlayerIndex)
 	{
 		playerIndex = newPlayerIndex;
 
-		GetComponent<MeshRenderer>().sharedMaterial = m;
+		GetComponent<MeshRenderer>().sharedMaterial = material;
 	}
 
 	private void OnCollisionEnter(Collision collision)
