@@ -105,8 +105,8 @@ public class ArenaManager : MonoBehaviour
 		// without waiting for a button.
 		if (randomMode)
 		{
-			int num = Random.Range(0, modesParent.childCount);
-			modesParent.GetChild(num).gameObject.SetActive(true);
+			int modeIndex = Random.Range(0, modesParent.childCount);
+			modesParent.GetChild(modeIndex).gameObject.SetActive(true);
 		}
 
 		arenaModeButtonsParent.gameObject.SetActive(true);
@@ -115,15 +115,15 @@ public class ArenaManager : MonoBehaviour
 		// configures the arena from its own Start.
 		for (int i = 0; i < modesParent.childCount; i++)
 		{
-			GameObject gameObject = (GameObject)Object.Instantiate(arenaModeButtonPrefab);
-			gameObject.transform.parent = arenaModeButtonsParent.GetComponentInChildren<GridLayoutGroup>().transform;
-			gameObject.transform.localScale = Vector3.one;
-			gameObject.transform.localPosition = Vector3.zero;
-			gameObject.transform.localRotation = Quaternion.identity;
-			UIButton component = gameObject.GetComponent<UIButton>();
-			component.enableOnSubmit = modesParent.GetChild(i).gameObject;
-			gameObject.GetComponent<TMP_Text>().text = modesParent.GetChild(i).GetComponent<ArenaModeBase>().displayName;
-			gameObject.GetComponentInChildren<Image>().sprite = modesParent.GetChild(i).GetComponent<ArenaModeBase>().modeIcon;
+			GameObject modeButton = Object.Instantiate(arenaModeButtonPrefab);
+			modeButton.transform.parent = arenaModeButtonsParent.GetComponentInChildren<GridLayoutGroup>().transform;
+			modeButton.transform.localScale = Vector3.one;
+			modeButton.transform.localPosition = Vector3.zero;
+			modeButton.transform.localRotation = Quaternion.identity;
+			UIButton uiButton = modeButton.GetComponent<UIButton>();
+			uiButton.enableOnSubmit = modesParent.GetChild(i).gameObject;
+			modeButton.GetComponent<TMP_Text>().text = modesParent.GetChild(i).GetComponent<ArenaModeBase>().displayName;
+			modeButton.GetComponentInChildren<Image>().sprite = modesParent.GetChild(i).GetComponent<ArenaModeBase>().modeIcon;
 		}
 
 		arenaModeButtonsParent.GetComponent<UIAutofocus>().enabled = true;
@@ -415,41 +415,41 @@ public class ArenaManager : MonoBehaviour
 	/// </summary>
 	private void EvaluateScores()
 	{
-		int num = 0;
-		int num2 = -1;
+		int topScore = 0;
+		int leader = -1;
 
 		for (int i = 0; i < playerCount; i++)
 		{
-			if (playerScores[i] > num)
+			if (playerScores[i] > topScore)
 			{
-				num = playerScores[i];
-				num2 = i;
+				topScore = playerScores[i];
+				leader = i;
 			}
 		}
 
-		if (num2 == -1)
+		if (leader == -1)
 		{
 			SuddenDeath();
 		}
 		else
 		{
-			int num3 = 0;
+			int playersOnTopScore = 0;
 
 			for (int j = 0; j < playerCount; j++)
 			{
-				if (playerScores[j] == num)
+				if (playerScores[j] == topScore)
 				{
-					num3++;
+					playersOnTopScore++;
 				}
 			}
 
-			if (num3 > 1)
+			if (playersOnTopScore > 1)
 			{
 				SuddenDeath();
 			}
 			else
 			{
-				GameOver(num2);
+				GameOver(leader);
 			}
 		}
 	}
@@ -607,17 +607,17 @@ public class ArenaManager : MonoBehaviour
 	/// </summary>
 	public bool IsFinalPlayer()
 	{
-		int num = 0;
+		int enabledPlayers = 0;
 
 		for (int i = 0; i < playerCount; i++)
 		{
 			if (players[i].enabled)
 			{
-				num++;
+				enabledPlayers++;
 			}
 		}
 
-		if (num <= 1)
+		if (enabledPlayers <= 1)
 		{
 			return true;
 		}
@@ -655,32 +655,32 @@ public class ArenaManager : MonoBehaviour
 	{
 		ArenaBounds[] bounds = currentArenaModeBase.transform.GetComponentsInChildren<ArenaBounds>(true);
 
-		int index = -1;
+		int activeIndex = -1;
 
 		for (int i = 0; i < bounds.Length; i++)
 		{
 			if (bounds[i].gameObject.activeSelf)
 			{
-				index = i;
+				activeIndex = i;
 				break;
 			}
 		}
 
-		int index2 = index;
+		int nextIndex = activeIndex;
 
 		// Chooses a checkpoint different from the current one. With only one bounds object and it
 		// active, this loop never ends.
-		while (index2 == index)
+		while (nextIndex == activeIndex)
 		{
-			index2 = UnityEngine.Random.Range(0, bounds.Length);
+			nextIndex = UnityEngine.Random.Range(0, bounds.Length);
 		}
 
-		if (index >= 0)
-			bounds[index].gameObject.SetActive(false);
+		if (activeIndex >= 0)
+			bounds[activeIndex].gameObject.SetActive(false);
 
-		bounds[index2].gameObject.SetActive(true);
+		bounds[nextIndex].gameObject.SetActive(true);
 
-		bounds[index2].ResetTrigger();
+		bounds[nextIndex].ResetTrigger();
 	}
 
 	public void ChangeCarrier(PlayerController pc)

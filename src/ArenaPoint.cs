@@ -13,11 +13,11 @@ public class ArenaPoint : MonoBehaviour
 	/// The index only marks the piece as scorable; AwardMiniPoint always credits the current
 	/// attacker.
 	/// </summary>
-	public void AssignPlayer(Material m, int newPlayerIndex)
+	public void AssignPlayer(Material material, int newPlayerIndex)
 	{
 		playerIndex = newPlayerIndex;
 
-		GetComponent<MeshRenderer>().sharedMaterial = m;
+		GetComponent<MeshRenderer>().sharedMaterial = material;
 	}
 
 	private void OnCollisionEnter(Collision collision)
@@ -25,9 +25,9 @@ public class ArenaPoint : MonoBehaviour
 		// scored keeps a piece from being cashed out twice before Destroy takes effect.
 		if (!scored)
 		{
-			string name = LayerMask.LayerToName(collision.gameObject.layer);
+			string layerName = LayerMask.LayerToName(collision.gameObject.layer);
 
-			if (name == "Terrain" || name == "Ground")
+			if (layerName == "Terrain" || layerName == "Ground")
 				CashOut();
 		}
 	}
