@@ -289,7 +289,7 @@ public class Foot : MonoBehaviour
             MutablePart myMutablePart = GetComponent<MutablePart>();
 
             Material mat = m.GetMonsterMaterial();
-            Mesh digitMesh = m.meshInstances[10];
+            Mesh digitMesh = m.meshInstances[(int)Mutator.BodyPart.Digit];
 
             foreach (Transform t in digitConfigs[configIndex].digitSlots)
             {
