@@ -1250,10 +1250,10 @@ public class PlayerController : MonoBehaviour
         while (timer < 1f)
         {
             timer += Time.deltaTime;
-            float delta = Time.timeScale;
+            float timeScale = Time.timeScale;
             // Forces are scaled per frame by time scale rather than by delta time, so a
             // slow-motion frame pushes proportionally less.
-            hips.AddForce((-hips.transform.forward * 15f + Vector3.down * 25f) * delta, ForceMode.VelocityChange);
+            hips.AddForce((-hips.transform.forward * 15f + Vector3.down * 25f) * timeScale, ForceMode.VelocityChange);
             yield return null;
             // The value is set after each yield, so stamina never recharges while the move runs.
             // This line is shared by every timed special below.
@@ -1312,8 +1312,8 @@ public class PlayerController : MonoBehaviour
         while (timer < 1f)
         {
             timer += Time.deltaTime;
-            float delta = Time.timeScale;
-            hips.AddTorque(hips.transform.up * 150f * delta, ForceMode.VelocityChange);
+            float timeScale = Time.timeScale;
+            hips.AddTorque(hips.transform.up * 150f * timeScale, ForceMode.VelocityChange);
             yield return null;
             staminaCooldown = 1f;
         }
@@ -1344,8 +1344,8 @@ public class PlayerController : MonoBehaviour
         {
             // Timer runs at double speed, so the flop lasts half a second.
             timer += Time.deltaTime * 2f;
-            float delta = Time.timeScale;
-            torso.AddForce(Vector3.down * 10f * delta, ForceMode.VelocityChange);
+            float timeScale = Time.timeScale;
+            torso.AddForce(Vector3.down * 10f * timeScale, ForceMode.VelocityChange);
             yield return null;
             staminaCooldown = 1f;
         }
@@ -1368,11 +1368,11 @@ public class PlayerController : MonoBehaviour
         {
             // Steamroller lasts 4 s and has no trailing lockout.
             timer += Time.deltaTime / 4f;
-            float delta = Time.timeScale;
+            float timeScale = Time.timeScale;
 
-            hips.AddForce(Vector3.down * delta, ForceMode.VelocityChange);
-            torso.AddForce(Vector3.down * delta, ForceMode.VelocityChange);
-            hips.AddTorque(hips.transform.up * 100f * delta, ForceMode.VelocityChange);
+            hips.AddForce(Vector3.down * timeScale, ForceMode.VelocityChange);
+            torso.AddForce(Vector3.down * timeScale, ForceMode.VelocityChange);
+            hips.AddTorque(hips.transform.up * 100f * timeScale, ForceMode.VelocityChange);
             yield return null;
             staminaCooldown = 1f;
         }
@@ -1393,12 +1393,12 @@ public class PlayerController : MonoBehaviour
             // Tantrum lasts 5 s. Left feet and hands move in phase against the right feet,
             // following a sine wave at 10 radians per second of real time.
             timer += Time.deltaTime / 5f;
-            float delta = Time.timeScale;
+            float timeScale = Time.timeScale;
 
-            hips.AddForce(Vector3.down * 5f * delta, ForceMode.Impulse);
+            hips.AddForce(Vector3.down * 5f * timeScale, ForceMode.Impulse);
 
             float sin = Mathf.Sin(Time.realtimeSinceStartup * 10f);
-            sin *= 5f * delta;
+            sin *= 5f * timeScale;
             for (int i = 0; i < leftFeet.Length; i++)
             {
                 leftFeet[i].GetComponent<Rigidbody>().AddForce(Vector3.up * sin, ForceMode.VelocityChange);
