@@ -1110,8 +1110,8 @@ public class PlayerController : MonoBehaviour
                 acidPuddle.transform.position = fireBreath.transform.position;
                 acidPuddle.GetComponent<Collider>().enabled = true;
                 acidPuddle.Play();
-                Rigidbody rb2 = acidPuddle.GetComponent<Rigidbody>();
-                rb2.velocity = fireBreath.transform.forward * 10f + Random.onUnitSphere;
+                Rigidbody acidPuddleRB = acidPuddle.GetComponent<Rigidbody>();
+                acidPuddleRB.velocity = fireBreath.transform.forward * 10f + Random.onUnitSphere;
             }
         }
     }
