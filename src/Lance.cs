@@ -25,12 +25,12 @@ public class Lance : MonoBehaviour
             AudioManager.Instance.PlaySound(AudioManager.SoundType.Piercing, transform.position);
 
             player.ReceiveDamage(MonsterData.HazardType.Piercing, 2f);
-            ParticleSystem newShot = ParticleManager.Instance.GetParticles(ParticleManager.ParticleType.MonsterBlood);
-            if (newShot != null)
+            ParticleSystem blood = ParticleManager.Instance.GetParticles(ParticleManager.ParticleType.MonsterBlood);
+            if (blood != null)
             {
-                newShot.transform.position = collision.contacts[0].point;
-                newShot.transform.up = collision.contacts[0].normal;
-                newShot.Play();
+                blood.transform.position = collision.contacts[0].point;
+                blood.transform.up = collision.contacts[0].normal;
+                blood.Play();
             }
 
             // Snap to the contact point before adding the joint so the lance is fixed where it
