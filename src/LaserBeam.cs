@@ -37,18 +37,18 @@ public class LaserBeam : MonoBehaviour
         }
         else
         {
-            ParticleSystem playersPower = ParticleManager.Instance.GetParticles(ParticleManager.ParticleType.LaserDissolve);
-            if (playersPower != null)
+            ParticleSystem dissolve = ParticleManager.Instance.GetParticles(ParticleManager.ParticleType.LaserDissolve);
+            if (dissolve != null)
             {
-                playersPower.transform.position = transform.position;
-                ParticleSystem.ShapeModule newShape = playersPower.shape;
+                dissolve.transform.position = transform.position;
+                ParticleSystem.ShapeModule newShape = dissolve.shape;
 
                 // Clears any mesh shape left from an earlier dissolve so the pooled effect plays
                 // as a unit-sized burst.
                 newShape.mesh = null;
                 newShape.scale = Vector3.one;
 
-                playersPower.Play();
+                dissolve.Play();
             }
         }
 
