@@ -1609,8 +1609,8 @@ public class PlayerController : MonoBehaviour
         mutator.ResetToDefaultPose();
         // The body is raised by its own height above the spawn point so it does not start inside
         // the floor.
-        float bottomPosition = mutator.UpdateBounds().size.y;
-        Utilities.MoveOrganismToPoint(transform, spawnPoint.transform.position + Vector3.up * bottomPosition, spawnPoint.transform.rotation);
+        float height = mutator.UpdateBounds().size.y;
+        Utilities.MoveOrganismToPoint(transform, spawnPoint.transform.position + Vector3.up * height, spawnPoint.transform.rotation);
     }
 
     public void ReleaseAllHands()
