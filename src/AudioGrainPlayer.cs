@@ -51,7 +51,7 @@ public class AudioGrainPlayer : MonoBehaviour
 		audioPlayer = GetComponent<AudioSource>();
 
 		if (audioPlayer == null)
-			audioPlayer = gameObject.AddComponent<AudioSource>() as AudioSource;
+			audioPlayer = gameObject.AddComponent<AudioSource>();
 
 		audioPlayer.loop = true;
 	}
@@ -77,7 +77,7 @@ public class AudioGrainPlayer : MonoBehaviour
 
 			for (int i = 0; i < extraVoices.Length; i++)
 			{
-				extraVoices[i] = (GameObject)Instantiate(gameObject);
+				extraVoices[i] = Instantiate(gameObject);
 				AudioGrainPlayer afm = extraVoices[i].GetComponent<AudioGrainPlayer>();
 				afm.grainSize += Random.value / 10f;
 				afm.multigrain = false;
