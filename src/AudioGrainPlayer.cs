@@ -78,10 +78,10 @@ public class AudioGrainPlayer : MonoBehaviour
 			for (int i = 0; i < extraVoices.Length; i++)
 			{
 				extraVoices[i] = Instantiate(gameObject);
-				AudioGrainPlayer afm = extraVoices[i].GetComponent<AudioGrainPlayer>();
-				afm.grainSize += Random.value / 10f;
-				afm.multigrain = false;
-				afm.Play();
+				AudioGrainPlayer extraVoice = extraVoices[i].GetComponent<AudioGrainPlayer>();
+				extraVoice.grainSize += Random.value / 10f;
+				extraVoice.multigrain = false;
+				extraVoice.Play();
 				Destroy(extraVoices[i], duration);
 			}
 		}
