@@ -24,11 +24,11 @@ public class CreditsScreen : MonoBehaviour {
         float contentSize = creditsContent.sizeDelta.y;
         // Scroll time in seconds is content height divided by pixels per second, e.g. 2000 / 400 =
         // 5 s.
-        float scrollSpeed = contentSize / scrollRate;
+        float scrollDuration = contentSize / scrollRate;
         float timer = 0f;
         while(timer < 1f){
             // Unscaled time keeps the scroll moving even when Time.timeScale is zero.
-            timer += Time.unscaledDeltaTime / scrollSpeed;
+            timer += Time.unscaledDeltaTime / scrollDuration;
             scrollbar.value = Mathf.Lerp(1f, 0f, timer);
             yield return null;
         }
