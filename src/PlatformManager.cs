@@ -101,9 +101,9 @@ public class PlatformManager : MonoBehaviour {
         yield return new WaitForEndOfFrame();
         Player player = ReInput.players.GetPlayer(0);
         if(player.controllers.Joysticks.Count > 0) {
-            string controllerType = player.controllers.Joysticks[0].name;
-            Debug.Log("Controller name = " + controllerType);
-            if(controllerType.Contains("Sony")) {
+            string controllerName = player.controllers.Joysticks[0].name;
+            Debug.Log("Controller name = " + controllerName);
+            if(controllerName.Contains("Sony")) {
                 platform = PlatformType.PS4;
             }
         }
