@@ -25,7 +25,7 @@ public class PlatformSpecificUI : MonoBehaviour {
                 // The single action is used when it is set; otherwise the array replaces tags in
                 // order, each action taking the next sprite tag; an action with no key keeps its
                 // sprite.
-                if (PlatformManager.Instance.noController && controllerAction != 0) {
+                if (PlatformManager.Instance.noController && controllerAction != PlatformManager.ControllerAction.Null) {
                     int startOfButton = textComponent.text.IndexOf("<sprite name=\"");
                     int endOfButton = textComponent.text.IndexOf("\">");
                     // Takes from the first sprite tag up to and including its closing quote and
