@@ -64,8 +64,8 @@ public class OrganismGenerator : MonoBehaviour {
 
     void ResizeParts() {
         // Only direct children are scaled, each by a factor from 0.5 to 1.5.
-        foreach (Transform i in latestOrganism.transform) {
-            i.localScale = Vector3.one * Random.Range(0.5f, 1.5f);
+        foreach (Transform part in latestOrganism.transform) {
+            part.localScale = Vector3.one * Random.Range(0.5f, 1.5f);
         }
         CharacterJoint[] joints = latestOrganism.GetComponentsInChildren<CharacterJoint>();
         foreach (CharacterJoint j in joints) {
