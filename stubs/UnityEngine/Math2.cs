@@ -225,14 +225,14 @@ namespace UnityEngine
             if (ak.Length > 0) c.a = Pick(ak.Length, time, i => ak[i].time, i => new Vector4(ak[i].alpha, 0, 0, 0)).x;
             return c;
         }
-        Vector4 Pick(int n, float t, Func<int, float> T, Func<int, Vector4> V)
+        Vector4 Pick(int n, float t, Func<int, float> timeAt, Func<int, Vector4> valueAt)
         {
-            if (t <= T(0)) return V(0);
-            if (t >= T(n - 1)) return V(n - 1);
-            int i = 1; while (T(i) < t) i++;
-            if (mode == GradientMode.Fixed) return V(i);
-            float d = T(i) - T(i - 1);
-            return Vector4.Lerp(V(i - 1), V(i), d > 0f ? (t - T(i - 1)) / d : 1f);
+            if (t <= timeAt(0)) return valueAt(0);
+            if (t >= timeAt(n - 1)) return valueAt(n - 1);
+            int i = 1; while (timeAt(i) < t) i++;
+            if (mode == GradientMode.Fixed) return valueAt(i);
+            float d = timeAt(i) - timeAt(i - 1);
+            return Vector4.Lerp(valueAt(i - 1), valueAt(i), d > 0f ? (t - timeAt(i - 1)) / d : 1f);
         }
     }
 
