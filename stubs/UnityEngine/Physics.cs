@@ -236,8 +236,8 @@ namespace UnityEngine {
                     if (c is MonoBehaviour mb && !mb.destroyed && Life.Has(mb, message)) Life.Call(mb, message, arg);
         }
 
-        static bool Passes(Collider c, int layerMask, QueryTriggerInteraction q) =>
-            (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && (q == QueryTriggerInteraction.Ignore || q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers));
+        static bool Passes(Collider c, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && (queryTriggerInteraction == QueryTriggerInteraction.Ignore || queryTriggerInteraction == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers));
 
         static bool RayBox(Vector3 o, Vector3 d, Bounds b, out float tmin, out Vector3 normal) {
             tmin = 0f; float tmax = float.MaxValue; normal = Vector3.zero;
@@ -254,11 +254,11 @@ namespace UnityEngine {
             return true;
         }
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) {
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) {
             Vector3 d = direction.normalized;
             var hits = new List<RaycastHit>();
             foreach (var c in AllColliders()) {
-                if (!Passes(c, layerMask, q)) continue;
+                if (!Passes(c, layerMask, queryTriggerInteraction)) continue;
                 if (c is MeshCollider mc && !mc.convex && mc.sharedMesh != null && mc.sharedMesh.triangles.Length > 0) {
                     if (mc.RayMesh(origin, d, out float mt, out Vector3 mn) && mt <= maxDistance)
                         hits.Add(new RaycastHit { collider = c, distance = mt, point = origin + d * mt, normal = mn });
@@ -272,20 +272,20 @@ namespace UnityEngine {
             return hits.OrderBy(h => h.distance).ToArray();
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) {
-            var hits = RaycastAll(origin, direction, maxDistance, layerMask, q);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) {
+            var hits = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
             hitInfo = hits.FirstOrDefault();
             return hits.Length > 0;
         }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            AllColliders().Where(c => Passes(c, layerMask, q) && (c.bounds.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            AllColliders().Where(c => Passes(c, layerMask, queryTriggerInteraction) && (c.bounds.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
 
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) {
+        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) {
             Bounds box = new Bounds(center, Vector3.zero);
             for (int i = 0; i < 8; i++)
                 box.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x, (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
-            return AllColliders().Where(c => Passes(c, layerMask, q) && c.bounds.Intersects(box)).ToArray();
+            return AllColliders().Where(c => Passes(c, layerMask, queryTriggerInteraction) && c.bounds.Intersects(box)).ToArray();
         }
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
 
