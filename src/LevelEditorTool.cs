@@ -172,21 +172,21 @@ public class LevelEditorTool : MonoBehaviour
         }
 
 
-        GameObject slot2 = Instantiate(saveSlotPrefab);
-        slot2.transform.parent = loadSlotParent;
-        slot2.transform.localScale = Vector3.one;
-        slot2.transform.localPosition = Vector3.zero;
-        slot2.transform.localRotation = Quaternion.identity;
-        slot2.GetComponent<CitySaveSlot>().AssignFile(fileName, CitySaveSlot.FileAction.Load);
-        currentIndex = slot2.transform.GetSiblingIndex();
+        GameObject loadSlot = Instantiate(saveSlotPrefab);
+        loadSlot.transform.parent = loadSlotParent;
+        loadSlot.transform.localScale = Vector3.one;
+        loadSlot.transform.localPosition = Vector3.zero;
+        loadSlot.transform.localRotation = Quaternion.identity;
+        loadSlot.GetComponent<CitySaveSlot>().AssignFile(fileName, CitySaveSlot.FileAction.Load);
+        currentIndex = loadSlot.transform.GetSiblingIndex();
         if (currentIndex > 0)
         {
-            Navigation nav = slot2.GetComponent<Button>().navigation;
+            Navigation nav = loadSlot.GetComponent<Button>().navigation;
             nav.selectOnUp = loadSlotParent.GetChild(currentIndex - 1).GetComponent<Button>();
-            slot2.GetComponent<Button>().navigation = nav;
+            loadSlot.GetComponent<Button>().navigation = nav;
 
             nav = loadSlotParent.GetChild(currentIndex - 1).GetComponent<Button>().navigation;
-            nav.selectOnDown = slot2.GetComponent<Button>();
+            nav.selectOnDown = loadSlot.GetComponent<Button>();
             loadSlotParent.GetChild(currentIndex - 1).GetComponent<Button>().navigation = nav;
         }
     }
