@@ -208,10 +208,10 @@ public class LevelEditorTool : MonoBehaviour
 
         SerializedLevel level = new SerializedLevel();
         level.levelObjects = new List<LevelObject.SerializedLevelObject>();
-        LevelObject[] citySlots = FindObjectsOfType<LevelObject>();
-        for (int i = 0; i < citySlots.Length; i++)
+        LevelObject[] levelObjects = FindObjectsOfType<LevelObject>();
+        for (int i = 0; i < levelObjects.Length; i++)
         {
-            level.levelObjects.Add(citySlots[i].SerializeForSave());
+            level.levelObjects.Add(levelObjects[i].SerializeForSave());
         }
                
         Vector3[] terrainVerts = terrainMesh.vertices;
