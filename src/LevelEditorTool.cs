@@ -412,8 +412,8 @@ public class LevelEditorTool : MonoBehaviour
 
             transform.position += (camFwd * LeftY * dt * moveAmount) + (camRight * LeftX * dt * moveAmount);
             float clampX = Mathf.Clamp(transform.position.x, -128, 128);
-            float clampY = Mathf.Clamp(transform.position.z, -128, 128);
-            transform.position = new Vector3(clampX, transform.position.y, clampY);
+            float clampZ = Mathf.Clamp(transform.position.z, -128, 128);
+            transform.position = new Vector3(clampX, transform.position.y, clampZ);
 
             Camera.main.transform.parent.position = transform.position;
 
