@@ -253,9 +253,9 @@ public class LevelEditorTool : MonoBehaviour
             Destroy(cityParent.gameObject);
         }
 
-        string level = Utilities.GetLevelEditorSavePath(SaveManager.saveVersion) + "/" + fileName;
+        string path = Utilities.GetLevelEditorSavePath(SaveManager.saveVersion) + "/" + fileName;
 
-        bool loaded = LevelLoader.LoadLevel(level, terrainObject.gameObject, out cityParents);
+        bool loaded = LevelLoader.LoadLevel(path, terrainObject.gameObject, out cityParents);
         cityParent = LevelLoader.cityParent;
 
         if (!loaded)
