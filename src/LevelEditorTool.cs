@@ -487,10 +487,10 @@ public class LevelEditorTool : MonoBehaviour
                     if(currentSelection == null)
                     {
                         //highlight
-                        RaycastHit roadHit;
-                        if(Physics.Raycast(Camera.main.transform.position, Camera.main.transform.forward, out roadHit, 500, placementCheckLayers))
+                        RaycastHit objectHit;
+                        if(Physics.Raycast(Camera.main.transform.position, Camera.main.transform.forward, out objectHit, 500, placementCheckLayers))
                         {
-                            LevelObject lo = roadHit.collider.gameObject.GetComponentInParent<LevelObject>();
+                            LevelObject lo = objectHit.collider.gameObject.GetComponentInParent<LevelObject>();
                             if (lo != null)
                             {
                                 currentHighlight = lo.gameObject;
