@@ -1075,7 +1075,7 @@ public class LevelEditorTool : MonoBehaviour
 
         if(currentEditMode == EditMode.CityBuilding)
         {
-            modeUIParent.GetChild(2).GetComponentInChildren<UIAutofocus>().AutoSelect();
+            modeUIParent.GetChild((int)EditMode.CityBuilding).GetComponentInChildren<UIAutofocus>().AutoSelect();
         }
     }
 
