@@ -711,7 +711,7 @@ public class LevelEditorTool : MonoBehaviour
     int cachedEditHeight;
     Vector3 cachedPosition;
 
-    Bounds b;
+    Bounds highlightBounds;
     Vector3 boundsOffset;
 
     void RotateObject(float amount)
@@ -811,15 +811,15 @@ public class LevelEditorTool : MonoBehaviour
 
         if(target != null)
         {
-            b = new Bounds(target.transform.position, Vector3.zero);
+            highlightBounds = new Bounds(target.transform.position, Vector3.zero);
 
             MeshRenderer[] renderers = target.GetComponentsInChildren<MeshRenderer>();
             foreach (MeshRenderer rend in renderers)
             {
-                b.Encapsulate(rend.bounds);
+                highlightBounds.Encapsulate(rend.bounds);
             }
-            objectHighlight.transform.localScale = b.size * 1.1f;
-            boundsOffset = (target.transform.position - b.center);
+            objectHighlight.transform.localScale = highlightBounds.size * 1.1f;
+            boundsOffset = (target.transform.position - highlightBounds.center);
             objectHighlight.SetActive(true);
             objectHighlight.transform.position = target.transform.position - boundsOffset;
         }
@@ -871,7 +871,7 @@ public class LevelEditorTool : MonoBehaviour
         UpdateObjectBounds();
         currentSelection = null;
 
-        Collider[] temp = Physics.OverlapBox(b.center, b.extents * 1.05f);
+        Collider[] temp = Physics.OverlapBox(highlightBounds.center, highlightBounds.extents * 1.05f);
         foreach (var item in temp)
         {
             LevelObject lo = item.GetComponent<LevelObject>();
