@@ -871,8 +871,8 @@ public class LevelEditorTool : MonoBehaviour
         UpdateObjectBounds();
         currentSelection = null;
 
-        Collider[] temp = Physics.OverlapBox(highlightBounds.center, highlightBounds.extents * 1.05f);
-        foreach (var item in temp)
+        Collider[] nearby = Physics.OverlapBox(highlightBounds.center, highlightBounds.extents * 1.05f);
+        foreach (var item in nearby)
         {
             LevelObject lo = item.GetComponent<LevelObject>();
             if (lo)
