@@ -189,26 +189,26 @@ public class LevelObject : MonoBehaviour
 
     public SerializedLevelObject SerializeForSave()
     {
-        SerializedLevelObject sLEvel = new SerializedLevelObject();
+        SerializedLevelObject savedObject = new SerializedLevelObject();
 
-        sLEvel.prefabIndex = prefabIndex;
-        sLEvel.position = Utilities.SavedVector3FromVector3(transform.position);
-        sLEvel.rotation = Utilities.SavedVector3FromVector3(transform.eulerAngles);
+        savedObject.prefabIndex = prefabIndex;
+        savedObject.position = Utilities.SavedVector3FromVector3(transform.position);
+        savedObject.rotation = Utilities.SavedVector3FromVector3(transform.eulerAngles);
         // Defaults to zero so non-power objects still save a valid connected position.
-        sLEvel.connectedObjPos = Utilities.SavedVector3FromVector3(Vector3.zero);
-        sLEvel.width = width.value;
-        sLEvel.depth = depth.value;
-        sLEvel.height = height.value;
+        savedObject.connectedObjPos = Utilities.SavedVector3FromVector3(Vector3.zero);
+        savedObject.width = width.value;
+        savedObject.depth = depth.value;
+        savedObject.height = height.value;
 
         switch (setupType)
         {
             case SetupType.PowerSupply:
                 PowerSupply powerSupply = GetComponentInChildren<PowerSupply>();
-                sLEvel.connectedObjPos = Utilities.SavedVector3FromVector3(powerSupply.GetConnectedCoordinates());
+                savedObject.connectedObjPos = Utilities.SavedVector3FromVector3(powerSupply.GetConnectedCoordinates());
                 break;
         }
 
-        return sLEvel;
+        return savedObject;
     }
 
     public void DeserializeFromSave(SerializedLevelObject data)
