@@ -147,9 +147,9 @@ public class LevelObject : MonoBehaviour
         }
         else if (snapModeGround == GroundSnapMode.SeaLevel)
         {
-            Vector3 fheightit = transform.position;
-            fheightit.y = 0;
-            transform.position = fheightit;
+            Vector3 seaLevelPosition = transform.position;
+            seaLevelPosition.y = 0;
+            transform.position = seaLevelPosition;
         }
         else if (snapModeGround == GroundSnapMode.TrafficNode)
         {
