@@ -476,14 +476,14 @@ public class LevelObject : MonoBehaviour
             new Vector3(bounds.min.x + 0.2f, initialHeight, bounds.min.z + 0.2f)};
 
             // 100 marks that no corner height has been recorded yet.
-            float initialHeight2 = 100;
+            float cornerHeight = 100;
             for (int i = 0; i < cornerPoints.Length; i++)
             {
                 if (Physics.Raycast(cornerPoints[i], Vector3.down, out hit, 5))
                 {
-                    if (initialHeight2 != 100)
+                    if (cornerHeight != 100)
                     {
-                        if (hit.point.y != initialHeight2)
+                        if (hit.point.y != cornerHeight)
                         {
                             LevelEditorTool.Instance.ShowEditorWarning("Cannot build on uneven terrain");
                             transform.position -= Vector3.up * 0.25f;
@@ -491,7 +491,7 @@ public class LevelObject : MonoBehaviour
                         }
                     }
 
-                    initialHeight2 = hit.point.y;
+                    cornerHeight = hit.point.y;
                 }
             }
         }
