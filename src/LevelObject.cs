@@ -109,7 +109,7 @@ public class LevelObject : MonoBehaviour
 
         if (snapModeGround == GroundSnapMode.Terrain)
         {
-            LayerMask terrainMask = (LayerMask)(1 << LayerMask.NameToLayer("Terrain"));
+            LayerMask terrainMask = 1 << LayerMask.NameToLayer("Terrain");
 
             // Casts from 50 units above the object over 200 units, so ground up to 150 units below
             // the object is found even when it starts under the surface.
@@ -120,8 +120,8 @@ public class LevelObject : MonoBehaviour
         }
         else if (snapModeGround == GroundSnapMode.Ground)
         {
-            LayerMask terrainMask = (LayerMask)(1 << LayerMask.NameToLayer("Terrain"));
-            LayerMask groundMask = (LayerMask)(1 << LayerMask.NameToLayer("Ground"));
+            LayerMask terrainMask = 1 << LayerMask.NameToLayer("Terrain");
+            LayerMask groundMask = 1 << LayerMask.NameToLayer("Ground");
 
             LayerMask maskToUse = terrainMask | groundMask;
 
