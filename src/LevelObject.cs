@@ -332,8 +332,7 @@ public class LevelObject : MonoBehaviour
         else
         {
             Debug.Log("Duplicate Object");
-            GameObject toMake = gameObject;
-            returnObject = Instantiate(toMake);
+            returnObject = Instantiate(gameObject);
         }
 
         AudioManager.Instance.PlayUISound(AudioManager.UISoundType.Submit);
