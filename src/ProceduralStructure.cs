@@ -409,10 +409,10 @@ public class ProceduralStructure : Destructible
                                        (x == (int)smallerDimension - 1 && z == 0) || (x == (int)smallerDimension - 1 && z == (int)largerDimension - 1))
                                        continue;
 
-                                    float minSpacing = 0.3f;
+                                    float propChance = 0.3f;
                                     // Each remaining cell has about a 30% chance of getting a
                                     // prop.
-                                    if (Random.value < minSpacing)
+                                    if (Random.value < propChance)
                                     {
                                         // Random selection of a prop
                                         int randomIndex = Random.Range(0, interiorProps.Length);
