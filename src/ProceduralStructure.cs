@@ -901,8 +901,6 @@ public class ProceduralStructure : Destructible
 
     public void OnCollisionEnter(Collision collision)
     {
-        var layer = LayerMask.LayerToName(collision.gameObject.layer);
-
         // Squared relative speed is compared with DestructionForce. Contacts on colliders named
         // "Base" never trigger a collapse.
         if (collision.relativeVelocity.sqrMagnitude > DestructionForce && !(collision).contacts[0].thisCollider.name.Contains("Base"))
