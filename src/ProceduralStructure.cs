@@ -903,7 +903,7 @@ public class ProceduralStructure : Destructible
     {
         // Squared relative speed is compared with DestructionForce. Contacts on colliders named
         // "Base" never trigger a collapse.
-        if (collision.relativeVelocity.sqrMagnitude > DestructionForce && !(collision).contacts[0].thisCollider.name.Contains("Base"))
+        if (collision.relativeVelocity.sqrMagnitude > DestructionForce && !collision.contacts[0].thisCollider.name.Contains("Base"))
         {
             BeginDestruction();
         }
