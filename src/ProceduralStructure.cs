@@ -954,21 +954,21 @@ public class ProceduralStructure : Destructible
     private Mesh GetFloorMeshFromDimensions(float width, float depth) {
         // Exact float matches work here because panel sizes come from dividing whole numbers by
         // small counts, giving values like 2, 2.5 or 3.
-        if (width == 2f && depth == 2f) return floorMeshes[0];
-        if (width == 2f && depth == 2.5f) return floorMeshes[1];
-        if (width == 2f && depth == 3f) return floorMeshes[2];
-        if (width == 2f && depth == 3.5f) return floorMeshes[3];
-        if (width == 2f && depth == 4f) return floorMeshes[4];
-        if (width == 2.5f && depth == 2.5f) return floorMeshes[5];
-        if (width == 2.5f && depth == 3f) return floorMeshes[6];
-        if (width == 2.5f && depth == 3.5f) return floorMeshes[7];
-        if (width == 2.5f && depth == 4f) return floorMeshes[8];
-        if (width == 3f && depth == 3f) return floorMeshes[9];
-        if (width == 3f && depth == 3.5f) return floorMeshes[10];
-        if (width == 3f && depth == 4f) return floorMeshes[11];
-        if (width == 3.5f && depth == 3.5f) return floorMeshes[12];
-        if (width == 3.5f && depth == 4f) return floorMeshes[13];
-        if (width == 4f && depth == 4f) return floorMeshes[14];
+        if (width == 2f && depth == 2f) return floorMeshes[(int)FloorSize.twoXtwo];
+        if (width == 2f && depth == 2.5f) return floorMeshes[(int)FloorSize.twoXtwohalf];
+        if (width == 2f && depth == 3f) return floorMeshes[(int)FloorSize.twoXthree];
+        if (width == 2f && depth == 3.5f) return floorMeshes[(int)FloorSize.twoXthreehalf];
+        if (width == 2f && depth == 4f) return floorMeshes[(int)FloorSize.twoXfour];
+        if (width == 2.5f && depth == 2.5f) return floorMeshes[(int)FloorSize.twohalfXtwohalf];
+        if (width == 2.5f && depth == 3f) return floorMeshes[(int)FloorSize.twohalfXthree];
+        if (width == 2.5f && depth == 3.5f) return floorMeshes[(int)FloorSize.twohalfXthreehalf];
+        if (width == 2.5f && depth == 4f) return floorMeshes[(int)FloorSize.twohalfXfour];
+        if (width == 3f && depth == 3f) return floorMeshes[(int)FloorSize.threeXthree];
+        if (width == 3f && depth == 3.5f) return floorMeshes[(int)FloorSize.threeXthreehalf];
+        if (width == 3f && depth == 4f) return floorMeshes[(int)FloorSize.threeXfour];
+        if (width == 3.5f && depth == 3.5f) return floorMeshes[(int)FloorSize.threehalfXthreehalf];
+        if (width == 3.5f && depth == 4f) return floorMeshes[(int)FloorSize.threehalfXfour];
+        if (width == 4f && depth == 4f) return floorMeshes[(int)FloorSize.fourXfour];
 
         Debug.LogError("No mesh available for these floor dimensions...");
         return null;
