@@ -276,7 +276,7 @@ public class RoadSection : MonoBehaviour {
 			LayerMask mask = 1 << LayerMask.NameToLayer("Ground");
 			// Tiles with Ramp in their name start the probe 1.6 up instead of 1, while the reach
 			// stays 2 units.
-			float yAdd = ((string)transform.name).Contains("Ramp") ? 1.6f : 1f;
+			float yAdd = transform.name.Contains("Ramp") ? 1.6f : 1f;
 			// The probe looks 4 units along the flow, past this tile's edge, and only the Ground
 			// layer is tested.
 			if (Physics.Raycast (transform.position + Vector3.up * yAdd + n.flowDirection * 4f, Vector3.down, out hit, 2f, mask)) {
