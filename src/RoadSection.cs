@@ -310,13 +310,13 @@ public class RoadSection : MonoBehaviour {
 	}
 
 	private void TryPlaceCar () {
-		float randValue = 0.2f; 
+		float carChance = 0.2f; 
 		// A car is placed about 20% of the time, and about 20% of those are a random rare vehicle,
 		// so about 4% overall. rareVehicles must not be empty when that roll passes.
-		if (Random.value < randValue) {
+		if (Random.value < carChance) {
 			GameObject vehicle = carPrefab;
-			float rVch = 0.2f;
-			if (Random.value < rVch) {
+			float rareVehicleChance = 0.2f;
+			if (Random.value < rareVehicleChance) {
 				vehicle = rareVehicles [Random.Range (0, rareVehicles.Length)];
 			}
 			GameObject c = GameObject.Instantiate (vehicle);
