@@ -22,7 +22,7 @@ public class RoadSection : MonoBehaviour {
 
 	public void EditorContextualizeRoad () {
 		if (overpass || bridge || tunnel || feedOverpass) { return; }
-		Bounds size = GetComponent<Renderer>().bounds;
+		Bounds bounds = GetComponent<Renderer>().bounds;
 		Vector3[] directions = {
 			Vector3.forward, Vector3.back, Vector3.left, Vector3.right
 		};
@@ -32,7 +32,7 @@ public class RoadSection : MonoBehaviour {
 			// Forward and back probes step out by the tile's world depth (bounds z), left and
 			// right by its width (bounds x), so each ray starts over the centre of the next tile,
 			// not over this tile's edge.
-			float length = i < 2 ? size.size.z : size.size.x;
+			float length = i < 2 ? bounds.size.z : bounds.size.x;
 			// The ray starts 1 unit above the neighbour and its max distance is 1, so only
 			// surfaces within that unit below the start count as a hit; the length of the
 			// direction vector does not change the reach.
