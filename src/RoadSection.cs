@@ -52,17 +52,15 @@ public class RoadSection : MonoBehaviour {
 					}
 			}
 		}
-		// hits[2] is the Vector3.left probe and hits[3] is the Vector3.right probe, so rightHit
-		// means a road on the left (-x) side and leftHit a road on the right (+x) side.
 		bool upHit = (hits [0].collider != null && hits [0].collider.tag == "Road" && !ignoreDirection[0]);
 		bool downHit = (hits [1].collider != null && hits [1].collider.tag == "Road" && !ignoreDirection[1]);
-		bool rightHit = (hits [2].collider != null && hits [2].collider.tag == "Road" && !ignoreDirection[2]);
-		bool leftHit = (hits [3].collider != null && hits [3].collider.tag == "Road"  && !ignoreDirection[3]);
+		bool leftHit = (hits [2].collider != null && hits [2].collider.tag == "Road" && !ignoreDirection[2]);
+		bool rightHit = (hits [3].collider != null && hits [3].collider.tag == "Road"  && !ignoreDirection[3]);
 		//GROUND STUFF --- RAOD SECTIONS
 		bool upHitC = (hits [0].collider != null && hits [0].collider.tag == "Ground");
 		bool downHitC = (hits [1].collider != null && hits [1].collider.tag == "Ground");
-		bool rightHitC = (hits [2].collider != null && hits [2].collider.tag == "Ground");
-		bool leftHitC = (hits [3].collider != null && hits [3].collider.tag == "Ground");
+		bool leftHitC = (hits [2].collider != null && hits [2].collider.tag == "Ground");
+		bool rightHitC = (hits [3].collider != null && hits [3].collider.tag == "Ground");
 
 		// With no road forward or back, the tile becomes a straight road at 0 degrees, even with
 		// no road on either side.
@@ -84,32 +82,21 @@ public class RoadSection : MonoBehaviour {
 				GetComponent<MeshFilter> ().sharedMesh = threeWayRoad;
 				GetComponent<MeshCollider> ().sharedMesh = threeWayRoad;
 				transform.eulerAngles = new Vector3 (0f, 0f, 0f);
-			} else if (leftHit && upHit && downHit && !rightHit) {
+			} else if (rightHit && upHit && downHit && !leftHit) {
 				//Three way Road Facing East
 				GetComponent<MeshFilter> ().sharedMesh = threeWayRoad;
 				GetComponent<MeshCollider> ().sharedMesh = threeWayRoad;
 				transform.eulerAngles = new Vector3 (0f, 90f, 0f);
-			} else if (rightHit && upHit && downHit && !leftHit) {
+			} else if (leftHit && upHit && downHit && !rightHit) {
 				//Three way Road facing West
 				GetComponent<MeshFilter> ().sharedMesh = threeWayRoad;
 				GetComponent<MeshCollider> ().sharedMesh = threeWayRoad;
 				transform.eulerAngles = new Vector3 (0f, -90f, 0f);
-			} else if (upHit && leftHit) {
+			} else if (upHit && rightHit) {
 				//Corner facing West
 				Mesh corner = null;
 				// A corner is smooth only when both of its open sides lie on Ground; any other
 				// surface or an empty probe gives the hard corner.
-				if (!rightHitC || !downHitC) {
-					corner = cornerHard;
-				} else {
-					corner = cornerSmooth;
-				}
-				GetComponent<MeshFilter> ().sharedMesh = corner;
-				GetComponent<MeshCollider> ().sharedMesh = corner;
-				transform.eulerAngles = new Vector3 (0f, 90f, 0f);
-			} else if (upHit && rightHit) {
-				//CornerFacing North
-				Mesh corner = null;
 				if (!leftHitC || !downHitC) {
 					corner = cornerHard;
 				} else {
@@ -117,11 +104,22 @@ public class RoadSection : MonoBehaviour {
 				}
 				GetComponent<MeshFilter> ().sharedMesh = corner;
 				GetComponent<MeshCollider> ().sharedMesh = corner;
+				transform.eulerAngles = new Vector3 (0f, 90f, 0f);
+			} else if (upHit && leftHit) {
+				//CornerFacing North
+				Mesh corner = null;
+				if (!rightHitC || !downHitC) {
+					corner = cornerHard;
+				} else {
+					corner = cornerSmooth;
+				}
+				GetComponent<MeshFilter> ().sharedMesh = corner;
+				GetComponent<MeshCollider> ().sharedMesh = corner;
 				transform.eulerAngles = new Vector3 (0f, 0f, 0f);
-			} else if (downHit && leftHit) {
+			} else if (downHit && rightHit) {
 				//Corner Facing Souh
 				Mesh corner = null;
-				if (!rightHitC || !upHitC) {
+				if (!leftHitC || !upHitC) {
 					corner = cornerHard;
 				} else {
 					corner = cornerSmooth;
@@ -129,10 +127,10 @@ public class RoadSection : MonoBehaviour {
 				GetComponent<MeshFilter> ().sharedMesh = corner;
 				GetComponent<MeshCollider> ().sharedMesh = corner;
 				transform.eulerAngles = new Vector3 (0f, 180f, 0f);
-			} else if (downHit && rightHit) {
+			} else if (downHit && leftHit) {
 				//Corner Facing east
 				Mesh corner = null;
-				if (!leftHitC || !upHitC) {
+				if (!rightHitC || !upHitC) {
 					corner = cornerHard;
 				} else {
 					corner = cornerSmooth;
@@ -236,9 +234,7 @@ public class RoadSection : MonoBehaviour {
 			obj.layer = LayerMask.NameToLayer ("Traffic");
 			obj.transform.parent = transform;
 		}
-		if (leftHit) {
-			// The names follow the flow direction, which comes from the sideways flags being
-			// swapped above: leftHit (road at +x) gives a node flowing right.
+		if (rightHit) {
 			GameObject obj = new GameObject ("TrafficNodeRight");
 			TrafficNode t = obj.AddComponent<TrafficNode> ();
 			t.flowDirection = Vector3.right;
@@ -249,7 +245,7 @@ public class RoadSection : MonoBehaviour {
 			obj.layer = LayerMask.NameToLayer ("Traffic");
 			obj.transform.parent = transform;
 		}
-		if (rightHit) {
+		if (leftHit) {
 			GameObject obj = new GameObject ("TrafficNodeLeft");
 			TrafficNode t = obj.AddComponent<TrafficNode> ();
 			t.flowDirection = Vector3.left;
