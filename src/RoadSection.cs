@@ -57,10 +57,10 @@ public class RoadSection : MonoBehaviour {
 		bool leftHit = (hits [2].collider != null && hits [2].collider.tag == "Road" && !ignoreDirection[2]);
 		bool rightHit = (hits [3].collider != null && hits [3].collider.tag == "Road"  && !ignoreDirection[3]);
 		//GROUND STUFF --- RAOD SECTIONS
-		bool upHitC = (hits [0].collider != null && hits [0].collider.tag == "Ground");
-		bool downHitC = (hits [1].collider != null && hits [1].collider.tag == "Ground");
-		bool leftHitC = (hits [2].collider != null && hits [2].collider.tag == "Ground");
-		bool rightHitC = (hits [3].collider != null && hits [3].collider.tag == "Ground");
+		bool upGroundHit = (hits [0].collider != null && hits [0].collider.tag == "Ground");
+		bool downGroundHit = (hits [1].collider != null && hits [1].collider.tag == "Ground");
+		bool leftGroundHit = (hits [2].collider != null && hits [2].collider.tag == "Ground");
+		bool rightGroundHit = (hits [3].collider != null && hits [3].collider.tag == "Ground");
 
 		// With no road forward or back, the tile becomes a straight road at 0 degrees, even with
 		// no road on either side.
@@ -97,7 +97,7 @@ public class RoadSection : MonoBehaviour {
 				Mesh corner = null;
 				// A corner is smooth only when both of its open sides lie on Ground; any other
 				// surface or an empty probe gives the hard corner.
-				if (!leftHitC || !downHitC) {
+				if (!leftGroundHit || !downGroundHit) {
 					corner = cornerHard;
 				} else {
 					corner = cornerSmooth;
@@ -108,7 +108,7 @@ public class RoadSection : MonoBehaviour {
 			} else if (upHit && leftHit) {
 				//CornerFacing North
 				Mesh corner = null;
-				if (!rightHitC || !downHitC) {
+				if (!rightGroundHit || !downGroundHit) {
 					corner = cornerHard;
 				} else {
 					corner = cornerSmooth;
@@ -119,7 +119,7 @@ public class RoadSection : MonoBehaviour {
 			} else if (downHit && rightHit) {
 				//Corner Facing Souh
 				Mesh corner = null;
-				if (!leftHitC || !upHitC) {
+				if (!leftGroundHit || !upGroundHit) {
 					corner = cornerHard;
 				} else {
 					corner = cornerSmooth;
@@ -130,7 +130,7 @@ public class RoadSection : MonoBehaviour {
 			} else if (downHit && leftHit) {
 				//Corner Facing east
 				Mesh corner = null;
-				if (!rightHitC || !upHitC) {
+				if (!rightGroundHit || !upGroundHit) {
 					corner = cornerHard;
 				} else {
 					corner = cornerSmooth;
