@@ -48,7 +48,7 @@ public class CustomLevelDisplay : MonoBehaviour {
                 int desiredRow = customLevelCount%5;
                 int desiredColumn = customLevelCount/5;
                 newLevel.transform.position += desiredColumn * -Vector3.right * 2f;
-                newLevel.transform.position += (float) rowPositions[desiredRow] * (Vector3.forward);
+                newLevel.transform.position += rowPositions[desiredRow] * Vector3.forward;
                 customLevelCount++;
             }
         }
