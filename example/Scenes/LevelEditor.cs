@@ -307,7 +307,6 @@ public static partial class Scenes {
             lo.rotationSnapMode = LevelObject.RotationSnapMode.FreeRotation;
             lo.stackingMode = LevelObject.StackingMode.StackTop;
         });
-        GameObject pole = null;
         var station = EditorObject(bank, "PowerStation", LevelObject.SerializableType.Power, LevelObject.SetupType.PowerSupply, (go, lo) => {
             EditorSlabOn(go, new Vector3(3f, 2f, 3f));
             go.layer = LayerMask.NameToLayer("Power");
@@ -321,7 +320,7 @@ public static partial class Scenes {
             lo.snapModeTile = LevelObject.TileSnapMode.CityBlock;
             lo.stackingMode = LevelObject.StackingMode.StackTop;
         });
-        pole = EditorObject(bank, "PowerPole", LevelObject.SerializableType.Power, LevelObject.SetupType.PowerSupply, (go, lo) => {
+        var pole = EditorObject(bank, "PowerPole", LevelObject.SerializableType.Power, LevelObject.SetupType.PowerSupply, (go, lo) => {
             var top = EditorBlock("Pole", go.transform, new Vector3(0.3f, 4f, 0.3f), Vector3.zero);
             top.layer = LayerMask.NameToLayer("Power");
             var supply = top.AddComponent<PowerSupply>();
