@@ -172,21 +172,21 @@ public class LevelEditorTool : MonoBehaviour
         }
 
 
-        GameObject slot2 = Instantiate(saveSlotPrefab);
-        slot2.transform.parent = loadSlotParent;
-        slot2.transform.localScale = Vector3.one;
-        slot2.transform.localPosition = Vector3.zero;
-        slot2.transform.localRotation = Quaternion.identity;
-        slot2.GetComponent<CitySaveSlot>().AssignFile(fileName, CitySaveSlot.FileAction.Load);
-        currentIndex = slot2.transform.GetSiblingIndex();
+        GameObject loadSlot = Instantiate(saveSlotPrefab);
+        loadSlot.transform.parent = loadSlotParent;
+        loadSlot.transform.localScale = Vector3.one;
+        loadSlot.transform.localPosition = Vector3.zero;
+        loadSlot.transform.localRotation = Quaternion.identity;
+        loadSlot.GetComponent<CitySaveSlot>().AssignFile(fileName, CitySaveSlot.FileAction.Load);
+        currentIndex = loadSlot.transform.GetSiblingIndex();
         if (currentIndex > 0)
         {
-            Navigation nav = slot2.GetComponent<Button>().navigation;
+            Navigation nav = loadSlot.GetComponent<Button>().navigation;
             nav.selectOnUp = loadSlotParent.GetChild(currentIndex - 1).GetComponent<Button>();
-            slot2.GetComponent<Button>().navigation = nav;
+            loadSlot.GetComponent<Button>().navigation = nav;
 
             nav = loadSlotParent.GetChild(currentIndex - 1).GetComponent<Button>().navigation;
-            nav.selectOnDown = slot2.GetComponent<Button>();
+            nav.selectOnDown = loadSlot.GetComponent<Button>();
             loadSlotParent.GetChild(currentIndex - 1).GetComponent<Button>().navigation = nav;
         }
     }
@@ -208,10 +208,10 @@ public class LevelEditorTool : MonoBehaviour
 
         SerializedLevel level = new SerializedLevel();
         level.levelObjects = new List<LevelObject.SerializedLevelObject>();
-        LevelObject[] citySlots = FindObjectsOfType<LevelObject>();
-        for (int i = 0; i < citySlots.Length; i++)
+        LevelObject[] levelObjects = FindObjectsOfType<LevelObject>();
+        for (int i = 0; i < levelObjects.Length; i++)
         {
-            level.levelObjects.Add(citySlots[i].SerializeForSave());
+            level.levelObjects.Add(levelObjects[i].SerializeForSave());
         }
                
         Vector3[] terrainVerts = terrainMesh.vertices;
@@ -253,9 +253,9 @@ public class LevelEditorTool : MonoBehaviour
             Destroy(cityParent.gameObject);
         }
 
-        string level = Utilities.GetLevelEditorSavePath(SaveManager.saveVersion) + "/" + fileName;
+        string path = Utilities.GetLevelEditorSavePath(SaveManager.saveVersion) + "/" + fileName;
 
-        bool loaded = LevelLoader.LoadLevel(level, terrainObject.gameObject, out cityParents);
+        bool loaded = LevelLoader.LoadLevel(path, terrainObject.gameObject, out cityParents);
         cityParent = LevelLoader.cityParent;
 
         if (!loaded)
@@ -412,8 +412,8 @@ public class LevelEditorTool : MonoBehaviour
 
             transform.position += (camFwd * LeftY * dt * moveAmount) + (camRight * LeftX * dt * moveAmount);
             float clampX = Mathf.Clamp(transform.position.x, -128, 128);
-            float clampY = Mathf.Clamp(transform.position.z, -128, 128);
-            transform.position = new Vector3(clampX, transform.position.y, clampY);
+            float clampZ = Mathf.Clamp(transform.position.z, -128, 128);
+            transform.position = new Vector3(clampX, transform.position.y, clampZ);
 
             Camera.main.transform.parent.position = transform.position;
 
@@ -487,10 +487,10 @@ public class LevelEditorTool : MonoBehaviour
                     if(currentSelection == null)
                     {
                         //highlight
-                        RaycastHit roadHit;
-                        if(Physics.Raycast(Camera.main.transform.position, Camera.main.transform.forward, out roadHit, 500, placementCheckLayers))
+                        RaycastHit objectHit;
+                        if(Physics.Raycast(Camera.main.transform.position, Camera.main.transform.forward, out objectHit, 500, placementCheckLayers))
                         {
-                            LevelObject lo = roadHit.collider.gameObject.GetComponentInParent<LevelObject>();
+                            LevelObject lo = objectHit.collider.gameObject.GetComponentInParent<LevelObject>();
                             if (lo != null)
                             {
                                 currentHighlight = lo.gameObject;
@@ -711,7 +711,7 @@ public class LevelEditorTool : MonoBehaviour
     int cachedEditHeight;
     Vector3 cachedPosition;
 
-    Bounds b;
+    Bounds highlightBounds;
     Vector3 boundsOffset;
 
     void RotateObject(float amount)
@@ -811,15 +811,15 @@ public class LevelEditorTool : MonoBehaviour
 
         if(target != null)
         {
-            b = new Bounds(target.transform.position, Vector3.zero);
+            highlightBounds = new Bounds(target.transform.position, Vector3.zero);
 
             MeshRenderer[] renderers = target.GetComponentsInChildren<MeshRenderer>();
             foreach (MeshRenderer rend in renderers)
             {
-                b.Encapsulate(rend.bounds);
+                highlightBounds.Encapsulate(rend.bounds);
             }
-            objectHighlight.transform.localScale = b.size * 1.1f;
-            boundsOffset = (target.transform.position - b.center);
+            objectHighlight.transform.localScale = highlightBounds.size * 1.1f;
+            boundsOffset = (target.transform.position - highlightBounds.center);
             objectHighlight.SetActive(true);
             objectHighlight.transform.position = target.transform.position - boundsOffset;
         }
@@ -871,8 +871,8 @@ public class LevelEditorTool : MonoBehaviour
         UpdateObjectBounds();
         currentSelection = null;
 
-        Collider[] temp = Physics.OverlapBox(b.center, b.extents * 1.05f);
-        foreach (var item in temp)
+        Collider[] nearby = Physics.OverlapBox(highlightBounds.center, highlightBounds.extents * 1.05f);
+        foreach (var item in nearby)
         {
             LevelObject lo = item.GetComponent<LevelObject>();
             if (lo)
@@ -1075,7 +1075,7 @@ public class LevelEditorTool : MonoBehaviour
 
         if(currentEditMode == EditMode.CityBuilding)
         {
-            modeUIParent.GetChild(2).GetComponentInChildren<UIAutofocus>().AutoSelect();
+            modeUIParent.GetChild((int)EditMode.CityBuilding).GetComponentInChildren<UIAutofocus>().AutoSelect();
         }
     }
 

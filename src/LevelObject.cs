@@ -109,7 +109,7 @@ public class LevelObject : MonoBehaviour
 
         if (snapModeGround == GroundSnapMode.Terrain)
         {
-            LayerMask terrainMask = (LayerMask)(1 << LayerMask.NameToLayer("Terrain"));
+            LayerMask terrainMask = 1 << LayerMask.NameToLayer("Terrain");
 
             // Casts from 50 units above the object over 200 units, so ground up to 150 units below
             // the object is found even when it starts under the surface.
@@ -120,8 +120,8 @@ public class LevelObject : MonoBehaviour
         }
         else if (snapModeGround == GroundSnapMode.Ground)
         {
-            LayerMask terrainMask = (LayerMask)(1 << LayerMask.NameToLayer("Terrain"));
-            LayerMask groundMask = (LayerMask)(1 << LayerMask.NameToLayer("Ground"));
+            LayerMask terrainMask = 1 << LayerMask.NameToLayer("Terrain");
+            LayerMask groundMask = 1 << LayerMask.NameToLayer("Ground");
 
             LayerMask maskToUse = terrainMask | groundMask;
 
@@ -147,9 +147,9 @@ public class LevelObject : MonoBehaviour
         }
         else if (snapModeGround == GroundSnapMode.SeaLevel)
         {
-            Vector3 fheightit = transform.position;
-            fheightit.y = 0;
-            transform.position = fheightit;
+            Vector3 seaLevelPosition = transform.position;
+            seaLevelPosition.y = 0;
+            transform.position = seaLevelPosition;
         }
         else if (snapModeGround == GroundSnapMode.TrafficNode)
         {
@@ -189,26 +189,26 @@ public class LevelObject : MonoBehaviour
 
     public SerializedLevelObject SerializeForSave()
     {
-        SerializedLevelObject sLEvel = new SerializedLevelObject();
+        SerializedLevelObject savedObject = new SerializedLevelObject();
 
-        sLEvel.prefabIndex = prefabIndex;
-        sLEvel.position = Utilities.SavedVector3FromVector3(transform.position);
-        sLEvel.rotation = Utilities.SavedVector3FromVector3(transform.eulerAngles);
+        savedObject.prefabIndex = prefabIndex;
+        savedObject.position = Utilities.SavedVector3FromVector3(transform.position);
+        savedObject.rotation = Utilities.SavedVector3FromVector3(transform.eulerAngles);
         // Defaults to zero so non-power objects still save a valid connected position.
-        sLEvel.connectedObjPos = Utilities.SavedVector3FromVector3(Vector3.zero);
-        sLEvel.width = width.value;
-        sLEvel.depth = depth.value;
-        sLEvel.height = height.value;
+        savedObject.connectedObjPos = Utilities.SavedVector3FromVector3(Vector3.zero);
+        savedObject.width = width.value;
+        savedObject.depth = depth.value;
+        savedObject.height = height.value;
 
         switch (setupType)
         {
             case SetupType.PowerSupply:
                 PowerSupply powerSupply = GetComponentInChildren<PowerSupply>();
-                sLEvel.connectedObjPos = Utilities.SavedVector3FromVector3(powerSupply.GetConnectedCoordinates());
+                savedObject.connectedObjPos = Utilities.SavedVector3FromVector3(powerSupply.GetConnectedCoordinates());
                 break;
         }
 
-        return sLEvel;
+        return savedObject;
     }
 
     public void DeserializeFromSave(SerializedLevelObject data)
@@ -332,8 +332,7 @@ public class LevelObject : MonoBehaviour
         else
         {
             Debug.Log("Duplicate Object");
-            GameObject toMake = gameObject;
-            returnObject = Instantiate(toMake);
+            returnObject = Instantiate(gameObject);
         }
 
         AudioManager.Instance.PlayUISound(AudioManager.UISoundType.Submit);
@@ -476,14 +475,14 @@ public class LevelObject : MonoBehaviour
             new Vector3(bounds.min.x + 0.2f, initialHeight, bounds.min.z + 0.2f)};
 
             // 100 marks that no corner height has been recorded yet.
-            float initialHeight2 = 100;
+            float cornerHeight = 100;
             for (int i = 0; i < cornerPoints.Length; i++)
             {
                 if (Physics.Raycast(cornerPoints[i], Vector3.down, out hit, 5))
                 {
-                    if (initialHeight2 != 100)
+                    if (cornerHeight != 100)
                     {
-                        if (hit.point.y != initialHeight2)
+                        if (hit.point.y != cornerHeight)
                         {
                             LevelEditorTool.Instance.ShowEditorWarning("Cannot build on uneven terrain");
                             transform.position -= Vector3.up * 0.25f;
@@ -491,7 +490,7 @@ public class LevelObject : MonoBehaviour
                         }
                     }
 
-                    initialHeight2 = hit.point.y;
+                    cornerHeight = hit.point.y;
                 }
             }
         }

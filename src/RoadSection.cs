@@ -22,7 +22,7 @@ public class RoadSection : MonoBehaviour {
 
 	public void EditorContextualizeRoad () {
 		if (overpass || bridge || tunnel || feedOverpass) { return; }
-		Bounds size = GetComponent<Renderer>().bounds;
+		Bounds bounds = GetComponent<Renderer>().bounds;
 		Vector3[] directions = {
 			Vector3.forward, Vector3.back, Vector3.left, Vector3.right
 		};
@@ -32,7 +32,7 @@ public class RoadSection : MonoBehaviour {
 			// Forward and back probes step out by the tile's world depth (bounds z), left and
 			// right by its width (bounds x), so each ray starts over the centre of the next tile,
 			// not over this tile's edge.
-			float length = i < 2 ? size.size.z : size.size.x;
+			float length = i < 2 ? bounds.size.z : bounds.size.x;
 			// The ray starts 1 unit above the neighbour and its max distance is 1, so only
 			// surfaces within that unit below the start count as a hit; the length of the
 			// direction vector does not change the reach.
@@ -52,17 +52,15 @@ public class RoadSection : MonoBehaviour {
 					}
 			}
 		}
-		// hits[2] is the Vector3.left probe and hits[3] is the Vector3.right probe, so rightHit
-		// means a road on the left (-x) side and leftHit a road on the right (+x) side.
 		bool upHit = (hits [0].collider != null && hits [0].collider.tag == "Road" && !ignoreDirection[0]);
 		bool downHit = (hits [1].collider != null && hits [1].collider.tag == "Road" && !ignoreDirection[1]);
-		bool rightHit = (hits [2].collider != null && hits [2].collider.tag == "Road" && !ignoreDirection[2]);
-		bool leftHit = (hits [3].collider != null && hits [3].collider.tag == "Road"  && !ignoreDirection[3]);
+		bool leftHit = (hits [2].collider != null && hits [2].collider.tag == "Road" && !ignoreDirection[2]);
+		bool rightHit = (hits [3].collider != null && hits [3].collider.tag == "Road"  && !ignoreDirection[3]);
 		//GROUND STUFF --- RAOD SECTIONS
-		bool upHitC = (hits [0].collider != null && hits [0].collider.tag == "Ground");
-		bool downHitC = (hits [1].collider != null && hits [1].collider.tag == "Ground");
-		bool rightHitC = (hits [2].collider != null && hits [2].collider.tag == "Ground");
-		bool leftHitC = (hits [3].collider != null && hits [3].collider.tag == "Ground");
+		bool upGroundHit = (hits [0].collider != null && hits [0].collider.tag == "Ground");
+		bool downGroundHit = (hits [1].collider != null && hits [1].collider.tag == "Ground");
+		bool leftGroundHit = (hits [2].collider != null && hits [2].collider.tag == "Ground");
+		bool rightGroundHit = (hits [3].collider != null && hits [3].collider.tag == "Ground");
 
 		// With no road forward or back, the tile becomes a straight road at 0 degrees, even with
 		// no road on either side.
@@ -84,22 +82,22 @@ public class RoadSection : MonoBehaviour {
 				GetComponent<MeshFilter> ().sharedMesh = threeWayRoad;
 				GetComponent<MeshCollider> ().sharedMesh = threeWayRoad;
 				transform.eulerAngles = new Vector3 (0f, 0f, 0f);
-			} else if (leftHit && upHit && downHit && !rightHit) {
+			} else if (rightHit && upHit && downHit && !leftHit) {
 				//Three way Road Facing East
 				GetComponent<MeshFilter> ().sharedMesh = threeWayRoad;
 				GetComponent<MeshCollider> ().sharedMesh = threeWayRoad;
 				transform.eulerAngles = new Vector3 (0f, 90f, 0f);
-			} else if (rightHit && upHit && downHit && !leftHit) {
+			} else if (leftHit && upHit && downHit && !rightHit) {
 				//Three way Road facing West
 				GetComponent<MeshFilter> ().sharedMesh = threeWayRoad;
 				GetComponent<MeshCollider> ().sharedMesh = threeWayRoad;
 				transform.eulerAngles = new Vector3 (0f, -90f, 0f);
-			} else if (upHit && leftHit) {
+			} else if (upHit && rightHit) {
 				//Corner facing West
 				Mesh corner = null;
 				// A corner is smooth only when both of its open sides lie on Ground; any other
 				// surface or an empty probe gives the hard corner.
-				if (!rightHitC || !downHitC) {
+				if (!leftGroundHit || !downGroundHit) {
 					corner = cornerHard;
 				} else {
 					corner = cornerSmooth;
@@ -107,10 +105,10 @@ public class RoadSection : MonoBehaviour {
 				GetComponent<MeshFilter> ().sharedMesh = corner;
 				GetComponent<MeshCollider> ().sharedMesh = corner;
 				transform.eulerAngles = new Vector3 (0f, 90f, 0f);
-			} else if (upHit && rightHit) {
+			} else if (upHit && leftHit) {
 				//CornerFacing North
 				Mesh corner = null;
-				if (!leftHitC || !downHitC) {
+				if (!rightGroundHit || !downGroundHit) {
 					corner = cornerHard;
 				} else {
 					corner = cornerSmooth;
@@ -118,10 +116,10 @@ public class RoadSection : MonoBehaviour {
 				GetComponent<MeshFilter> ().sharedMesh = corner;
 				GetComponent<MeshCollider> ().sharedMesh = corner;
 				transform.eulerAngles = new Vector3 (0f, 0f, 0f);
-			} else if (downHit && leftHit) {
+			} else if (downHit && rightHit) {
 				//Corner Facing Souh
 				Mesh corner = null;
-				if (!rightHitC || !upHitC) {
+				if (!leftGroundHit || !upGroundHit) {
 					corner = cornerHard;
 				} else {
 					corner = cornerSmooth;
@@ -129,10 +127,10 @@ public class RoadSection : MonoBehaviour {
 				GetComponent<MeshFilter> ().sharedMesh = corner;
 				GetComponent<MeshCollider> ().sharedMesh = corner;
 				transform.eulerAngles = new Vector3 (0f, 180f, 0f);
-			} else if (downHit && rightHit) {
+			} else if (downHit && leftHit) {
 				//Corner Facing east
 				Mesh corner = null;
-				if (!leftHitC || !upHitC) {
+				if (!rightGroundHit || !upGroundHit) {
 					corner = cornerHard;
 				} else {
 					corner = cornerSmooth;
@@ -236,9 +234,7 @@ public class RoadSection : MonoBehaviour {
 			obj.layer = LayerMask.NameToLayer ("Traffic");
 			obj.transform.parent = transform;
 		}
-		if (leftHit) {
-			// The names follow the flow direction, which comes from the sideways flags being
-			// swapped above: leftHit (road at +x) gives a node flowing right.
+		if (rightHit) {
 			GameObject obj = new GameObject ("TrafficNodeRight");
 			TrafficNode t = obj.AddComponent<TrafficNode> ();
 			t.flowDirection = Vector3.right;
@@ -249,7 +245,7 @@ public class RoadSection : MonoBehaviour {
 			obj.layer = LayerMask.NameToLayer ("Traffic");
 			obj.transform.parent = transform;
 		}
-		if (rightHit) {
+		if (leftHit) {
 			GameObject obj = new GameObject ("TrafficNodeLeft");
 			TrafficNode t = obj.AddComponent<TrafficNode> ();
 			t.flowDirection = Vector3.left;
@@ -276,7 +272,7 @@ public class RoadSection : MonoBehaviour {
 			LayerMask mask = 1 << LayerMask.NameToLayer("Ground");
 			// Tiles with Ramp in their name start the probe 1.6 up instead of 1, while the reach
 			// stays 2 units.
-			float yAdd = ((string)transform.name).Contains("Ramp") ? 1.6f : 1f;
+			float yAdd = transform.name.Contains("Ramp") ? 1.6f : 1f;
 			// The probe looks 4 units along the flow, past this tile's edge, and only the Ground
 			// layer is tested.
 			if (Physics.Raycast (transform.position + Vector3.up * yAdd + n.flowDirection * 4f, Vector3.down, out hit, 2f, mask)) {
@@ -310,13 +306,13 @@ public class RoadSection : MonoBehaviour {
 	}
 
 	private void TryPlaceCar () {
-		float randValue = 0.2f; 
+		float carChance = 0.2f; 
 		// A car is placed about 20% of the time, and about 20% of those are a random rare vehicle,
 		// so about 4% overall. rareVehicles must not be empty when that roll passes.
-		if (Random.value < randValue) {
+		if (Random.value < carChance) {
 			GameObject vehicle = carPrefab;
-			float rVch = 0.2f;
-			if (Random.value < rVch) {
+			float rareVehicleChance = 0.2f;
+			if (Random.value < rareVehicleChance) {
 				vehicle = rareVehicles [Random.Range (0, rareVehicles.Length)];
 			}
 			GameObject c = GameObject.Instantiate (vehicle);
