@@ -239,13 +239,13 @@ public class EnemyVehicle : Destructible
 		// Driving forces are skipped while tilted more than 45°, so a flipped vehicle cannot
 		// drive.
 		if(Vector3.Angle(transform.up, Vector3.up) < 45f){
-			float velocity = r.velocity.sqrMagnitude;
-			// velocity here is the squared speed, so the cap of 9 means about 3 units per second.
-			if(velocity > maxSpeed){
+			float sqrSpeed = r.velocity.sqrMagnitude;
+			// The cap of 9 on the squared speed means about 3 units per second.
+			if(sqrSpeed > maxSpeed){
 				r.velocity *= 0.95f;
 			}
 
-			if(velocity < 0.01f && backingUp == null){
+			if(sqrSpeed < 0.01f && backingUp == null){
 				backingUp = StartCoroutine(BackUp());
 			}
 			
