@@ -262,7 +262,6 @@ public class EnemyVehicle : Destructible
 	}
 
 	void OnCollisionEnter(Collision collision){
-		string intendedLayerName = LayerMask.LayerToName(collision.gameObject.layer);
 		// Squared relative speed is compared with DestructionForce; crash sound volume grows with
 		// it, full at 50.
 		if(collision.relativeVelocity.sqrMagnitude > DestructionForce)
