@@ -244,12 +244,12 @@ public class GameplayCamera : MonoBehaviour {
             if (manualOverride)
             {
 				Vector3 pos = Vector3.zero;
-				float aX = PlayerManager.Instance.PlayerTwo().GetAxis("UI_LeftStickVertical");
-				float aY = PlayerManager.Instance.PlayerTwo().GetAxis("UI_LeftStickHorizontal");
+				float aY = PlayerManager.Instance.PlayerTwo().GetAxis("UI_LeftStickVertical");
+				float aX = PlayerManager.Instance.PlayerTwo().GetAxis("UI_LeftStickHorizontal");
 				float aRX = PlayerManager.Instance.PlayerTwo().GetAxis("UI_RightStickHorizontal");
 				float aRY = PlayerManager.Instance.PlayerTwo().GetAxis("UI_RightStickVertical");
 
-				if (Mathf.Abs(aX) > 0.1f || Mathf.Abs(aY) > 0.1f)
+				if (Mathf.Abs(aY) > 0.1f || Mathf.Abs(aX) > 0.1f)
 				{
 					panSpeed += t / 2.0f;
 					panSpeed = Mathf.Clamp(panSpeed, 0, 1);
@@ -262,7 +262,7 @@ public class GameplayCamera : MonoBehaviour {
                 float breath = 0f;
 				// The left stick pans in the camera plane, and speed ramps from 0 to full over two
 				// seconds of held input.
-				pos = cinemaCamera.transform.up * aX * t * moveSpeed * panSpeed + cinemaCamera.transform.right * aY * t * moveSpeed * panSpeed;
+				pos = cinemaCamera.transform.up * aY * t * moveSpeed * panSpeed + cinemaCamera.transform.right * aX * t * moveSpeed * panSpeed;
 				if(PlayerManager.Instance.PlayerTwo().GetButton("UI_RightShoulderRear"))
 				{
 					rotSpeed += t / 2.0f;
