@@ -77,11 +77,11 @@ public class Destructible : MonoBehaviour
 			ParticleSystem ps = ParticleManager.Instance.GetParticles(dissolveType);
 			if(ps != null){
 				ps.transform.position = transform.position;
-				var mainModule = ps.shape;
+				var shapeModule = ps.shape;
 				// Sets the emitter shape to this object's mesh and scale, so the particles come
 				// out in its outline.
-				mainModule.mesh = GetComponentInChildren<MeshFilter>().sharedMesh;
-				mainModule.scale = transform.localScale;
+				shapeModule.mesh = GetComponentInChildren<MeshFilter>().sharedMesh;
+				shapeModule.scale = transform.localScale;
 
 				ps.Play();
 			}
