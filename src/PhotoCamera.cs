@@ -181,7 +181,7 @@ public class PhotoCamera : MonoBehaviour {
 			dateTime = dateTime.Replace ("/", "-");
 			string time = System.DateTime.Now.ToFileTime ().ToString ();
 
-			ScreenCapture.CaptureScreenshot(Utilities.GetScreenshotSavePath() + "/TTT_Capture" + dateTime.ToString() + "_" + time + ".png", 1);
+			ScreenCapture.CaptureScreenshot(Utilities.GetScreenshotSavePath() + "/TTT_Capture" + dateTime + "_" + time + ".png", 1);
 			showNotificationNextFrame = true;
 		}
 	}
