@@ -40,7 +40,7 @@ public class GameOverScreen : MonoBehaviour {
         int targetExp = MonsterManager.Instance.GetExperienceTarget(activeMonsterData.currentLevel + 1);
 
         // Progress toward the next level's experience target.
-        float expProgress = (float)currentExp / (float)targetExp;
+        float expProgress = (float)currentExp / targetExp;
 
         PlayerController pc = FindObjectOfType<PlayerController>();
 
@@ -108,7 +108,7 @@ public class GameOverScreen : MonoBehaviour {
         while (timer < 1f && !skipFlow)
         {
             timer += Time.unscaledDeltaTime;
-            totalRewardText.text = "$" + Mathf.Lerp(0, (float)missionRewards, timer).ToString("N0");
+            totalRewardText.text = "$" + Mathf.Lerp(0, missionRewards, timer).ToString("N0");
             AudioManager.Instance.PlayUISound(AudioManager.UISoundType.Select);
             yield return null;
         }
@@ -163,13 +163,13 @@ public class GameOverScreen : MonoBehaviour {
         if (m.missionType == Mission.MissionType.Target && !SaveManager.Instance.IsMissionCompleted(m.missionID) && !MissionManager.playWithOriginalMissionType)
         {
             int targetScore = m.targetScore;
-            float percentage = (float)missionRewards / (float)targetScore;
+            float percentage = (float)missionRewards / targetScore;
             SelectGameplayComment(percentage);
         }
         else if(MissionManager.Instance.IsBonusMission())
         {
             int bonusScore = m.bonusScores[MissionManager.Instance.bonusMissionTier];
-            float percentage = (float)missionRewards / (float)bonusScore;
+            float percentage = (float)missionRewards / bonusScore;
             SelectGameplayComment(percentage);
         }
         else if(success || SaveManager.Instance.IsMissionCompleted(m.missionID) && !MissionManager.playWithOriginalMissionType)
