@@ -71,7 +71,7 @@ public class PhotoCamera : MonoBehaviour {
         photoModeActive = false;
         cam.enabled = false;
         currentVisibilityMode = 0;
-        cam.cullingMask = (int)defaultLayerMask;
+        cam.cullingMask = defaultLayerMask;
     }
 
 	void Update () 
@@ -215,10 +215,10 @@ public class PhotoCamera : MonoBehaviour {
         currentVisibilityMode %= 2;
         switch (currentVisibilityMode) {
             default:
-                cam.cullingMask = (int)defaultLayerMask;
+                cam.cullingMask = defaultLayerMask;
                 break;
             case 1:
-                cam.cullingMask = (int)titanIsolationMask;
+                cam.cullingMask = titanIsolationMask;
                 break;
         }
     }
