@@ -92,8 +92,8 @@ public class ProceduralPerson : MonoBehaviour
 
 	void RandomizeColours()
 	{
-		float r = Random.value;
-		Color skin = skinRange.Evaluate(r);
+		float skinTone = Random.value;
+		Color skin = skinRange.Evaluate(skinTone);
 		skinMat.SetColor("_Color", skin);
         skinMat.SetColor("_Color2", skin);
 		Color lips = lipsRange.Evaluate(Random.value);
@@ -104,7 +104,7 @@ public class ProceduralPerson : MonoBehaviour
         eyesMat.SetColor("_IrisColorOut", eye);
         // Adding a fifth of the skin value shifts hair darker or lighter together with skin; above
         // 1 the gradient clamps.
-        Color hair = hairRange.Evaluate(Random.value + (r / 5));
+        Color hair = hairRange.Evaluate(Random.value + (skinTone / 5));
 		hairMat.SetColor("_Color", hair);
         hairMat.SetColor("_Color2", hair);
         // Eyelash colour is the skin colour scaled by a random 0–1 factor.
