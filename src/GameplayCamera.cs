@@ -259,7 +259,7 @@ public class GameplayCamera : MonoBehaviour {
 					panSpeed = 0;
 				}
 
-                float breath = 0f;
+                float roll = 0f;
 				// The left stick pans in the camera plane, and speed ramps from 0 to full over two
 				// seconds of held input.
 				pos = cinemaCamera.transform.up * aY * t * moveSpeed * panSpeed + cinemaCamera.transform.right * aX * t * moveSpeed * panSpeed;
@@ -267,13 +267,13 @@ public class GameplayCamera : MonoBehaviour {
 				{
 					rotSpeed += t / 2.0f;
 					rotSpeed = Mathf.Clamp(rotSpeed, 0, 1);
-					breath = -1f * rotSpeed;
+					roll = -1f * rotSpeed;
 				}
                 else if (PlayerManager.Instance.PlayerTwo().GetButton("UI_LeftShoulderRear"))
                 {
                     rotSpeed += t / 2.0f;
                     rotSpeed = Mathf.Clamp(rotSpeed, 0, 1);
-                    breath = 1f * rotSpeed;
+                    roll = 1f * rotSpeed;
                 }
 				else
 				{
@@ -310,7 +310,7 @@ public class GameplayCamera : MonoBehaviour {
 
 				cinemaCamera.fieldOfView = Mathf.Clamp(cinemaCamera.fieldOfView, 10, 75);
 
-				cinemaCamera.transform.localRotation *= Quaternion.Euler(new Vector3(-aRY * 1f, aRX * 1f, breath) * t * turnSpeed);
+				cinemaCamera.transform.localRotation *= Quaternion.Euler(new Vector3(-aRY * 1f, aRX * 1f, roll) * t * turnSpeed);
 				cinemaCamera.transform.position += pos;
 
 				Vector3 camPos = cinemaCamera.transform.position;
