@@ -110,9 +110,9 @@ public class ProceduralPerson : MonoBehaviour
         // Eyelash colour is the skin colour scaled by a random 0–1 factor.
         Color eyelast = skin * Random.value;
 		eyelastMat.SetColor("_Color", eyelast);
-		Color glassM = Random.ColorHSV();
-		glassesMat.SetColor("_Color", glassM);
-        glassesMat.SetColor("_Color2", glassM);  
+		Color glassesColour = Random.ColorHSV();
+		glassesMat.SetColor("_Color", glassesColour);
+        glassesMat.SetColor("_Color2", glassesColour);  
 	}
 
 	void RandomizeHair()
