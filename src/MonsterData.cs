@@ -358,18 +358,16 @@ public class MonsterData : MonoBehaviour {
 			stats = loadedData.stats;
 			skinColour = new Color(loadedData.skinColour.r, loadedData.skinColour.g, loadedData.skinColour.b);
 			secondarySkinColour = new Color(loadedData.secondarySkinColour.r, loadedData.secondarySkinColour.g, loadedData.secondarySkinColour.b);
-			// Reads the mutator through GetComponent rather than the cached property, reusing the
-			// name m as a local.
-			Material m = GetComponent<Mutator>().GetMonsterMaterial() as Material;
-			m.SetColor("_Color", skinColour);
-			m.SetColor("_Color2", secondarySkinColour);
+			Material material = GetComponent<Mutator>().GetMonsterMaterial() as Material;
+			material.SetColor("_Color", skinColour);
+			material.SetColor("_Color2", secondarySkinColour);
 			// A texture index past the available normals falls back to the first one.
 			if (loadedData.skinTextureIndex < mutator.skinNormals.Length) {
-				m.SetTexture("_NormalMap", mutator.skinNormals[loadedData.skinTextureIndex]);
+				material.SetTexture("_NormalMap", mutator.skinNormals[loadedData.skinTextureIndex]);
 			} else {
-				m.SetTexture("_NormalMap", mutator.skinNormals[0]);
+				material.SetTexture("_NormalMap", mutator.skinNormals[0]);
 			}
-			m.SetTextureScale("_NormalMap", Vector2.one * loadedData.skinTextureScale);
+			material.SetTextureScale("_NormalMap", Vector2.one * loadedData.skinTextureScale);
 			skinTextureScale = loadedData.skinTextureScale;
 			skinTextureIndex = loadedData.skinTextureIndex;
 			bitsCount = loadedData.bitsCount;
@@ -433,10 +431,10 @@ public class MonsterData : MonoBehaviour {
 				meshDatas[i].vertexOffsetsCollider = loadedData.meshDatas[i].vertexOffsetsCollider;
 				meshDatas[i].colliderA = loadedData.meshDatas[i].colliderA;
 				meshDatas[i].colliderG = loadedData.meshDatas[i].colliderG;
-				SavedColour[] svCs = loadedData.meshDatas[i].vertexColours;
-				meshDatas[i].vertexColors = new Color[svCs.Length];
-				for (int j = 0; j < svCs.Length; j++) {
-					meshDatas[i].vertexColors[j] = new Color(svCs[j].r, svCs[j].g, svCs[j].b, svCs[j].a);
+				SavedColour[] savedColours = loadedData.meshDatas[i].vertexColours;
+				meshDatas[i].vertexColors = new Color[savedColours.Length];
+				for (int j = 0; j < savedColours.Length; j++) {
+					meshDatas[i].vertexColors[j] = new Color(savedColours[j].r, savedColours[j].g, savedColours[j].b, savedColours[j].a);
 				}
 			}
 
@@ -491,11 +489,11 @@ public class MonsterData : MonoBehaviour {
 					}
 			} else {
 				//if loading digit need to specifically get the ONE digit part in list
-				MutablePart.PartData dd = loadedData.parts.First(d => d.name.Contains("Digit"));
+				MutablePart.PartData digitData = loadedData.parts.First(d => d.name.Contains("Digit"));
 				Transform[] digits = mutator.GetBodyParts(Mutator.BodyPart.Digit);
 				for (int j = 0; j < digits.Length; j++) {
 					MutablePart mp = digits[j].GetComponent<MutablePart>();
-					mp.LoadPartData(dd);
+					mp.LoadPartData(digitData);
 				}
 			}
 		}
@@ -509,8 +507,8 @@ public class MonsterData : MonoBehaviour {
 		// update AI stats based on new leg parts
 		Renderer upper = transform.Find("UpperLegRight").GetComponentInChildren<Renderer>();
 		Renderer lower = transform.Find("LowerLegRight").GetComponentInChildren<Renderer>();
-		float totalL = upper.bounds.size.y + lower.bounds.size.y;
-		GetComponent<PlayerController>().autostepTimerStep = totalL / 2f;
+		float legLength = upper.bounds.size.y + lower.bounds.size.y;
+		GetComponent<PlayerController>().autostepTimerStep = legLength / 2f;
 	}		
 
 	public void CreateCross(SavedMonsterData parentOne, SavedMonsterData parentTwo) {
