@@ -358,7 +358,7 @@ public class MonsterData : MonoBehaviour {
 			stats = loadedData.stats;
 			skinColour = new Color(loadedData.skinColour.r, loadedData.skinColour.g, loadedData.skinColour.b);
 			secondarySkinColour = new Color(loadedData.secondarySkinColour.r, loadedData.secondarySkinColour.g, loadedData.secondarySkinColour.b);
-			Material material = GetComponent<Mutator>().GetMonsterMaterial() as Material;
+			Material material = GetComponent<Mutator>().GetMonsterMaterial();
 			material.SetColor("_Color", skinColour);
 			material.SetColor("_Color2", secondarySkinColour);
 			// A texture index past the available normals falls back to the first one.
@@ -683,10 +683,7 @@ public class MonsterData : MonoBehaviour {
                 // A parent's upgrade is inherited only when the cross-breed access level is at
                 // least the upgrade's tier.
                 if (UpgradeManager.Instance.GetUpgradeLevel(UpgradeManager.UpgradeType.CrossBreedAccess) >= level) {
-                    bool goAdd = true;
-                    if (goAdd) {
-                        unlockedUpgradeList.Add(uInt);
-                    }
+                    unlockedUpgradeList.Add(uInt);
                 }
 				
 			}
@@ -728,7 +725,7 @@ public class MonsterData : MonoBehaviour {
 			return 0f;
 		} else {
 			// With 30 points and a target of 120, this returns 0.25.
-			return (float)experiencePoints / (float)target;
+			return (float)experiencePoints / target;
 		}
 	}
 	//Vocalization
@@ -864,7 +861,7 @@ public class MonsterData : MonoBehaviour {
 				if (unlockedUpgrades.Contains(MonsterUpgrade.UpgradeType.l1_stats_staminaPlus3)) {
 					multiplier += 0.3f;
 				}
-				flatBonus = ( 15f );
+				flatBonus = 15f;
 				break;
 		}
 		multiplier = returnFloat * multiplier;
