@@ -479,7 +479,7 @@ public class MonsterData : MonoBehaviour {
 			// Index 10 is treated as the digit part type; every digit instance shares the one
 			// saved "Digit" entry, since the number of digits can differ from when the data was
 			// packed.
-			if (i != 10) {
+			if (partType != Mutator.BodyPart.Digit) {
 				Transform[] parts = mutator.GetBodyParts(partType);
 				for (int j = 0; j < parts.Length; j++) {
 					MutablePart mp = parts[j].GetComponent<MutablePart>();
@@ -807,7 +807,7 @@ public class MonsterData : MonoBehaviour {
 				return false;
 			}
 			// researchLevel must be 0..4 to fit upgradeStatuses.
-			upgradeStatuses[researchLevel] = 1;
+			upgradeStatuses[researchLevel] = (int)MonsterUpgradeButton.UpgradeStatus.Unlocked;
 			errorMessage = string.Empty;
 			return true;
 		} else {
