@@ -833,9 +833,9 @@ public class Mutator : MonoBehaviour
                 if (part.name == "Neck" || part.name == "Spine")
                 {
                     // Forces a round cross section by taking the smaller of width and depth.
-                    float lowerArmWidth = Mathf.Min(scale.x, scale.z);
-                    scale.x = lowerArmWidth;
-                    scale.z = lowerArmWidth;
+                    float width = Mathf.Min(scale.x, scale.z);
+                    scale.x = width;
+                    scale.z = width;
                 }
                 else if (part.name == "Head")
                 {
@@ -1712,7 +1712,7 @@ public class Mutator : MonoBehaviour
             // Each of the mapCount noise maps contributes at most 1.5/mapCount. With two maps each
             // Perlin term is weighted 0.75, so a channel sums to roughly 0..1.5 before any
             // polarity flips.
-            float incredibleHulkRage = 1.5f / mapCount;
+            float mapWeight = 1.5f / mapCount;
             for (int j = 0; j < meshColors.Count; j++)
             {
                 Vector3 v = meshVertices[j];
@@ -1739,12 +1739,12 @@ public class Mutator : MonoBehaviour
                 for (int a = 0; a < mapCount; a++)
                 {
                     redValue += Mathf.PerlinNoise(proto1[a] * greenX * intensity
-                            + redX, proto2[a] * greenX * intensity) * incredibleHulkRage
+                            + redX, proto2[a] * greenX * intensity) * mapWeight
                         * greenPolarity[a];
                     greenValue += Mathf.PerlinNoise(proto1[a] * greenZ * intensity,
-                        proto2[a] * greenZ * intensity + redZ) * incredibleHulkRage;
+                        proto2[a] * greenZ * intensity + redZ) * mapWeight;
                     light += Mathf.PerlinNoise(proto1[a] * greenY * intensity
-                            + redY, proto2[a] * greenY * intensity + redY) * incredibleHulkRage
+                            + redY, proto2[a] * greenY * intensity + redY) * mapWeight
                         * greenPolarity[a];
                 }
                 light = ClampVertexGreens((BodyPart)i, light, meshVertices[j]);
@@ -1757,10 +1757,10 @@ public class Mutator : MonoBehaviour
             mesh.SetColors(meshColors);
 
             meshColliderInstances[i].vertices = MonsterManager.Instance.partMeshColliderDefaults[i].vertices;
-            Mesh mesh2 = meshColliderInstances[i];
-            mesh2.GetVertices(meshVertices);
-            mesh2.GetColors(meshColors);
-            mesh2.GetUVs(1, colliderUVs); // dump data into unused UV
+            Mesh colliderMesh = meshColliderInstances[i];
+            colliderMesh.GetVertices(meshVertices);
+            colliderMesh.GetColors(meshColors);
+            colliderMesh.GetUVs(1, colliderUVs); // dump data into unused UV
             for (int j = 0; j < meshColors.Count; j++)
             {
                 Vector3 v = meshVertices[j];
@@ -1786,18 +1786,18 @@ public class Mutator : MonoBehaviour
                 for (int a = 0; a < mapCount; a++)
                 {
                     redValue += Mathf.PerlinNoise(proto1[a] * greenX * intensity
-                    + redX, proto2[a] * greenX * intensity) * incredibleHulkRage
+                    + redX, proto2[a] * greenX * intensity) * mapWeight
                     * greenPolarity[a];
                     greenValue += Mathf.PerlinNoise(proto1[a] * greenZ * intensity,
-                        proto2[a] * greenZ * intensity + redZ) * incredibleHulkRage;
+                        proto2[a] * greenZ * intensity + redZ) * mapWeight;
                     light += Mathf.PerlinNoise(proto1[a] * greenY * intensity
-                + redY, proto2[a] * greenY * intensity + redY) * incredibleHulkRage
+                + redY, proto2[a] * greenY * intensity + redY) * mapWeight
                     * greenPolarity[a];
                 }
                 light = ClampVertexGreens((BodyPart)i, light, meshVertices[j]);
                 meshColors[j] = new Color(1f, light, greenValue, redValue);
             }
-            mesh2.SetColors(meshColors);
+            colliderMesh.SetColors(meshColors);
         }
     }
 
@@ -1883,7 +1883,7 @@ public class Mutator : MonoBehaviour
 
     private void ClampColliderMeshes()
     {
-        List<Vector3> normals = new List<Vector3>();
+        List<Vector3> vertices = new List<Vector3>();
         for (int i = 0; i < Enum.GetValues(typeof(BodyPart)).Length; i++)
         {
             Transform[] parts = GetBodyParts((BodyPart)i);
@@ -1896,59 +1896,57 @@ public class Mutator : MonoBehaviour
                 {
                     MeshCollider mc = parts[j].GetComponentInChildren<MeshCollider>(true);
                     Mesh mesh = mc.sharedMesh;
-                    // The list holds collider vertices, not normals, and the edits below flatten
-                    // vertex positions.
-                    mesh.GetVertices(normals);
-                    for (int k = 0; k < normals.Count; k++)
+                    mesh.GetVertices(vertices);
+                    for (int k = 0; k < vertices.Count; k++)
                     {
-                        Vector3 norm = normals[k];
+                        Vector3 vertex = vertices[k];
                         if (parts[j].name == "Jaw")
                         {
                             // Flattens the jaw collider's underside to y = 0.
-                            if (norm.y < 0)
+                            if (vertex.y < 0)
                             {
-                                norm.y = 0;
+                                vertex.y = 0;
                             }
                         }
                         if (parts[j].name.Contains("Upper"))
                         {
-                            if (norm.y > 0)
+                            if (vertex.y > 0)
                             {
-                                norm.y = 0;
+                                vertex.y = 0;
                             }
                         }
                         if (parts[j].name.Contains("LowerLeg"))
                         {
                             // Lower-leg colliders are capped to y in -0.6..0.6.
-                            if (norm.y < -0.6f)
+                            if (vertex.y < -0.6f)
                             {
-                                norm.y = -0.6f;
+                                vertex.y = -0.6f;
                             }
-                            if (norm.y > 0.6f)
+                            if (vertex.y > 0.6f)
                             {
-                                norm.y = 0.6f;
+                                vertex.y = 0.6f;
                             }
                         }
                         if (data.HasUpgrade(MonsterUpgrade.UpgradeType.l3_mutation_giantHead))
                         {
                             if (parts[j].name == "Head")
                             {
-                                if (norm.z < -0.1f)
+                                if (vertex.z < -0.1f)
                                 {
-                                    norm.z = 0.0f;
+                                    vertex.z = 0.0f;
                                 }
                             }
                             if (parts[j].name == "Hips" || parts[j].name == "Torso")
                             {
-                                if (norm.z > 0f)
+                                if (vertex.z > 0f)
                                 {
-                                    norm.z = 0.0f;
+                                    vertex.z = 0.0f;
                                 }
                             }
                         }
-                        normals[k] = norm;
+                        vertices[k] = vertex;
                     }
-                    mesh.SetVertices(normals);
+                    mesh.SetVertices(vertices);
                 }
             }
         }
@@ -2171,14 +2169,14 @@ public class Mutator : MonoBehaviour
         {
             int index = UnityEngine.Random.Range(0, vertices.Length);
             float angle = Vector3.Angle(vertices[index], Vector3.up);
-            float dot = Vector3.Angle(vertices[index], Vector3.forward);
+            float forwardAngle = Vector3.Angle(vertices[index], Vector3.forward);
             // Resamples until the vertex is at least 30 degrees from straight up and 60 degrees
             // from forward. The loop does not end if the torso mesh has no such vertex.
-            while (angle < 30f || dot < 60f)
+            while (angle < 30f || forwardAngle < 60f)
             {
                 index = UnityEngine.Random.Range(0, vertices.Length);
                 angle = Vector3.Angle(vertices[index], Vector3.up);
-                dot = Vector3.Angle(vertices[index], Vector3.forward);
+                forwardAngle = Vector3.Angle(vertices[index], Vector3.forward);
             }
 
             bitVertices[i] = index;
@@ -2389,7 +2387,7 @@ public class Mutator : MonoBehaviour
     public void ConfigureTeeth()
     {
         Transform head = transform.Find("Head");
-        Quaternion defaultRotaion = head.rotation;
+        Quaternion defaultRotation = head.rotation;
         head.rotation = Quaternion.identity;
         Transform teeths = head.Find("Head").Find("Teeth");
 
@@ -2411,8 +2409,8 @@ public class Mutator : MonoBehaviour
             // to the -x side.
             if (hVerts[i].z > 0.25f && hVerts[i].y < 0 && hVerts[i].y > -0.3f && hVerts[i].x > 0 && hVerts[i].x < 0.5f)
             {
-                float dot = Vector3.Angle(hNorms[i], Vector3.up);
-                if (dot > 140f)
+                float angle = Vector3.Angle(hNorms[i], Vector3.up);
+                if (angle > 140f)
                 {
                     GameObject newTooth = Instantiate(MonsterManager.Instance.toothPrefab);
                     newTooth.transform.parent = teeths;
@@ -2444,7 +2442,7 @@ public class Mutator : MonoBehaviour
         }
         // Restores the head rotation cleared at the start so tooth placement uses the unrotated
         // head.
-        head.rotation = defaultRotaion;
+        head.rotation = defaultRotation;
     }
 
     public void ToggleEyes(bool enabled)
