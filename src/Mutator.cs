@@ -910,8 +910,7 @@ public class Mutator : MonoBehaviour
             }
             else
             {
-                Vector3 proposed = part.localScale * overallChange;
-                part.localScale = proposed;
+                part.localScale *= overallChange;
             }
 
             // Mirrors the mutated scale onto the MutablePart so it can be saved and restored.
@@ -2091,8 +2090,7 @@ public class Mutator : MonoBehaviour
     public Vector3 GetBoundsOffset()
     {
         // Points from the bounds centre to the torso pivot.
-        Vector3 diff = torso.position - bounds.center;
-        return diff;
+        return torso.position - bounds.center;
     }
 
     /// <summary>
