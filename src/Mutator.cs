@@ -723,40 +723,33 @@ public class Mutator : MonoBehaviour
             change *= elementalLevel;
             switch (i)
             {
-                //Fire
                 case 0:
-                    data.hazardResistances[0] += change;
-                    data.hazardResistances[0] = Mathf.Clamp(data.hazardResistances[0], minRes, maxRes);
+                    data.hazardResistances[(int)MonsterData.HazardType.Electricity] += change;
+                    data.hazardResistances[(int)MonsterData.HazardType.Electricity] = Mathf.Clamp(data.hazardResistances[(int)MonsterData.HazardType.Electricity], minRes, maxRes);
                     break;
-                //Poison
                 case 1:
-                    data.hazardResistances[2] += change;
-                    data.hazardResistances[2] = Mathf.Clamp(data.hazardResistances[2], minRes, maxRes);
+                    data.hazardResistances[(int)MonsterData.HazardType.Explosion] += change;
+                    data.hazardResistances[(int)MonsterData.HazardType.Explosion] = Mathf.Clamp(data.hazardResistances[(int)MonsterData.HazardType.Explosion], minRes, maxRes);
                     break;
-                //Acid
                 case 2:
-                    data.hazardResistances[3] += change;
-                    data.hazardResistances[3] = Mathf.Clamp(data.hazardResistances[3], minRes, maxRes);
+                    data.hazardResistances[(int)MonsterData.HazardType.Piercing] += change;
+                    data.hazardResistances[(int)MonsterData.HazardType.Piercing] = Mathf.Clamp(data.hazardResistances[(int)MonsterData.HazardType.Piercing], minRes, maxRes);
                     break;
-                //Electric
                 case 3:
-                    data.hazardResistances[4] += change;
-                    data.hazardResistances[4] = Mathf.Clamp(data.hazardResistances[4], minRes, maxRes);
+                    data.hazardResistances[(int)MonsterData.HazardType.Water] += change;
+                    data.hazardResistances[(int)MonsterData.HazardType.Water] = Mathf.Clamp(data.hazardResistances[(int)MonsterData.HazardType.Water], minRes, maxRes);
                     break;
-                //W&D
                 case 4:
-                    data.stats[0] += change / 2;
-                    data.stats[0] = Mathf.Clamp(data.stats[0], 0.1f, 2f);
+                    data.stats[(int)MonsterData.StatType.MaxEnergy] += change / 2;
+                    data.stats[(int)MonsterData.StatType.MaxEnergy] = Mathf.Clamp(data.stats[(int)MonsterData.StatType.MaxEnergy], 0.1f, 2f);
                     break;
-                //Particles
                 case 5:
-                    data.stats[3] += change / 2;
-                    data.stats[3] = Mathf.Clamp(data.stats[3], 0.1f, 2f);
+                    data.stats[(int)MonsterData.StatType.StaminaRecharge] += change / 2;
+                    data.stats[(int)MonsterData.StatType.StaminaRecharge] = Mathf.Clamp(data.stats[(int)MonsterData.StatType.StaminaRecharge], 0.1f, 2f);
                     break;
-                //endurance
                 case 6:
-                    data.stats[2] -= change / 2;
-                    data.stats[2] = Mathf.Clamp(data.stats[2], 0.1f, 2f);
+                    data.stats[(int)MonsterData.StatType.StaminaCooldown] -= change / 2;
+                    data.stats[(int)MonsterData.StatType.StaminaCooldown] = Mathf.Clamp(data.stats[(int)MonsterData.StatType.StaminaCooldown], 0.1f, 2f);
                     break;
 
             }
@@ -1540,42 +1533,40 @@ public class Mutator : MonoBehaviour
         int iterations = 5;
         for (int i = 0; i < iterations; i++)
         {
-            // Indices follow BodyPart: 0 Head with 9 Jaw; 1 Torso with 5 Hips; 2, 3, 4, 10 the arm
-            // chain and digits; 6, 7, 8 the leg chain.
-            if (groupIndex == 0)
+            if (groupIndex == (int)PartGroup.Head)
             {
-                MutateMesh(0);
-                MutateBodyPartProportion(0);
-                MutateMesh(9);
-                MutateBodyPartProportion(9);
+                MutateMesh((int)BodyPart.Head);
+                MutateBodyPartProportion((int)BodyPart.Head);
+                MutateMesh((int)BodyPart.Jaw);
+                MutateBodyPartProportion((int)BodyPart.Jaw);
             }
-            if (groupIndex == 1)
+            if (groupIndex == (int)PartGroup.Body)
             {
-                MutateMesh(1);
-                MutateBodyPartProportion(1);
-                MutateMesh(5);
-                MutateBodyPartProportion(5);
+                MutateMesh((int)BodyPart.Torso);
+                MutateBodyPartProportion((int)BodyPart.Torso);
+                MutateMesh((int)BodyPart.Hips);
+                MutateBodyPartProportion((int)BodyPart.Hips);
                 MutateBits();
             }
-            if (groupIndex == 2)
+            if (groupIndex == (int)PartGroup.Arms)
             {
-                MutateMesh(2);
-                MutateMesh(3);
-                MutateMesh(4);
-                MutateMesh(10);
-                MutateBodyPartProportion(2);
-                MutateBodyPartProportion(3);
-                MutateBodyPartProportion(4);
-                MutateBodyPartProportion(10);
+                MutateMesh((int)BodyPart.UpperArm);
+                MutateMesh((int)BodyPart.LowerArm);
+                MutateMesh((int)BodyPart.Hand);
+                MutateMesh((int)BodyPart.Digit);
+                MutateBodyPartProportion((int)BodyPart.UpperArm);
+                MutateBodyPartProportion((int)BodyPart.LowerArm);
+                MutateBodyPartProportion((int)BodyPart.Hand);
+                MutateBodyPartProportion((int)BodyPart.Digit);
             }
-            if (groupIndex == 3)
+            if (groupIndex == (int)PartGroup.Legs)
             {
-                MutateMesh(6);
-                MutateMesh(7);
-                MutateMesh(8);
-                MutateBodyPartProportion(6);
-                MutateBodyPartProportion(7);
-                MutateBodyPartProportion(8);
+                MutateMesh((int)BodyPart.UpperLeg);
+                MutateMesh((int)BodyPart.LowerLeg);
+                MutateMesh((int)BodyPart.Foot);
+                MutateBodyPartProportion((int)BodyPart.UpperLeg);
+                MutateBodyPartProportion((int)BodyPart.LowerLeg);
+                MutateBodyPartProportion((int)BodyPart.Foot);
             }
         }
 
