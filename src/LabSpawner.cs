@@ -969,7 +969,7 @@ public class LabSpawner : MonoBehaviour
 	IEnumerator AutoMutate()
 	{
 		CreateBackup();
-		MonsterData md = GetActiveMonster();
+		MonsterData monster = GetActiveMonster();
 		Camera highsCam = GetActiveTube().GetComponentInChildren<Camera>(true);
 		// Half the tube height as orthographic size frames the whole tube vertically.
 		highsCam.orthographicSize = GetActiveTube().tubeBounds.size.y / 2;
@@ -980,7 +980,7 @@ public class LabSpawner : MonoBehaviour
 			// Auto-mutation charges a third of the manual mutation cost on every round. A mass of
 			// 100 costs about 0.333 per round, so a full tank lasts three rounds at that mass.
 			// Mass is read again each round because mutation changes it.
-			propagationCost = md.GetComponent<Mutator>().totalMass / 20 * 0.2f / 3;
+			propagationCost = monster.GetComponent<Mutator>().totalMass / 20 * 0.2f / 3;
 			// The check happens before the charge, so fuel never goes below the cost of a round
 			// that actually runs.
 			if (SaveManager.Instance.FuelLevel() < propagationCost)
@@ -989,7 +989,7 @@ public class LabSpawner : MonoBehaviour
 				break;
 			}
 			SaveManager.Instance.AdjustFuelLevel(-propagationCost);
-			activeAuto = StartCoroutine(md.Mutate(radiationLevel));
+			activeAuto = StartCoroutine(monster.Mutate(radiationLevel));
 			yield return activeAuto;
 			activeAuto = null;
 			// The loop continues only while the grown creature still fits in the tube. The backup
@@ -1491,7 +1491,7 @@ public class LabSpawner : MonoBehaviour
 
 	public void CheckForUpdatedMenus()
 	{
-		bool labUpgradeBoughtAvailable = false;
+		bool labUpgradeAvailable = false;
 		for (int i=0;i<UpgradeManager.Instance.labUpgrades.Length;i++)
 		{
 			int level = UpgradeManager.Instance.GetUpgradeLevel(UpgradeManager.Instance.labUpgrades[i].upgradeType);
@@ -1505,18 +1505,18 @@ public class LabSpawner : MonoBehaviour
 					bool prereqMetExtra = SaveManager.Instance.IsMissionCompleted(UpgradeManager.Instance.labUpgrades[i].upgradeTiers[level + 1].prereqMission.missionID);
 					if (prereqMetExtra)
 					{
-						labUpgradeBoughtAvailable = true;
+						labUpgradeAvailable = true;
 						break;
 					}
 				}
 				else
 				{
-					labUpgradeBoughtAvailable = true;
+					labUpgradeAvailable = true;
 					break;
 				}
             }
 		}
-		if (labUpgradeBoughtAvailable)
+		if (labUpgradeAvailable)
 		{
 			labUpgradesText.text = "LAB UPGRADES <size=75%><color=#BB3910FF>AVAILABLE";
 		}
@@ -1525,7 +1525,7 @@ public class LabSpawner : MonoBehaviour
 			labUpgradesText.text = "LAB UPGRADES";
 		}
 
-		bool monsterUpgradesBought = false;
+		bool monsterUpgradeAvailable = false;
 		MonsterData creature = GetActiveMonster();
 		if (creature != null)
 		{
@@ -1542,14 +1542,14 @@ public class LabSpawner : MonoBehaviour
 						{
 							if (SaveManager.Instance.HasMutableMaterials(creature.availableUpgrades[i].upgrades[j].cost))
 							{
-								monsterUpgradesBought = true;
+								monsterUpgradeAvailable = true;
 								break;
 							}
 						}
 					}
 				}
 			}
-			if (monsterUpgradesBought)
+			if (monsterUpgradeAvailable)
 			{
 				titanUpgradesText.text = "TITAN UPGRADES <size=75%><color=#BB3910FF>AVAILABLE";
 			}
@@ -1628,12 +1628,12 @@ public class LabSpawner : MonoBehaviour
 	/// </summary>
 	public void PlaceDummy(int slot)
 	{
-		int adjSlot = slot;
-		if (SaveManager.creativeMode) adjSlot -= 15;
+		int standIndex = slot;
+		if (SaveManager.creativeMode) standIndex -= 15;
 		// After the creative offset, indices 30 and up belong to the second run of stands, which
 		// Start shifted by 15.
-		if (adjSlot > 29) adjSlot -= 15;
-		Transform stand = storageParent.GetChild(adjSlot).GetChild(0);
+		if (standIndex > 29) standIndex -= 15;
+		Transform stand = storageParent.GetChild(standIndex).GetChild(0);
 		GameObject preview = SaveManager.Instance.dummyPreviews[slot];
 		if (preview != null)
 		{
