@@ -606,8 +606,8 @@ public class LabSpawner : MonoBehaviour
                 
                 Mutator mutator = mutationPreviews[i].GetComponent<Mutator>();
                 mutator.ResetToDefaultPose();
-                // Eyes stay visible only when group 0 is being mutated.
-                mutator.ToggleEyes(partIndex == 0);
+                // Eyes stay visible only when the head group is being mutated.
+                mutator.ToggleEyes(partIndex == (int)Mutator.PartGroup.Head);
                 RecenterPreview(mutationPreviews[i]);
 				Rigidbody[] rigidbodies = mutationPreviews[i].GetComponentsInChildren<Rigidbody>();
 
