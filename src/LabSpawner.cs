@@ -1454,7 +1454,6 @@ public class LabSpawner : MonoBehaviour
             // The perk is counted on the creature, and then every perk display and the tube's
             // stats are refreshed. A saved creature is marked for a later save.
             GetActiveMonster().rankPerkAssignments[(int)perk]++;
-            int allocated = GetActiveMonster().GetAvailableRankPerks();
             RankPerkBonusDisplay[] displays = FindObjectsOfType<RankPerkBonusDisplay>();
             for (int i=0;i<displays.Length;i++)
             {

@@ -663,8 +663,6 @@ public class Mutator : MonoBehaviour
 
     private void MutateEyes()
     {
-        Vector3 scaling = transform.Find("Head").localScale;
-        Vector3 clampScale = Vector3.one;
         float change = 1f + UnityEngine.Random.Range(-0.025f, 0.025f) * growthMod;
 
         Transform eyesParent = transform.Find("Head").Find("Head").Find("Eyes");
@@ -2403,7 +2401,6 @@ public class Mutator : MonoBehaviour
                 {
                     GameObject newTooth = Instantiate(MonsterManager.Instance.toothPrefab);
                     newTooth.transform.parent = teeths;
-                    Vector3 offset = hVerts[i];
                     // Each tooth is set back 0.05 along z so its root sits inside the mouth.
                     newTooth.transform.localPosition = hVerts[i] - (Vector3.forward * 0.05f);
                     newTooth.transform.up = -hNorms[i];
