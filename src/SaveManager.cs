@@ -405,15 +405,14 @@ public class SaveManager : MonoBehaviour
         //If on steam, use the cloud version when there is one
         if (SteamController.Instance)
         {
-            byte[] bytes = (SteamController.Instance.LoadFileFromSteamCloud("GameProgress"));
+            byte[] bytes = SteamController.Instance.LoadFileFromSteamCloud("GameProgress");
 
             if (bytes != null && bytes.Length > 0)
             {
                 using (MemoryStream mStream = new MemoryStream(bytes))
                 {
                     BinaryFormatter formatter = new BinaryFormatter();
-                    var cloud = (GameProgress)formatter.Deserialize(mStream);
-                    gameProgress = cloud;
+                    gameProgress = (GameProgress)formatter.Deserialize(mStream);
                 }
             }
         }
@@ -448,7 +447,7 @@ public class SaveManager : MonoBehaviour
         //If on steam, use the cloud version when there is one
         if (SteamController.Instance)
         {
-            byte[] bytes = (SteamController.Instance.LoadFileFromSteamCloud("PlayerSettings"));
+            byte[] bytes = SteamController.Instance.LoadFileFromSteamCloud("PlayerSettings");
 
             if (bytes != null && bytes.Length > 0)
             {
@@ -657,9 +656,7 @@ public class SaveManager : MonoBehaviour
             return true;
         }
 
-        bool audioUpdated = gameProgress.missionProgress[(int)missionID].missionCompleted;
-
-        return audioUpdated;
+        return gameProgress.missionProgress[(int)missionID].missionCompleted;
     }
 
     public bool IsMissionMastered(Mission.MissionID missionID)
