@@ -1087,10 +1087,10 @@ public class SaveManager : MonoBehaviour
             gameProgress.missionProgress = temp;
         }
 
-        int milestons = Enum.GetValues(typeof(StatsManager.Stat)).Length;
-        if (gameProgress.milestoneData.Length < milestons)
+        int milestones = Enum.GetValues(typeof(StatsManager.Stat)).Length;
+        if (gameProgress.milestoneData.Length < milestones)
         {
-            MilestoneData[] temp = new MilestoneData[milestons];
+            MilestoneData[] temp = new MilestoneData[milestones];
             for (int i = 0; i < temp.Length; i++)
             {
                 temp[i] = new MilestoneData();
