@@ -30,10 +30,10 @@ public class LabCamera : MonoBehaviour
         if (focus != null) {
             lookTarget.transform.position = focus.transform.Find("Torso").transform.position;
 
-            float xt = focus.GetComponent<Mutator>().GetBounds().extents.y;
+            float halfHeight = focus.GetComponent<Mutator>().GetBounds().extents.y;
             // Clamps the stored offset to the creature's half-height, so the view stays within the
             // body; a half-height of 1.5 limits it to -1.5..1.5.
-            lookOffset = Mathf.Clamp(lookOffset, -xt, xt);
+            lookOffset = Mathf.Clamp(lookOffset, -halfHeight, halfHeight);
             lookTarget.transform.position += Vector3.down * lookOffset;
 
             transform.LookAt(lookTarget);
