@@ -663,8 +663,6 @@ public class Mutator : MonoBehaviour
 
     private void MutateEyes()
     {
-        Vector3 scaling = transform.Find("Head").localScale;
-        Vector3 clampScale = Vector3.one;
         float change = 1f + UnityEngine.Random.Range(-0.025f, 0.025f) * growthMod;
 
         Transform eyesParent = transform.Find("Head").Find("Head").Find("Eyes");
@@ -723,40 +721,33 @@ public class Mutator : MonoBehaviour
             change *= elementalLevel;
             switch (i)
             {
-                //Fire
                 case 0:
-                    data.hazardResistances[0] += change;
-                    data.hazardResistances[0] = Mathf.Clamp(data.hazardResistances[0], minRes, maxRes);
+                    data.hazardResistances[(int)MonsterData.HazardType.Electricity] += change;
+                    data.hazardResistances[(int)MonsterData.HazardType.Electricity] = Mathf.Clamp(data.hazardResistances[(int)MonsterData.HazardType.Electricity], minRes, maxRes);
                     break;
-                //Poison
                 case 1:
-                    data.hazardResistances[2] += change;
-                    data.hazardResistances[2] = Mathf.Clamp(data.hazardResistances[2], minRes, maxRes);
+                    data.hazardResistances[(int)MonsterData.HazardType.Explosion] += change;
+                    data.hazardResistances[(int)MonsterData.HazardType.Explosion] = Mathf.Clamp(data.hazardResistances[(int)MonsterData.HazardType.Explosion], minRes, maxRes);
                     break;
-                //Acid
                 case 2:
-                    data.hazardResistances[3] += change;
-                    data.hazardResistances[3] = Mathf.Clamp(data.hazardResistances[3], minRes, maxRes);
+                    data.hazardResistances[(int)MonsterData.HazardType.Piercing] += change;
+                    data.hazardResistances[(int)MonsterData.HazardType.Piercing] = Mathf.Clamp(data.hazardResistances[(int)MonsterData.HazardType.Piercing], minRes, maxRes);
                     break;
-                //Electric
                 case 3:
-                    data.hazardResistances[4] += change;
-                    data.hazardResistances[4] = Mathf.Clamp(data.hazardResistances[4], minRes, maxRes);
+                    data.hazardResistances[(int)MonsterData.HazardType.Water] += change;
+                    data.hazardResistances[(int)MonsterData.HazardType.Water] = Mathf.Clamp(data.hazardResistances[(int)MonsterData.HazardType.Water], minRes, maxRes);
                     break;
-                //W&D
                 case 4:
-                    data.stats[0] += change / 2;
-                    data.stats[0] = Mathf.Clamp(data.stats[0], 0.1f, 2f);
+                    data.stats[(int)MonsterData.StatType.MaxEnergy] += change / 2;
+                    data.stats[(int)MonsterData.StatType.MaxEnergy] = Mathf.Clamp(data.stats[(int)MonsterData.StatType.MaxEnergy], 0.1f, 2f);
                     break;
-                //Particles
                 case 5:
-                    data.stats[3] += change / 2;
-                    data.stats[3] = Mathf.Clamp(data.stats[3], 0.1f, 2f);
+                    data.stats[(int)MonsterData.StatType.StaminaRecharge] += change / 2;
+                    data.stats[(int)MonsterData.StatType.StaminaRecharge] = Mathf.Clamp(data.stats[(int)MonsterData.StatType.StaminaRecharge], 0.1f, 2f);
                     break;
-                //endurance
                 case 6:
-                    data.stats[2] -= change / 2;
-                    data.stats[2] = Mathf.Clamp(data.stats[2], 0.1f, 2f);
+                    data.stats[(int)MonsterData.StatType.StaminaCooldown] -= change / 2;
+                    data.stats[(int)MonsterData.StatType.StaminaCooldown] = Mathf.Clamp(data.stats[(int)MonsterData.StatType.StaminaCooldown], 0.1f, 2f);
                     break;
 
             }
@@ -833,9 +824,9 @@ public class Mutator : MonoBehaviour
                 if (part.name == "Neck" || part.name == "Spine")
                 {
                     // Forces a round cross section by taking the smaller of width and depth.
-                    float lowerArmWidth = Mathf.Min(scale.x, scale.z);
-                    scale.x = lowerArmWidth;
-                    scale.z = lowerArmWidth;
+                    float width = Mathf.Min(scale.x, scale.z);
+                    scale.x = width;
+                    scale.z = width;
                 }
                 else if (part.name == "Head")
                 {
@@ -910,8 +901,7 @@ public class Mutator : MonoBehaviour
             }
             else
             {
-                Vector3 proposed = part.localScale * overallChange;
-                part.localScale = proposed;
+                part.localScale *= overallChange;
             }
 
             // Mirrors the mutated scale onto the MutablePart so it can be saved and restored.
@@ -1541,42 +1531,40 @@ public class Mutator : MonoBehaviour
         int iterations = 5;
         for (int i = 0; i < iterations; i++)
         {
-            // Indices follow BodyPart: 0 Head with 9 Jaw; 1 Torso with 5 Hips; 2, 3, 4, 10 the arm
-            // chain and digits; 6, 7, 8 the leg chain.
-            if (groupIndex == 0)
+            if (groupIndex == (int)PartGroup.Head)
             {
-                MutateMesh(0);
-                MutateBodyPartProportion(0);
-                MutateMesh(9);
-                MutateBodyPartProportion(9);
+                MutateMesh((int)BodyPart.Head);
+                MutateBodyPartProportion((int)BodyPart.Head);
+                MutateMesh((int)BodyPart.Jaw);
+                MutateBodyPartProportion((int)BodyPart.Jaw);
             }
-            if (groupIndex == 1)
+            if (groupIndex == (int)PartGroup.Body)
             {
-                MutateMesh(1);
-                MutateBodyPartProportion(1);
-                MutateMesh(5);
-                MutateBodyPartProportion(5);
+                MutateMesh((int)BodyPart.Torso);
+                MutateBodyPartProportion((int)BodyPart.Torso);
+                MutateMesh((int)BodyPart.Hips);
+                MutateBodyPartProportion((int)BodyPart.Hips);
                 MutateBits();
             }
-            if (groupIndex == 2)
+            if (groupIndex == (int)PartGroup.Arms)
             {
-                MutateMesh(2);
-                MutateMesh(3);
-                MutateMesh(4);
-                MutateMesh(10);
-                MutateBodyPartProportion(2);
-                MutateBodyPartProportion(3);
-                MutateBodyPartProportion(4);
-                MutateBodyPartProportion(10);
+                MutateMesh((int)BodyPart.UpperArm);
+                MutateMesh((int)BodyPart.LowerArm);
+                MutateMesh((int)BodyPart.Hand);
+                MutateMesh((int)BodyPart.Digit);
+                MutateBodyPartProportion((int)BodyPart.UpperArm);
+                MutateBodyPartProportion((int)BodyPart.LowerArm);
+                MutateBodyPartProportion((int)BodyPart.Hand);
+                MutateBodyPartProportion((int)BodyPart.Digit);
             }
-            if (groupIndex == 3)
+            if (groupIndex == (int)PartGroup.Legs)
             {
-                MutateMesh(6);
-                MutateMesh(7);
-                MutateMesh(8);
-                MutateBodyPartProportion(6);
-                MutateBodyPartProportion(7);
-                MutateBodyPartProportion(8);
+                MutateMesh((int)BodyPart.UpperLeg);
+                MutateMesh((int)BodyPart.LowerLeg);
+                MutateMesh((int)BodyPart.Foot);
+                MutateBodyPartProportion((int)BodyPart.UpperLeg);
+                MutateBodyPartProportion((int)BodyPart.LowerLeg);
+                MutateBodyPartProportion((int)BodyPart.Foot);
             }
         }
 
@@ -1712,7 +1700,7 @@ public class Mutator : MonoBehaviour
             // Each of the mapCount noise maps contributes at most 1.5/mapCount. With two maps each
             // Perlin term is weighted 0.75, so a channel sums to roughly 0..1.5 before any
             // polarity flips.
-            float incredibleHulkRage = 1.5f / mapCount;
+            float mapWeight = 1.5f / mapCount;
             for (int j = 0; j < meshColors.Count; j++)
             {
                 Vector3 v = meshVertices[j];
@@ -1739,12 +1727,12 @@ public class Mutator : MonoBehaviour
                 for (int a = 0; a < mapCount; a++)
                 {
                     redValue += Mathf.PerlinNoise(proto1[a] * greenX * intensity
-                            + redX, proto2[a] * greenX * intensity) * incredibleHulkRage
+                            + redX, proto2[a] * greenX * intensity) * mapWeight
                         * greenPolarity[a];
                     greenValue += Mathf.PerlinNoise(proto1[a] * greenZ * intensity,
-                        proto2[a] * greenZ * intensity + redZ) * incredibleHulkRage;
+                        proto2[a] * greenZ * intensity + redZ) * mapWeight;
                     light += Mathf.PerlinNoise(proto1[a] * greenY * intensity
-                            + redY, proto2[a] * greenY * intensity + redY) * incredibleHulkRage
+                            + redY, proto2[a] * greenY * intensity + redY) * mapWeight
                         * greenPolarity[a];
                 }
                 light = ClampVertexGreens((BodyPart)i, light, meshVertices[j]);
@@ -1757,10 +1745,10 @@ public class Mutator : MonoBehaviour
             mesh.SetColors(meshColors);
 
             meshColliderInstances[i].vertices = MonsterManager.Instance.partMeshColliderDefaults[i].vertices;
-            Mesh mesh2 = meshColliderInstances[i];
-            mesh2.GetVertices(meshVertices);
-            mesh2.GetColors(meshColors);
-            mesh2.GetUVs(1, colliderUVs); // dump data into unused UV
+            Mesh colliderMesh = meshColliderInstances[i];
+            colliderMesh.GetVertices(meshVertices);
+            colliderMesh.GetColors(meshColors);
+            colliderMesh.GetUVs(1, colliderUVs); // dump data into unused UV
             for (int j = 0; j < meshColors.Count; j++)
             {
                 Vector3 v = meshVertices[j];
@@ -1786,18 +1774,18 @@ public class Mutator : MonoBehaviour
                 for (int a = 0; a < mapCount; a++)
                 {
                     redValue += Mathf.PerlinNoise(proto1[a] * greenX * intensity
-                    + redX, proto2[a] * greenX * intensity) * incredibleHulkRage
+                    + redX, proto2[a] * greenX * intensity) * mapWeight
                     * greenPolarity[a];
                     greenValue += Mathf.PerlinNoise(proto1[a] * greenZ * intensity,
-                        proto2[a] * greenZ * intensity + redZ) * incredibleHulkRage;
+                        proto2[a] * greenZ * intensity + redZ) * mapWeight;
                     light += Mathf.PerlinNoise(proto1[a] * greenY * intensity
-                + redY, proto2[a] * greenY * intensity + redY) * incredibleHulkRage
+                + redY, proto2[a] * greenY * intensity + redY) * mapWeight
                     * greenPolarity[a];
                 }
                 light = ClampVertexGreens((BodyPart)i, light, meshVertices[j]);
                 meshColors[j] = new Color(1f, light, greenValue, redValue);
             }
-            mesh2.SetColors(meshColors);
+            colliderMesh.SetColors(meshColors);
         }
     }
 
@@ -1883,7 +1871,7 @@ public class Mutator : MonoBehaviour
 
     private void ClampColliderMeshes()
     {
-        List<Vector3> normals = new List<Vector3>();
+        List<Vector3> vertices = new List<Vector3>();
         for (int i = 0; i < Enum.GetValues(typeof(BodyPart)).Length; i++)
         {
             Transform[] parts = GetBodyParts((BodyPart)i);
@@ -1896,59 +1884,57 @@ public class Mutator : MonoBehaviour
                 {
                     MeshCollider mc = parts[j].GetComponentInChildren<MeshCollider>(true);
                     Mesh mesh = mc.sharedMesh;
-                    // The list holds collider vertices, not normals, and the edits below flatten
-                    // vertex positions.
-                    mesh.GetVertices(normals);
-                    for (int k = 0; k < normals.Count; k++)
+                    mesh.GetVertices(vertices);
+                    for (int k = 0; k < vertices.Count; k++)
                     {
-                        Vector3 norm = normals[k];
+                        Vector3 vertex = vertices[k];
                         if (parts[j].name == "Jaw")
                         {
                             // Flattens the jaw collider's underside to y = 0.
-                            if (norm.y < 0)
+                            if (vertex.y < 0)
                             {
-                                norm.y = 0;
+                                vertex.y = 0;
                             }
                         }
                         if (parts[j].name.Contains("Upper"))
                         {
-                            if (norm.y > 0)
+                            if (vertex.y > 0)
                             {
-                                norm.y = 0;
+                                vertex.y = 0;
                             }
                         }
                         if (parts[j].name.Contains("LowerLeg"))
                         {
                             // Lower-leg colliders are capped to y in -0.6..0.6.
-                            if (norm.y < -0.6f)
+                            if (vertex.y < -0.6f)
                             {
-                                norm.y = -0.6f;
+                                vertex.y = -0.6f;
                             }
-                            if (norm.y > 0.6f)
+                            if (vertex.y > 0.6f)
                             {
-                                norm.y = 0.6f;
+                                vertex.y = 0.6f;
                             }
                         }
                         if (data.HasUpgrade(MonsterUpgrade.UpgradeType.l3_mutation_giantHead))
                         {
                             if (parts[j].name == "Head")
                             {
-                                if (norm.z < -0.1f)
+                                if (vertex.z < -0.1f)
                                 {
-                                    norm.z = 0.0f;
+                                    vertex.z = 0.0f;
                                 }
                             }
                             if (parts[j].name == "Hips" || parts[j].name == "Torso")
                             {
-                                if (norm.z > 0f)
+                                if (vertex.z > 0f)
                                 {
-                                    norm.z = 0.0f;
+                                    vertex.z = 0.0f;
                                 }
                             }
                         }
-                        normals[k] = norm;
+                        vertices[k] = vertex;
                     }
-                    mesh.SetVertices(normals);
+                    mesh.SetVertices(vertices);
                 }
             }
         }
@@ -2093,8 +2079,7 @@ public class Mutator : MonoBehaviour
     public Vector3 GetBoundsOffset()
     {
         // Points from the bounds centre to the torso pivot.
-        Vector3 diff = torso.position - bounds.center;
-        return diff;
+        return torso.position - bounds.center;
     }
 
     /// <summary>
@@ -2171,14 +2156,14 @@ public class Mutator : MonoBehaviour
         {
             int index = UnityEngine.Random.Range(0, vertices.Length);
             float angle = Vector3.Angle(vertices[index], Vector3.up);
-            float dot = Vector3.Angle(vertices[index], Vector3.forward);
+            float forwardAngle = Vector3.Angle(vertices[index], Vector3.forward);
             // Resamples until the vertex is at least 30 degrees from straight up and 60 degrees
             // from forward. The loop does not end if the torso mesh has no such vertex.
-            while (angle < 30f || dot < 60f)
+            while (angle < 30f || forwardAngle < 60f)
             {
                 index = UnityEngine.Random.Range(0, vertices.Length);
                 angle = Vector3.Angle(vertices[index], Vector3.up);
-                dot = Vector3.Angle(vertices[index], Vector3.forward);
+                forwardAngle = Vector3.Angle(vertices[index], Vector3.forward);
             }
 
             bitVertices[i] = index;
@@ -2389,7 +2374,7 @@ public class Mutator : MonoBehaviour
     public void ConfigureTeeth()
     {
         Transform head = transform.Find("Head");
-        Quaternion defaultRotaion = head.rotation;
+        Quaternion defaultRotation = head.rotation;
         head.rotation = Quaternion.identity;
         Transform teeths = head.Find("Head").Find("Teeth");
 
@@ -2411,12 +2396,11 @@ public class Mutator : MonoBehaviour
             // to the -x side.
             if (hVerts[i].z > 0.25f && hVerts[i].y < 0 && hVerts[i].y > -0.3f && hVerts[i].x > 0 && hVerts[i].x < 0.5f)
             {
-                float dot = Vector3.Angle(hNorms[i], Vector3.up);
-                if (dot > 140f)
+                float angle = Vector3.Angle(hNorms[i], Vector3.up);
+                if (angle > 140f)
                 {
                     GameObject newTooth = Instantiate(MonsterManager.Instance.toothPrefab);
                     newTooth.transform.parent = teeths;
-                    Vector3 offset = hVerts[i];
                     // Each tooth is set back 0.05 along z so its root sits inside the mouth.
                     newTooth.transform.localPosition = hVerts[i] - (Vector3.forward * 0.05f);
                     newTooth.transform.up = -hNorms[i];
@@ -2444,7 +2428,7 @@ public class Mutator : MonoBehaviour
         }
         // Restores the head rotation cleared at the start so tooth placement uses the unrotated
         // head.
-        head.rotation = defaultRotaion;
+        head.rotation = defaultRotation;
     }
 
     public void ToggleEyes(bool enabled)
