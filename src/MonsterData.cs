@@ -476,9 +476,8 @@ public class MonsterData : MonoBehaviour {
 		for (int i = 0; i < System.Enum.GetValues(typeof(Mutator.BodyPart)).Length; i++) {
 				Mutator.BodyPart partType = (Mutator.BodyPart)i;
 				
-			// Index 10 is treated as the digit part type; every digit instance shares the one
-			// saved "Digit" entry, since the number of digits can differ from when the data was
-			// packed.
+			// Every digit instance shares the one saved "Digit" entry, since the number of digits
+			// can differ from when the data was packed.
 			if (partType != Mutator.BodyPart.Digit) {
 				Transform[] parts = mutator.GetBodyParts(partType);
 				for (int j = 0; j < parts.Length; j++) {
